@@ -91,7 +91,7 @@ namespace CloudStorageService.ObvoRia
 
         public static Task<FolderIF> ListSubItems(string parentId, ObvoRiaService obvoRiaService)
         {
-            return obvoRiaService.HttpExecute(FOLDER_COMMON_URL + "/" + parentId, (tcs, req) =>
+            return obvoRiaService.HttpExecute<FolderIF>(FOLDER_COMMON_URL + "/" + parentId, (tcs, req) =>
             {
                 req.Method = "GET";
                 req.GetXMLResponse<FolderIF>(FolderXmlSerializer).ContinueWithExceptionHandlerTCS(tcs, (folder) =>
@@ -123,7 +123,7 @@ namespace CloudStorageService.ObvoRia
                 body = string.Format("name={0}&parentId={1}", name, parentId);
             }
 
-            return obvoRiaService.HttpExecute(FOLDER_COMMON_URL, (tcs, req) =>
+            return obvoRiaService.HttpExecute<FolderIF>(FOLDER_COMMON_URL, (tcs, req) =>
             {
                 req.Method = "POST";
                 req.ContentType = "application/x-www-form-urlencoded; charset=utf-8";
@@ -139,7 +139,7 @@ namespace CloudStorageService.ObvoRia
         {
             // The name is appended to the query string without encoding, so spaces or '&' in it
             // alter the request.
-            return obvoRiaService.HttpExecute(url + "/" + folderId + "/rename?name=" + name, (tcs, req) =>
+            return obvoRiaService.HttpExecute<VoidTaskResult>(url + "/" + folderId + "/rename?name=" + name, (tcs, req) =>
             {
                 req.Accept = "application/json";
                 req.Method = "PUT";
@@ -162,7 +162,7 @@ namespace CloudStorageService.ObvoRia
 
         public static Task MoveEntry(string currentFolderId, string newParentId, string url, ObvoRiaService obvoRiaService)
         {
-            return obvoRiaService.HttpExecute(url + "/" + currentFolderId + "/move?parentId=" + newParentId, (tcs, req) =>
+            return obvoRiaService.HttpExecute<VoidTaskResult>(url + "/" + currentFolderId + "/move?parentId=" + newParentId, (tcs, req) =>
             {
                 req.Accept = "application/json";
                 req.Method = "PUT";
@@ -183,7 +183,7 @@ namespace CloudStorageService.ObvoRia
 
         public static Task DeleteEntry(string folderId, string url, ObvoRiaService obvoRiaService)
         {
-            return obvoRiaService.HttpExecute(url + "/" + folderId, (tcs, req) =>
+            return obvoRiaService.HttpExecute<VoidTaskResult>(url + "/" + folderId, (tcs, req) =>
             {
                 req.Accept = "application/json";
                 req.Method = "DELETE";
@@ -204,7 +204,7 @@ namespace CloudStorageService.ObvoRia
 
 		public static Task<FileInfo> GetFileInfo(string fileId, ObvoRiaService obvoRiaService)
         {
-            return obvoRiaService.HttpExecute(FILE_COMMON_URL + "/" + fileId, (tcs, req) =>
+            return obvoRiaService.HttpExecute<FileInfo>(FILE_COMMON_URL + "/" + fileId, (tcs, req) =>
             {
                 req.Method = "GET";
                 req.GetXMLResponse<FileInfo>(FileXmlSerializer).ContinueWithExceptionHandlerTCS(tcs, (fileInfo) =>
@@ -273,7 +273,7 @@ namespace CloudStorageService.ObvoRia
 
         private static Task<PreUploadInfo> InitUpload(ObvoRiaService obvoRiaService)
         {
-            return obvoRiaService.HttpExecute(
+            return obvoRiaService.HttpExecute<PreUploadInfo>(
                 "https://dpi.yousendit.com/dpi/v1/folder/file/initUpload",
                 (tcs, req) =>
                 {
@@ -300,7 +300,7 @@ namespace CloudStorageService.ObvoRia
 
         public static Task DownloadFile(string url, Func<long, Stream, Task> readAction, ObvoRiaService obvoRiaService, CancellationToken cancellationToken)
         {
-            return obvoRiaService.HttpExecute(
+            return obvoRiaService.HttpExecute<VoidTaskResult>(
                 "https://dpi.yousendit.com" + url,
                 (tcs, req) =>
                 {

@@ -389,7 +389,7 @@ namespace CloudStorageService.MediaFire
         private static Task<string> PerformExternalUpload(string url, string uploadFileName, Stream stream, CancellationToken cancellationToken,
                                                                                             Action<long> progress, MediaFireService service)
         {
-            return service.ExternalUploaderExecute(url, (tcs, uploader) =>
+            return service.ExternalUploaderExecute<string>(url, (tcs, uploader) =>
             {
                 uploader.SetHeader("Content-Type", "application/octet-stream");
                 uploader.SetHeader("x-filename", uploadFileName);
@@ -511,7 +511,7 @@ namespace CloudStorageService.MediaFire
             {
                 QueryShareLinkDetails(fileId, service).ContinueWithTCS(tcs, links =>
                 {
-                    service.ExternalDownloaderExecute(links.directDownloadURLString, (downloadTcs, uploader) =>
+                    service.ExternalDownloaderExecute<VoidTaskResult>(links.directDownloadURLString, (downloadTcs, uploader) =>
                     {
                         uploader.DownloadToStreamAsync(stream, cancellationToken, progress).CompleteWithTCS(downloadTcs);
                     })

@@ -25,7 +25,7 @@ namespace CloudStorageService.Dropbox {
         public static Task<AccountInfo> AccountInfo(OAuthService oauth) {
             var req = oauth.CreateHttp("https://api.dropbox.com/1/account/info");
             return Task<AccountInfo>.Factory.StartNewTCS(tcs => {
-                req.GetJsonResponse(AccountInfoSerializer).CompleteWithExceptionHandlerTCS(tcs, HandleException);
+                req.GetJsonResponse<AccountInfo>(AccountInfoSerializer).CompleteWithExceptionHandlerTCS(tcs, HandleException);
             });
         }
 
@@ -55,7 +55,7 @@ namespace CloudStorageService.Dropbox {
                 // The response is read only after the whole body has been written. If writing
                 // fails, it goes to HandleException and no read happens.
                 req.SetStreamBody(length, streamAction, cancellationToken).ContinueWithExceptionHandlerTCS(tcs, () => {
-                    req.GetJsonResponse(FileSerializer, cancellationToken).CompleteWithExceptionHandlerTCS(tcs, HandleException);
+                    req.GetJsonResponse<File>(FileSerializer, cancellationToken).CompleteWithExceptionHandlerTCS(tcs, HandleException);
                 }, HandleException);
             });
         }
@@ -66,7 +66,7 @@ namespace CloudStorageService.Dropbox {
 
             return Task<File>.Factory.StartNewTCS(tcs => {
                 req.SetStreamBody(stream, cancellationToken, progress).ContinueWithExceptionHandlerTCS(tcs, () => {
-                    req.GetJsonResponse(FileSerializer, cancellationToken).CompleteWithExceptionHandlerTCS(tcs, HandleException);
+                    req.GetJsonResponse<File>(FileSerializer, cancellationToken).CompleteWithExceptionHandlerTCS(tcs, HandleException);
                 }, HandleException);
             });
         }
@@ -81,7 +81,7 @@ namespace CloudStorageService.Dropbox {
                 req = oauth.CreateHttp(String.Format("https://api.dropbox.com/1/metadata/dropbox{0}?hash={1}", Uri.EscapeDataString(filePath), Uri.EscapeDataString(hash)));
 
             return Task<File>.Factory.StartNewTCS(tcs => {
-                req.GetJsonResponse(FileSerializer).CompleteWithExceptionHandlerTCS(tcs, HandleException);
+                req.GetJsonResponse<File>(FileSerializer).CompleteWithExceptionHandlerTCS(tcs, HandleException);
             });
         }
 
@@ -106,7 +106,7 @@ namespace CloudStorageService.Dropbox {
                 // form fields.
                 req.SetStringBody(String.Format("root=dropbox&from_path={0}&to_path={1}", Uri.EscapeDataString(srcFilePath), Uri.EscapeDataString(dstFilePath))).
                     ContinueWithExceptionHandlerTCS(tcs, () => {
-                        req.GetJsonResponse(FileSerializer).CompleteWithExceptionHandlerTCS(tcs, HandleException);
+                        req.GetJsonResponse<File>(FileSerializer).CompleteWithExceptionHandlerTCS(tcs, HandleException);
                     }, HandleException);
             });
         }
@@ -118,7 +118,7 @@ namespace CloudStorageService.Dropbox {
 
             return Task<File>.Factory.StartNewTCS(tcs => {
                 req.SetStringBody("root=dropbox&path=" + Uri.EscapeDataString(folderPath), cancellationToken).ContinueWithExceptionHandlerTCS(tcs, () => {
-                    req.GetJsonResponse(FileSerializer, cancellationToken).CompleteWithExceptionHandlerTCS(tcs, HandleException);
+                    req.GetJsonResponse<File>(FileSerializer, cancellationToken).CompleteWithExceptionHandlerTCS(tcs, HandleException);
                 }, HandleException);
             });
         }
@@ -130,7 +130,7 @@ namespace CloudStorageService.Dropbox {
 
             return Task<File>.Factory.StartNewTCS(tcs => {
                 req.SetStringBody("root=dropbox&path=" + Uri.EscapeDataString(filePath)).ContinueWithExceptionHandlerTCS(tcs, () => {
-                    req.GetJsonResponse(FileSerializer).CompleteWithExceptionHandlerTCS(tcs, HandleException);
+                    req.GetJsonResponse<File>(FileSerializer).CompleteWithExceptionHandlerTCS(tcs, HandleException);
                 }, HandleException);
             });
         }
@@ -143,7 +143,7 @@ namespace CloudStorageService.Dropbox {
             return Task<File>.Factory.StartNewTCS(tcs => {
                 req.SetStringBody(String.Format("root=dropbox&from_path={0}&to_path={1}", Uri.EscapeDataString(srcFilePath), Uri.EscapeDataString(dstFilePath))).
                     ContinueWithExceptionHandlerTCS(tcs, () => {
-                        req.GetJsonResponse(FileSerializer).CompleteWithExceptionHandlerTCS(tcs, HandleException);
+                        req.GetJsonResponse<File>(FileSerializer).CompleteWithExceptionHandlerTCS(tcs, HandleException);
                     }, HandleException);
             });
         }
@@ -161,7 +161,7 @@ namespace CloudStorageService.Dropbox {
 
             return Task<ChunkedUploadInfo>.Factory.StartNewTCS(tcs => {
                 req.SetStreamBody(length, streamAction).ContinueWithExceptionHandlerTCS(tcs, () => {
-                    req.GetJsonResponse(ChunkedUploadInfoSerializer).CompleteWithExceptionHandlerTCS(tcs, HandleException);
+                    req.GetJsonResponse<ChunkedUploadInfo>(ChunkedUploadInfoSerializer).CompleteWithExceptionHandlerTCS(tcs, HandleException);
                 }, HandleException);
             });
         }
@@ -176,7 +176,7 @@ namespace CloudStorageService.Dropbox {
 
             return Task<File>.Factory.StartNewTCS(tcs => {
                 req.SetStringBody("upload_id=" + Uri.EscapeDataString(uploadInfo.uploadId)).ContinueWithExceptionHandlerTCS(tcs, () => {
-                    req.GetJsonResponse(FileSerializer).CompleteWithExceptionHandlerTCS(tcs, HandleException);
+                    req.GetJsonResponse<File>(FileSerializer).CompleteWithExceptionHandlerTCS(tcs, HandleException);
                 }, HandleException);
             });
         }
@@ -196,7 +196,7 @@ namespace CloudStorageService.Dropbox {
                     // If the body is not valid error JSON, the mapping falls back to the status
                     // code alone with a null message. With CancellationToken.None, the tcs is
                     // always faulted even if the caller cancelled.
-                    response.GetJsonResponse(FileErrorSerializer).ContinueWith(task => {
+                    response.GetJsonResponse<FileError>(FileErrorSerializer).ContinueWith(task => {
                         if (task.Status == TaskStatus.RanToCompletion) {
                             var error = task.Result;
                             tcs.TrySetException(HandleExceptionError(code, error, webException));

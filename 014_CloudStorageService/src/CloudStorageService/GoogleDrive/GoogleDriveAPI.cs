@@ -56,7 +56,7 @@ namespace CloudStorageService.GoogleDrive
         {
             // The file id is appended unescaped, so it must already be valid in a URL path.
             return oauth.HttpExecute<File>(URL + '/' + fileId, 
-                (tcs, req) => req.GetJsonResponse(FileSerializer).CompleteWithExceptionHandlerTCS(tcs, HandleException));
+                (tcs, req) => req.GetJsonResponse<File>(FileSerializer).CompleteWithExceptionHandlerTCS(tcs, HandleException));
         }
 
         // Creates a file or a folder
@@ -87,7 +87,7 @@ namespace CloudStorageService.GoogleDrive
                 // The body is written first; the response is read only once the write succeeds,
                 // and a failure in either step goes through HandleException.
                 req.SetStringBody(json.ToString(), cancellationToken)
-                   .ContinueWithExceptionHandlerTCS<File>(tcs, () => { req.GetJsonResponse(FileSerializer, cancellationToken).CompleteWithExceptionHandlerTCS(tcs, HandleException); }, HandleException);
+                   .ContinueWithExceptionHandlerTCS<File>(tcs, () => { req.GetJsonResponse<File>(FileSerializer, cancellationToken).CompleteWithExceptionHandlerTCS(tcs, HandleException); }, HandleException);
             });
         }
 
@@ -99,7 +99,7 @@ namespace CloudStorageService.GoogleDrive
             string query = FormatListQuery(nextPageToken, currentFolderId, fileName, owner, key);
 
             return oauth.HttpExecute<FileList>(URL + query, 
-                (tcs, req) => req.GetJsonResponse(FileListSerializer).CompleteWithExceptionHandlerTCS(tcs, HandleException));
+                (tcs, req) => req.GetJsonResponse<FileList>(FileListSerializer).CompleteWithExceptionHandlerTCS(tcs, HandleException));
         }
 
         // Download a file from a given url
@@ -129,7 +129,7 @@ namespace CloudStorageService.GoogleDrive
                 req.Method = "PUT";
                 // The body is streamed with the declared length before the response is read.
                 req.SetStreamBody(length, streamAction, cancellationToken)
-                   .ContinueWithExceptionHandlerTCS<File>(tcs, () => { req.GetJsonResponse(FileSerializer, cancellationToken).CompleteWithExceptionHandlerTCS(tcs, HandleException); }, HandleException);
+                   .ContinueWithExceptionHandlerTCS<File>(tcs, () => { req.GetJsonResponse<File>(FileSerializer, cancellationToken).CompleteWithExceptionHandlerTCS(tcs, HandleException); }, HandleException);
             });
         }
 
@@ -142,7 +142,7 @@ namespace CloudStorageService.GoogleDrive
                 uploader.SetHeader("Content-Type", contentType);
                 uploader.Method = "PUT";
                 uploader.SetStreamBody(stream, cancellationToken, progress)
-                        .ContinueWithExceptionHandlerTCS<File>(tcs, () => { uploader.GetJsonResponse(FileSerializer, cancellationToken).CompleteWithExceptionHandlerTCS(tcs, HandleException); }, HandleException);
+                        .ContinueWithExceptionHandlerTCS<File>(tcs, () => { uploader.GetJsonResponse<File>(FileSerializer, cancellationToken).CompleteWithExceptionHandlerTCS(tcs, HandleException); }, HandleException);
             });
         }
 
@@ -179,7 +179,7 @@ namespace CloudStorageService.GoogleDrive
                     req.Method = "PUT";
                     req.ContentType = "application/json";
                     req.SetStringBody(json.ToString()).ContinueWithExceptionHandlerTCS<File>(tcs, 
-                        () => { req.GetJsonResponse(FileSerializer).CompleteWithExceptionHandlerTCS(tcs, HandleException); }, HandleException);
+                        () => { req.GetJsonResponse<File>(FileSerializer).CompleteWithExceptionHandlerTCS(tcs, HandleException); }, HandleException);
                 });
         }
 
@@ -195,7 +195,7 @@ namespace CloudStorageService.GoogleDrive
                     // destination folder.
                     var json = @"{""parents"":[{""id"":""" + destinationFolderId + @"""}]}";
                     req.SetStringBody(json).ContinueWithExceptionHandlerTCS<File>(tcs,
-                        () => { req.GetJsonResponse(FileSerializer).CompleteWithExceptionHandlerTCS(tcs, HandleException); }, HandleException);
+                        () => { req.GetJsonResponse<File>(FileSerializer).CompleteWithExceptionHandlerTCS(tcs, HandleException); }, HandleException);
                 });
         }
 
@@ -209,7 +209,7 @@ namespace CloudStorageService.GoogleDrive
 
                     var json = @"{""parents"":[{""id"":""" + destinationFolderId + @"""}]}";
                     req.SetStringBody(json).ContinueWithExceptionHandlerTCS<File>(tcs,
-                        () => { req.GetJsonResponse(FileSerializer).CompleteWithExceptionHandlerTCS(tcs, HandleException); }, HandleException);
+                        () => { req.GetJsonResponse<File>(FileSerializer).CompleteWithExceptionHandlerTCS(tcs, HandleException); }, HandleException);
                 });
         }
 
@@ -237,7 +237,7 @@ namespace CloudStorageService.GoogleDrive
                     // anyone holding the link.
                     var json = @"{""role"":""reader"",""type"":""anyone"",""withLink"":""True""}";
                     req.SetStringBody(json).ContinueWithExceptionHandlerTCS<File>(tcs,
-                        () => { req.GetJsonResponse(FileSerializer).CompleteWithExceptionHandlerTCS(tcs, HandleException); }, HandleException);
+                        () => { req.GetJsonResponse<File>(FileSerializer).CompleteWithExceptionHandlerTCS(tcs, HandleException); }, HandleException);
                 });
 
         }
@@ -245,13 +245,13 @@ namespace CloudStorageService.GoogleDrive
         public static Task<About> GetAbout(OAuth2Service oauth)
         {
             return oauth.HttpExecute<About>(AboutURL, 
-                (tcs, req) => req.GetJsonResponse(AboutSerializer).CompleteWithExceptionHandlerTCS(tcs, HandleException));
+                (tcs, req) => req.GetJsonResponse<About>(AboutSerializer).CompleteWithExceptionHandlerTCS(tcs, HandleException));
         }
 
         public static Task<User> GetUser(OAuth2Service oauth)
         {
             return oauth.HttpExecute<User>(UserInfoURL,
-                (tcs, req) => req.GetJsonResponse(UserSerializer).CompleteWithExceptionHandlerTCS(tcs, HandleException));
+                (tcs, req) => req.GetJsonResponse<User>(UserSerializer).CompleteWithExceptionHandlerTCS(tcs, HandleException));
         }
 
         /// <summary>
