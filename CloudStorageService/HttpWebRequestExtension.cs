@@ -126,8 +126,9 @@ namespace CloudStorageService
 
         public static Task SetStringBody(this HttpWebRequest req, string body, CancellationToken cancellationToken = default(CancellationToken))
         {
+            // Buffered, so that it can be sent again after an authentication challenge.
             var bytes = Encoding.UTF8.GetBytes(body);
-            return req.SetStreamBody(bytes.Length, (length, stream) => stream.WriteAsync(bytes, 0, bytes.Length, cancellationToken), cancellationToken);
+            return WriteBody(req, bytes.Length, (length, stream) => stream.WriteAsync(bytes, 0, bytes.Length, cancellationToken), cancellationToken);
         }
 
         /// <summary>
@@ -149,21 +150,33 @@ namespace CloudStorageService
         }
 
         /// <summary>
-        /// Sets ContentLength (unbuffered, so progress follows the network) and lets
-        /// requestStreamAction write the body; the request stream is closed when it is done.
+        /// Sends the body unbuffered, so progress follows the network (and a request that meets an
+        /// authentication challenge cannot resend it).
         /// </summary>
         public static Task SetStreamBody(this HttpWebRequest req,
             long length, Func<long, Stream, Task> requestStreamAction, CancellationToken cancellationToken = default(CancellationToken))
         {
-            req.ContentLength = length;
             req.AllowWriteStreamBuffering = false;
+            return WriteBody(req, length, requestStreamAction, cancellationToken);
+        }
+
+        #endregion
+        #endregion
+
+        /// <summary>
+        /// Sets ContentLength and lets requestStreamAction write the body; the request stream is
+        /// closed when it is done.
+        /// </summary>
+        private static Task WriteBody(HttpWebRequest req, long length, Func<long, Stream, Task> requestStreamAction, CancellationToken cancellationToken)
+        {
+            req.ContentLength = length;
 
             return Task.Factory.StartNewTCS(tcs => // <= VoidTaskResult
             {
                 FromAsync(req, req.BeginGetRequestStream, req.EndGetRequestStream, cancellationToken)
                     .ContinueWithTCS(tcs, reqStream =>
                     {
-                        Stream streamToDispose = reqStream;
+                        Stream streamToAbort = reqStream;
                         try
                         {
                             requestStreamAction(length, reqStream)
@@ -177,19 +190,16 @@ namespace CloudStorageService
                                         req.Abort();
                                     task.TransferToTCS(tcs);
                                 });
-                            streamToDispose = null;
+                            streamToAbort = null;
                         }
                         finally
                         {
-                            if (streamToDispose != null)
+                            if (streamToAbort != null)
                                 req.Abort();
                         }
                     });
             });
         }
-
-        #endregion
-        #endregion
 
         internal static void SetHeader(this HttpWebRequest req, string name, string value)
         {

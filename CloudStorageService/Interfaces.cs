@@ -16,20 +16,24 @@ namespace CloudStorageService
     #region Enums
 
     /// <summary>
-    /// What an entry allows. Each service names its own flags; every name has its own bit.
+    /// What an entry allows. Each service names its own flags; the names of one action share a
+    /// value, so a host can test one name for every service (nothing switches on these).
     /// </summary>
     [Flags]
     public enum EntryCapability
     {
         None = 0,
-        Move = 1 << 0, Movable = 1 << 1, LocationMove = 1 << 2, MoveableFile = 1 << 3, WriteMove = 1 << 4,
-        Rename = 1 << 5, Renamable = 1 << 6, NameRename = 1 << 7, RenameableFile = 1 << 8, WriteName = 1 << 9, RenameRecursively = 1 << 10,
-        Delete = 1 << 11, Deletable = 1 << 12, DeletePermenant = 1 << 13, MoveToRecycleBin = 1 << 14, WriteRecycle = 1 << 15,
-        Share = 1 << 16, Sharing = 1 << 17, ShareLink = 1 << 18,
-        CreateFolder = 1 << 19, WriteFolder = 1 << 20, ReadFolder = 1 << 21,
-        Write = 1 << 22, CreatableFileUpload = 1 << 23,
-        Read = 1 << 24, ReadStream = 1 << 25, Download = 1 << 26,
-        Copy = 1 << 27,
+        Move = 1 << 0, Movable = Move, LocationMove = Move, MoveableFile = Move, WriteMove = Move,
+        Rename = 1 << 1, Renamable = Rename, NameRename = Rename, RenameableFile = Rename, WriteName = Rename,
+        RenameRecursively = 1 << 2,
+        Delete = 1 << 3, Deletable = Delete, DeletePermenant = Delete,
+        MoveToRecycleBin = 1 << 4, WriteRecycle = MoveToRecycleBin,
+        Share = 1 << 5, Sharing = Share, ShareLink = Share,
+        CreateFolder = 1 << 6, WriteFolder = CreateFolder,
+        Write = 1 << 7, CreatableFileUpload = Write,
+        Read = 1 << 8, ReadStream = Read, Download = Read,
+        ReadFolder = 1 << 9,
+        Copy = 1 << 10,
     }
 
     /// <summary>
