@@ -120,29 +120,30 @@ namespace CloudStorageService.OAuth
             var token = FormValues.Get(requestToken, "oauth_token");
             var tokenSecret = FormValues.Get(requestToken, "oauth_token_secret");
 
-            var uri = new Uri(_config.authURL + "?oauth_token=" + Uri.EscapeDataString(token)
-                + "&oauth_callback=" + Uri.EscapeDataString(_config.callbackURL + _callbackQuery)
-                + (_authQuery == null ? null : "&" + _authQuery));
-            ProcessRequestURL(ref uri);
-
+            // Inside the tcs's guard: this runs posted to the caller's context.
             Task.Factory.StartNewTCS<Uri>(tcsUri =>
-                _authHandler.WebAuthenticate(uri, new Uri(_config.callbackURL), new Uri(_config.denyURL), _config.width, _config.height, _config.flag).CompleteWithTCS(tcsUri))
-                .ContinueWithTCS(tcs, result =>
+            {
+                var uri = new Uri(_config.authURL + "?oauth_token=" + Uri.EscapeDataString(token)
+                    + "&oauth_callback=" + Uri.EscapeDataString(_config.callbackURL + _callbackQuery)
+                    + (_authQuery == null ? null : "&" + _authQuery));
+                ProcessRequestURL(ref uri);
+                _authHandler.WebAuthenticate(uri, new Uri(_config.callbackURL), new Uri(_config.denyURL), _config.width, _config.height, _config.flag).CompleteWithTCS(tcsUri);
+            }).ContinueWithTCS(tcs, result =>
+            {
+                if (result.AbsoluteUri.StartsWith(new Uri(_config.denyURL).AbsoluteUri, StringComparison.OrdinalIgnoreCase))
                 {
-                    if (result.AbsoluteUri.StartsWith(new Uri(_config.denyURL).AbsoluteUri, StringComparison.OrdinalIgnoreCase))
-                    {
-                        tcs.TrySetCanceled();
-                        return;
-                    }
+                    tcs.TrySetCanceled();
+                    return;
+                }
 
-                    GetToken(_config.accessURL, token, tokenSecret).ContinueWithTCS(tcs, accessToken =>
-                    {
-                        if (!LoadToken(accessToken))
-                            throw new UnauthorizedAccessException(accessToken);
-                        _authHandler.RefreshToken = accessToken;
-                        tcs.TrySetResult();
-                    });
+                GetToken(_config.accessURL, token, tokenSecret).ContinueWithTCS(tcs, accessToken =>
+                {
+                    if (!LoadToken(accessToken))
+                        throw new UnauthorizedAccessException(accessToken);
+                    _authHandler.RefreshToken = accessToken;
+                    tcs.TrySetResult();
                 });
+            });
         }
 
         /// <summary>

@@ -190,26 +190,26 @@ namespace CloudStorageService.OAuth2
 
         private void WebLogin(TaskCompletionSource<VoidTaskResult> tcs)
         {
-            var authUri = new Uri(_config.authURL + "?response_type=code&client_id=" + Uri.EscapeDataString(_config.clientId)
-                + "&redirect_uri=" + Uri.EscapeDataString(_config.callbackURL)
-                + "&scope=" + Uri.EscapeDataString(string.Join(" ", _config.scopes)) + _config.extraAuthParam);
-            var approvalUri = _config.redirectURL == null ? null : new Uri(_config.redirectURL);
-
             Task.Factory.StartNewTCS<Uri>(tcsUri =>
-                _authHandler.WebAuthenticate(authUri, new Uri(_config.callbackURL), approvalUri, _config.width, _config.height, _config.flag).CompleteWithTCS(tcsUri))
-                .ContinueWithTCS(tcs, result =>
+            {
+                var authUri = new Uri(_config.authURL + "?response_type=code&client_id=" + Uri.EscapeDataString(_config.clientId)
+                    + "&redirect_uri=" + Uri.EscapeDataString(_config.callbackURL)
+                    + "&scope=" + Uri.EscapeDataString(string.Join(" ", _config.scopes)) + _config.extraAuthParam);
+                var approvalUri = _config.redirectURL == null ? null : new Uri(_config.redirectURL);
+                _authHandler.WebAuthenticate(authUri, new Uri(_config.callbackURL), approvalUri, _config.width, _config.height, _config.flag).CompleteWithTCS(tcsUri);
+            }).ContinueWithTCS(tcs, result =>
+            {
+                // The approval page may carry the code escaped inside another parameter.
+                var code = FormValues.Get(Uri.UnescapeDataString(result.Query), "code");
+                if (code == null)
                 {
-                    // The approval page may carry the code escaped inside another parameter.
-                    var code = FormValues.Get(Uri.UnescapeDataString(result.Query), "code");
-                    if (code == null)
-                    {
-                        tcs.TrySetCanceled();
-                        return;
-                    }
+                    tcs.TrySetCanceled();
+                    return;
+                }
 
-                    RequestToken("grant_type=authorization_code&code=" + Uri.EscapeDataString(code) + "&redirect_uri=" + Uri.EscapeDataString(_config.callbackURL))
-                        .ContinueWithTCS(tcs, () => tcs.TrySetResult());
-                });
+                RequestToken("grant_type=authorization_code&code=" + Uri.EscapeDataString(code) + "&redirect_uri=" + Uri.EscapeDataString(_config.callbackURL))
+                    .ContinueWithTCS(tcs, () => tcs.TrySetResult());
+            });
         }
 
         /// <summary>
