@@ -336,6 +336,10 @@ namespace Welrano.ManagedStorage
 
         public ValueType[] MediaLayerStart
         {
+            get
+            {
+                return Utils.ToList(Prop("MediaLayerStart"), 1);
+            }
             set
             {
                 SetMediaObjectProperty(MediaProp_Type.MedProp_LayerStart, value);
@@ -1142,7 +1146,8 @@ namespace Welrano.ManagedStorage
             DevProp_MaxCopyRealtimeCompareErrors = 1001,
             DevProp_AuthenTypes = 196612,
             DevProp_SerialNum = 196613,
-            DevProp_CopyProtection = 196614
+            DevProp_CopyProtection = 196614,
+            SupportedType = DevProp_MedTypesCapable
         }
 
         public delegate void EventCallback(Event_Type TypeOfEvent, uint Device, IntPtr CallerUse);
@@ -1155,7 +1160,8 @@ namespace Welrano.ManagedStorage
             Query = 4,
             Obtain = 1,
             QuickObtain = 2,
-            Release = 3
+            Release = 3,
+            Lock = Obtain
         }
 
         public enum EraseType
@@ -1242,6 +1248,25 @@ namespace Welrano.ManagedStorage
             MedProp_CurAuthenType = 196612,
             MedProp_ExcludedDVDPlaybackRegions = 196613,
             MedProp_CopyProtection = 196614,
+
+            // Names the callers use for the properties above.
+            Status = MedProp_State,
+            MediaType = MedProp_Kind,
+            LayerCount = MedProp_Num_Layers,
+            SpeedsCD = MedProp_WriteList_Hundredth_X,
+            DataType = MedProp_Kind,
+            MedProp_Universal = MedProp_Num_Sessions,
+            MedProp_AvailMedia = MedProp_Kind,
+            MedProp_WriteRate = MedProp_CurWrite_Hundredth_X,
+            MedProp_ReadRate = MedProp_CurRead_Hundredth_X,
+            MedProp_DeviceProfile = MedProp_BookType,
+            MedProp_AvailWriteSpeeds = MedProp_WriteList_Hundredth_X,
+            MedProp_AvailReadSpeeds = MedProp_CurRead_DataRates,
+            MedProp_CDText_Mask = MedProp_CDText_Languages,
+            MedProp_RegionCode = MedProp_ExcludedDVDPlaybackRegions,
+            MedProp_RawDAO_RAWMULTISESSION = MedProp_RecordMode,
+            MedProp_WriteRateCurrent = MedProp_CurWrite_DataRates,
+            MedProp_AvailSpaceBlocks = MedProp_FormatCapacity,
         }
 
         /// <summary>
@@ -1298,7 +1323,9 @@ namespace Welrano.ManagedStorage
         {
             Ready = 17,
             BecomingReady = 71,
-            NotReady = 70
+            NotReady = 70,
+            READY = Ready,
+            Drive_Disc = Ready
         }
     }
 }

@@ -4,10 +4,9 @@ using System.Runtime.InteropServices;
 namespace Welrano.ManagedStorage
 {
     /// <summary>
-    /// Owns an AS_File pointer. No constructor is declared, so a new RTFile starts with a null file
-    /// pointer.
+    /// Owns an AS_File pointer. A new RTFile starts with a null file pointer, set by Open.
     /// </summary>
-    unsafe public class RTFile : IDisposable
+    unsafe public partial class RTFile : IDisposable
     {
         public class CgmsInfo
         {
@@ -31,7 +30,8 @@ namespace Welrano.ManagedStorage
 
         public enum OpenMode
         {
-            Closed, Read, Append
+            Closed, Read, Append,
+            Write = Append
         };
 
         // AS_File_Flags

@@ -7,7 +7,7 @@ namespace Welrano.ManagedStorage
     /// Base wrapper that owns a native AS_Volume pointer and keeps a numeric handle that mirrors
     /// it. Derived classes reach the pointer only through get_AS_Volume and set_AS_Volume.
     /// </summary>
-    unsafe public class Volume : IDisposable
+    unsafe public partial class Volume : IDisposable
     {
         /// <summary>
         /// Filesystem flags are single bits, so they can be ORed together. For example, FSBridge
@@ -70,7 +70,21 @@ namespace Welrano.ManagedStorage
             Type_CMF10_BD = 16,
             Type_AVCHD = 17,
             Type_AVCREC = 18,
-            Type_MP3 = 1
+            Type_MP3 = 1,
+
+            // Names the callers use for the types above.
+            AUDIO_CD = Type_AudioCD,
+            BLU_RAY = Type_BDMV,
+            HD_DVD = Type_HDDVD,
+            UHD_BD = Type_BDMV,
+            VCD = Type_VCD,
+            SVCD = Type_SVCD,
+            SVDCD = Type_SVCD,
+            CDXA = Type_SVCD,
+            DVD_VIDEO = Type_DVD,
+            DVD = Type_DVD,
+            DVD_VR = Type_DVDDashVR,
+            AVCHD = Type_AVCHD
         };
 
         // AS_Format.Mode
@@ -92,7 +106,8 @@ namespace Welrano.ManagedStorage
         {
             Open = 1,
             Close = 2,
-            Final = 3
+            Final = 3,
+            Border = Close
         };
 
         public class DateTime
@@ -165,8 +180,8 @@ namespace Welrano.ManagedStorage
         public UInt32 FastWrite { get { return 0; } }
 
         /// <summary>
-        /// Protected, so only derived classes create a Volume. Every native pointer starts null and
-        /// the handle starts at 0.
+        /// Protected, for derived classes; others create a Volume from a Device. Every native
+        /// pointer starts null and the handle starts at 0.
         /// </summary>
         protected Volume()
         {

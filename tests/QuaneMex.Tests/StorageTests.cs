@@ -1,0 +1,146 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Welrano.ManagedStorage;
+using Xunit;
+
+namespace QuaneMex.Tests
+{
+    // Welrano.ManagedStorage over the stand-in's virtual drives (stubs/StorageSDK), called the way
+    // 012's DeviceListMgr.GetDeviceInfoItemList and DeviceManager.trayConrol call it.
+    public class StorageTests : IDisposable
+    {
+        private readonly string root = Path.Combine(Path.GetTempPath(), "drives-" + Guid.NewGuid().ToString("N"));
+
+        public StorageTests()
+        {
+            Environment.SetEnvironmentVariable("StorageDrivesRoot", root);
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("StorageDrivesRoot", null);
+            if (Directory.Exists(root))
+                Directory.Delete(root, true);
+        }
+
+        // A drive folder: properties separated by ';' and, unless null, one file of the given size on the disc.
+        private void Drive(string name, string properties, string discFile = null, int discBytes = 0)
+        {
+            string folder = Path.Combine(root, name);
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "drive.txt"), properties.Replace(';', '\n'));
+            if (discFile != null)
+            {
+                string file = Path.Combine(folder, "disc", discFile);
+                Directory.CreateDirectory(Path.GetDirectoryName(file));
+                File.WriteAllBytes(file, new byte[discBytes]);
+            }
+        }
+
+        // DeviceManager.trayConrol, line for line.
+        private static int TrayConrol(uint index)
+        {
+            int status = StorageError.None;
+            Device targetDevice = new Device();
+            status = targetDevice.Open(index + 1, string.Empty);
+            if (status == StorageError.None)
+            {
+                if (targetDevice.DeviceTrayStatus.Equals(Device.TrayStatusClosed))
+                    status = targetDevice.TrayControl(Device.TrayCtrlOpen);
+                else
+                    status = targetDevice.TrayControl(Device.TrayCtrlClose);
+            }
+            targetDevice.Close();
+            return status;
+        }
+
+        // Each line: letter, vendor, product, format type (0 none, 1 data), state, kind, layers, used, free, caps, speeds.
+        [Fact]
+        public void ScanListsTwoDrivesWithTheirMedia()
+        {
+            Drive("1", "letter=F;vendor=VENA;product=BD-W1;mediacaps=0xC3FE;speeds=6,2,4;media=0x4000;capacity=25025314816;layers=2");
+            Drive("2", "letter=E;vendor=VENB;product=DVD-W2;speeds=16,8;media=0x80;capacity=4700000000;layers=1", @"docs/a.txt", 4000);
+
+            uint count = new Device().get_DeviceCount(Device.ScanOptical);
+            List<string> seen = new List<string>();
+            for (uint i = 0; i < count; i++)
+            {
+                Device dev = new Device();
+                Assert.Equal(StorageError.None, dev.Open(i + 1, String.Empty));
+                Assert.Equal((uint)Device.DriveType.OptDvd, dev.DeviceType);
+                Assert.Equal((Device.State)0x11, dev.DeviceState);
+                Volume volume = new Volume(dev);
+                Assert.Equal(StorageError.None, volume.Open(null, (IntPtr)0));
+                ValueType[] speeds = (ValueType[])dev.GetMediaObjectProperty(Device.MediaProp_Type.SpeedsCD, 0, null);
+                Array.Sort(speeds);
+                seen.Add(string.Join(" ", dev.DeviceDrivePath, dev.DeviceVendor, dev.DeviceProduct, (int)volume.VolumeFormatType,
+                    (uint)dev.GetMediaObjectProperty(Device.MediaProp_Type.Status, 0), (ulong)dev.GetMediaObjectProperty(Device.MediaProp_Type.MediaType, 0),
+                    (uint)dev.GetMediaObjectProperty(Device.MediaProp_Type.LayerCount, 0), dev.MediaBytesUsed, dev.MediaBytesFree,
+                    (ulong)dev.GetDeviceObjectProperty(Device.DevProp_Type.SupportedType, 0, null), string.Join<ValueType>(",", speeds)));
+            }
+
+            Assert.Equal(new[] {
+                "F VENA BD-W1 0 4098 16384 2 0 25025314816 50174 200,400,600",
+                "E VENB DVD-W2 1 11 128 1 4000 4699996000 0 800,1600" }, seen);
+        }
+
+        // State bits as DeviceListMgr and MainWindow test them: Blank 4096, Readable 1, Writable 2,
+        // Appendable 8, Rewritable 32, Erasable 128.
+        [Theory]
+        [InlineData(0x4000, null, 0, Volume.FormatType.Type_Unknown, 4096 | 2)]                 // blank BD-R
+        [InlineData(0x8000, "BDMV/index.bdmv", 10, Volume.FormatType.Type_BDMV, 1 | 2 | 8 | 32 | 128)] // BD-RE with room left
+        [InlineData(0x40, "VIDEO_TS/VIDEO_TS.IFO", 10, Volume.FormatType.Type_DVD, 1)]         // DVD-ROM: nothing to write on
+        [InlineData(0x100, null, 0, Volume.FormatType.Type_Unknown, 4096 | 2 | 32 | 128)]      // blank DVD-RW
+        [InlineData(0x80, "docs/a.txt", 1000, Volume.FormatType.Type_Data, 1 | 2)]             // full DVD-R: not appendable
+        public void MediaStateBitsFollowTheKindAndTheDisc(long kind, string discFile, int discBytes, Volume.FormatType format, int state)
+        {
+            Drive("1", "letter=E;vendor=V;capacity=1000;media=0x" + kind.ToString("X"), discFile, discBytes);
+            Device dev = new Device();
+            dev.Open(1, String.Empty);
+            Volume volume = new Volume(dev);
+            volume.Open(null, (IntPtr)0);
+
+            Assert.Equal((ulong)kind, (ulong)dev.GetMediaObjectProperty(Device.MediaProp_Type.MediaType, 0));
+            Assert.Equal((uint)state, (uint)dev.GetMediaObjectProperty(Device.MediaProp_Type.Status, 0));
+            Assert.Equal(format, volume.VolumeFormatType);
+        }
+
+        [Fact]
+        public void TrayConrolOpensThenClosesTheTray()
+        {
+            Drive("1", "letter=E;vendor=V;media=0x80;capacity=1000");
+
+            Assert.Equal(StorageError.None, TrayConrol(0));
+            Device dev = new Device();
+            dev.Open(1, String.Empty);
+            Assert.Equal(Device.TrayStatusOpen, dev.DeviceTrayStatus);
+            Assert.Equal(Device.State.NotReady, dev.DeviceState);
+            Assert.Equal(StorageError.DeviceNotReady, new Volume(dev).Open(null, IntPtr.Zero));
+
+            Assert.Equal(StorageError.None, TrayConrol(0));
+            Assert.Equal(Device.TrayStatusClosed, dev.DeviceTrayStatus);
+            Assert.Equal(Device.State.Ready, dev.DeviceState);
+            Assert.Equal(StorageError.InvalidIndex, TrayConrol(1));
+        }
+
+        // Open counts drives from 1 in folder-name order; a path (as GetSelectedDriver passes) picks by letter.
+        [Theory]
+        [InlineData(1u, "", "E")]
+        [InlineData(2u, "", "F")]
+        [InlineData(3u, "", null)]
+        [InlineData(0u, "", null)]
+        [InlineData(0u, "F", "F")]
+        public void OpenFindsADriveByNumberOrLetter(uint number, string path, string letter)
+        {
+            Drive("a", "letter=E;vendor=V");
+            Drive("b", "letter=F;vendor=V");
+            Device dev = new Device();
+
+            Assert.Equal(letter == null ? StorageError.InvalidIndex : StorageError.None, dev.Open(number, path));
+            Assert.Equal(letter, dev.DeviceDrivePath);
+            Assert.Equal(letter == null ? 0u : (uint)Device.DriveType.OptDvd, dev.DeviceType);
+            Assert.Equal(StorageError.None, dev.Close());
+        }
+    }
+}
