@@ -1351,8 +1351,8 @@ namespace MelsaZa
         {
             // Only the stored value is upper-cased, so HydraValue must be passed in upper case.
             // Digits and the empty string are unaffected. For example, a stored "forced" matches
-            // "FORCED".
-            return GetHydraValue(HydraParam).ToUpper().Equals(HydraValue);
+            // "FORCED". DlgConfig's copy also answers false when there is no valid certificate.
+            return dlgConfig.IsHydraValueSuitable(HydraParam, HydraValue);
         }
 
         public string GetPassword()

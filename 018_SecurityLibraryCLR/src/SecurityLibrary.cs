@@ -63,6 +63,18 @@ namespace SecurityLibraryCLR
             _POS = null;
         }
 
+        [return: MarshalAs(UnmanagedType.U1)]
+        public unsafe bool InitProduct(string product, string language, [MarshalAs(UnmanagedType.U1)] bool flag1, [MarshalAs(UnmanagedType.U1)] bool flag2, [MarshalAs(UnmanagedType.U1)] bool flag3)
+        {
+            return Module1.InitProduct(_SL, product, language, flag1, flag2, flag3);
+        }
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        public unsafe bool GetCertValueString(string name, ref string value, string defaultValue)
+        {
+            return Module1.GetCertValueString(_SL, name, ref value, defaultValue);
+        }
+
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
             if (disposing)
