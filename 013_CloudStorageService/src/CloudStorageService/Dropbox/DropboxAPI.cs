@@ -22,8 +22,14 @@ namespace CloudStorageService.Dropbox {
         private static readonly DataContractJsonSerializer ChunkedUploadInfoSerializer = new DataContractJsonSerializer(typeof(ChunkedUploadInfo));
         private static readonly DataContractJsonSerializer FileErrorSerializer = new DataContractJsonSerializer(typeof(FileError));
 
+        /// <summary>
+        /// The servers' addresses, read from the settings when the class is first used.
+        /// </summary>
+        private static readonly string Api = ServiceSettings.Address("Dropbox.api.dropbox.com", "https://api.dropbox.com");
+        private static readonly string ApiContent = ServiceSettings.Address("Dropbox.api-content.dropbox.com", "https://api-content.dropbox.com");
+
         public static Task<AccountInfo> AccountInfo(OAuthService oauth) {
-            var req = oauth.CreateHttp("https://api.dropbox.com/1/account/info");
+            var req = oauth.CreateHttp(Api + "/1/account/info");
             return Task<AccountInfo>.Factory.StartNewTCS(tcs => {
                 req.GetJsonResponse<AccountInfo>(AccountInfoSerializer).CompleteWithExceptionHandlerTCS(tcs, HandleException);
             });
@@ -32,7 +38,7 @@ namespace CloudStorageService.Dropbox {
         public static Task Download(string filePath, Func<long, Stream, Task> streamAction, OAuthService oauth, CancellationToken cancellationToken) {
             // EscapeDataString also escapes '/', so "/a b.txt" is sent as "%2Fa%20b.txt" after
             // "/dropbox".
-            var req = oauth.CreateHttp("https://api-content.dropbox.com/1/files/dropbox" + Uri.EscapeDataString(filePath));
+            var req = oauth.CreateHttp(ApiContent + "/1/files/dropbox" + Uri.EscapeDataString(filePath));
             return Task.Factory.StartNewTCS(tcs => {
                 req.GetStreamResponse(streamAction, cancellationToken).CompleteWithExceptionHandlerTCS(tcs, HandleException);
             });
@@ -43,12 +49,12 @@ namespace CloudStorageService.Dropbox {
         /// translated.
         /// </summary>
         public static Task DownloadExternal(string filePath, Stream stream, CancellationToken cancellationToken, Action<long> progress, OAuthService oauth) {
-            var downloader = oauth.CreateExternalDownloader("https://api-content.dropbox.com/1/files/dropbox" + Uri.EscapeDataString(filePath));
+            var downloader = oauth.CreateExternalDownloader(ApiContent + "/1/files/dropbox" + Uri.EscapeDataString(filePath));
             return downloader.DownloadToStreamAsync(stream, cancellationToken, progress);
         }
 
         public static Task<File> Upload(string filePath, long length, Func<long, Stream, Task> streamAction, OAuthService oauth, CancellationToken cancellationToken) {
-            var req = oauth.CreateHttp("https://api-content.dropbox.com/1/files_put/dropbox" + Uri.EscapeDataString(filePath));
+            var req = oauth.CreateHttp(ApiContent + "/1/files_put/dropbox" + Uri.EscapeDataString(filePath));
             req.Method = "PUT";
 
             return Task<File>.Factory.StartNewTCS(tcs => {
@@ -61,7 +67,7 @@ namespace CloudStorageService.Dropbox {
         }
 
         public static Task<File> UploadExternal(string filePath, Stream stream, CancellationToken cancellationToken, Action<long> progress, OAuthService oauth) {
-            var req = oauth.CreateExternalUploader("https://api-content.dropbox.com/1/files_put/dropbox" + Uri.EscapeDataString(filePath));
+            var req = oauth.CreateExternalUploader(ApiContent + "/1/files_put/dropbox" + Uri.EscapeDataString(filePath));
             req.Method = "PUT";
 
             return Task<File>.Factory.StartNewTCS(tcs => {
@@ -76,9 +82,9 @@ namespace CloudStorageService.Dropbox {
             // A null hash asks for plain metadata. With a hash, a 304 reply raises a WebException,
             // which HandleException turns into CloudNotModifiedException.
             if (hash == null)
-                req = oauth.CreateHttp("https://api.dropbox.com/1/metadata/dropbox" + Uri.EscapeDataString(filePath));
+                req = oauth.CreateHttp(Api + "/1/metadata/dropbox" + Uri.EscapeDataString(filePath));
             else
-                req = oauth.CreateHttp(String.Format("https://api.dropbox.com/1/metadata/dropbox{0}?hash={1}", Uri.EscapeDataString(filePath), Uri.EscapeDataString(hash)));
+                req = oauth.CreateHttp(Api + String.Format("/1/metadata/dropbox{0}?hash={1}", Uri.EscapeDataString(filePath), Uri.EscapeDataString(hash)));
 
             return Task<File>.Factory.StartNewTCS(tcs => {
                 req.GetJsonResponse<File>(FileSerializer).CompleteWithExceptionHandlerTCS(tcs, HandleException);
@@ -86,7 +92,7 @@ namespace CloudStorageService.Dropbox {
         }
 
         public static Task<Uri> Shares(string filePath, OAuthService oauth) {
-            var req = oauth.CreateHttp("https://api.dropbox.com/1/shares/dropbox" + Uri.EscapeDataString(filePath));
+            var req = oauth.CreateHttp(Api + "/1/shares/dropbox" + Uri.EscapeDataString(filePath));
 
             return Task<Uri>.Factory.StartNewTCS(tcs => {
                 // Only the URL is kept; the other fields of the reply are dropped.
@@ -97,7 +103,7 @@ namespace CloudStorageService.Dropbox {
         }
 
         public static Task<File> Copy(string srcFilePath, string dstFilePath, OAuthService oauth) {
-            var req = oauth.CreateHttp("https://api.dropbox.com/1/fileops/copy");
+            var req = oauth.CreateHttp(Api + "/1/fileops/copy");
             req.Method = "POST";
             req.ContentType = "application/x-www-form-urlencoded";
 
@@ -112,7 +118,7 @@ namespace CloudStorageService.Dropbox {
         }
 
         public static Task<File> CreateFolder(string folderPath, OAuthService oauth, CancellationToken cancellationToken) {
-            var req = oauth.CreateHttp("https://api.dropbox.com/1/fileops/create_folder");
+            var req = oauth.CreateHttp(Api + "/1/fileops/create_folder");
             req.Method = "POST";
             req.ContentType = "application/x-www-form-urlencoded";
 
@@ -124,7 +130,7 @@ namespace CloudStorageService.Dropbox {
         }
 
         public static Task<File> Delete(string filePath, OAuthService oauth) {
-            var req = oauth.CreateHttp("https://api.dropbox.com/1/fileops/delete");
+            var req = oauth.CreateHttp(Api + "/1/fileops/delete");
             req.Method = "POST";
             req.ContentType = "application/x-www-form-urlencoded";
 
@@ -136,7 +142,7 @@ namespace CloudStorageService.Dropbox {
         }
 
         public static Task<File> Move(string srcFilePath, string dstFilePath, OAuthService oauth) {
-            var req = oauth.CreateHttp("https://api.dropbox.com/1/fileops/move");
+            var req = oauth.CreateHttp(Api + "/1/fileops/move");
             req.Method = "POST";
             req.ContentType = "application/x-www-form-urlencoded";
 
@@ -154,9 +160,9 @@ namespace CloudStorageService.Dropbox {
             // ChunkedUploadInfo from the previous reply. An older one sends an offset the service
             // has already moved past.
             if (uploadInfo == null)
-                req = oauth.CreateHttp("https://api-content.dropbox.com/1/chunked_upload");
+                req = oauth.CreateHttp(ApiContent + "/1/chunked_upload");
             else
-                req = oauth.CreateHttp(String.Format("https://api-content.dropbox.com/1/chunked_upload?upload_id={0}&offset={1}", Uri.EscapeDataString(uploadInfo.uploadId), uploadInfo.offset));
+                req = oauth.CreateHttp(ApiContent + String.Format("/1/chunked_upload?upload_id={0}&offset={1}", Uri.EscapeDataString(uploadInfo.uploadId), uploadInfo.offset));
             req.Method = "PUT";
 
             return Task<ChunkedUploadInfo>.Factory.StartNewTCS(tcs => {
@@ -171,7 +177,7 @@ namespace CloudStorageService.Dropbox {
         /// its uploadId is read.
         /// </summary>
         public static Task<File> CommitChunkedUpload(string filePath, ChunkedUploadInfo uploadInfo, OAuthService oauth) {
-            var req = oauth.CreateHttp("https://api-content.dropbox.com/1/commit_chunked_upload/dropbox" + filePath);
+            var req = oauth.CreateHttp(ApiContent + "/1/commit_chunked_upload/dropbox" + filePath);
             req.Method = "POST";
 
             return Task<File>.Factory.StartNewTCS(tcs => {

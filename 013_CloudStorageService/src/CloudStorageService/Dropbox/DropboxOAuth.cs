@@ -5,11 +5,11 @@ namespace CloudStorageService.Dropbox
 {
     internal static class DropboxOAuth
     {
-        private const string RequestURL = "https://api.dropbox.com/1/oauth/request_token";
-        private const string AuthURL = "https://www.dropbox.com/1/oauth/authorize";
-        private const string AccessURL = "https://api.dropbox.com/1/oauth/access_token";
-        private const string DenyURL = "https://www.dropbox.com/home";
-        private const string LogoutURL = "https://www.dropbox.com/logout?cont=";
+        private static readonly string RequestURL = ServiceSettings.Address("Dropbox.api.dropbox.com", "https://api.dropbox.com") + "/1/oauth/request_token";
+        private static readonly string AuthURL = ServiceSettings.Address("Dropbox.www.dropbox.com", "https://www.dropbox.com") + "/1/oauth/authorize";
+        private static readonly string AccessURL = ServiceSettings.Address("Dropbox.api.dropbox.com", "https://api.dropbox.com") + "/1/oauth/access_token";
+        private static readonly string DenyURL = ServiceSettings.Address("Dropbox.www.dropbox.com", "https://www.dropbox.com") + "/home";
+        private static readonly string LogoutURL = ServiceSettings.Address("Dropbox.www.dropbox.com", "https://www.dropbox.com") + "/logout?cont=";
 
         public static OAuthConfig CreateConfig(string key, string secret, string callbackURL)
         {

@@ -1,0 +1,119 @@
+using System;
+using System.Configuration;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using CloudServers;
+using CloudStorageService;
+using Xunit;
+
+namespace QuaneMex.Tests
+{
+    /// <summary>
+    /// Cloud tests join [Collection("CloudServers")]: the stand-in runs once per test run on a free
+    /// loopback port, and every appSettings value that starts with App.config's stand-in address
+    /// is re-pointed to it before any service reads its settings. The collection runs alone, after
+    /// the others, so that no other test reads the configuration while it is re-pointed.
+    /// </summary>
+    [CollectionDefinition("CloudServers", DisableParallelization = true)]
+    public class CloudServersCollection : ICollectionFixture<CloudServerFixture>
+    {
+    }
+
+    public class CloudServerFixture
+    {
+        private const string ConfigBase = "http://127.0.0.1:8790/";
+        private static readonly Lazy<CloudServer> Started = new Lazy<CloudServer>(Start);
+
+        public CloudServer Server { get { return Started.Value; } }
+
+        public CloudServerFixture()
+        {
+            Assert.NotNull(Server);
+        }
+
+        private static CloudServer Start()
+        {
+            var tcp = new TcpListener(IPAddress.Loopback, 0);
+            tcp.Start(); // a free port
+            var port = ((IPEndPoint)tcp.LocalEndpoint).Port;
+            tcp.Stop();
+            var server = new CloudServer(port);
+            // Mono builds AppSettings afresh from its cached Configuration at each read: that is
+            // where the values are re-pointed. (System.Web's HttpUtility reloads that Configuration
+            // on Mono and so undoes this; neither the stand-in nor the tests use it.)
+            var system = typeof(ConfigurationManager).GetProperty("ConfigurationSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var config = (Configuration)system.GetType().GetProperty("Configuration", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(system);
+            foreach (KeyValueConfigurationElement setting in config.AppSettings.Settings)
+                if (setting.Value.StartsWith(ConfigBase))
+                    setting.Value = server.Url + setting.Value.Substring(ConfigBase.Length);
+            return server;
+        }
+
+        /// <summary>
+        /// Waits (bounded) for task; its fault's first inner exception, or null.
+        /// </summary>
+        public static Exception Failure(Task task)
+        {
+            Assert.True(Task.WhenAny(task, Task.Delay(30000)).Result == task, "timed out");
+            return task.IsFaulted ? task.Exception.InnerException : null;
+        }
+
+        public static T Await<T>(Task<T> task)
+        {
+            Assert.Null(Failure(task));
+            return task.Result;
+        }
+    }
+
+    /// <summary>
+    /// The host's part of sign-in: the login dialog is answered with the given fields, and the web
+    /// step follows the stand-in's redirects up to the callback (or deny) page.
+    /// </summary>
+    public class TestAuthHandler : IAuthHandler
+    {
+        private readonly string[] _fields;
+        public int WebSteps;
+
+        public TestAuthHandler(params string[] fields)
+        {
+            _fields = fields;
+        }
+
+        public string RefreshToken { get; set; }
+
+        public WebAuthenticationMode SupportedWebAuthenticationMode
+        {
+            get { return WebAuthenticationMode.InternalWebView; }
+        }
+
+        public Task<string> DialogAuthenticate(Func<string[], CancellationToken, Task<string>> loginAction)
+        {
+            return loginAction(_fields, CancellationToken.None);
+        }
+
+        public Task<IShareData> AcquireShareData(bool exclusive)
+        {
+            return Task.FromResult<IShareData>(null);
+        }
+
+        public Task<Uri> WebAuthenticate(Uri startUri, Uri callbackUri, Uri denyUri, int width, int height, bool flag)
+        {
+            ++WebSteps;
+            return Task.Run(() =>
+            {
+                var uri = startUri;
+                while (!uri.AbsoluteUri.StartsWith(callbackUri.AbsoluteUri) && (denyUri == null || !uri.AbsoluteUri.StartsWith(denyUri.AbsoluteUri)))
+                {
+                    var req = WebRequest.CreateHttp(uri);
+                    req.AllowAutoRedirect = false;
+                    using (var resp = req.GetResponse())
+                        uri = new Uri(uri, resp.Headers["Location"]);
+                }
+                return uri;
+            });
+        }
+    }
+}
