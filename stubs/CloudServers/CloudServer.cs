@@ -25,6 +25,7 @@ namespace CloudServers
         // One line per service: its path prefix and its routes.
         private readonly Dictionary<string, IRoutes> _services = new Dictionary<string, IRoutes>(StringComparer.OrdinalIgnoreCase)
         {
+            { "box", new BoxRoutes() },
             { "dropbox", new DropboxRoutes() },
         };
 
