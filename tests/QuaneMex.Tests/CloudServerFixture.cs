@@ -76,6 +76,8 @@ namespace QuaneMex.Tests
     {
         private readonly string[] _fields;
         public int WebSteps;
+        public WebAuthenticationMode Mode = WebAuthenticationMode.InternalWebView;
+        public Uri Started, Approval; // the last web step's start and approval (deny) pages
 
         public TestAuthHandler(params string[] fields)
         {
@@ -86,7 +88,7 @@ namespace QuaneMex.Tests
 
         public WebAuthenticationMode SupportedWebAuthenticationMode
         {
-            get { return WebAuthenticationMode.InternalWebView; }
+            get { return Mode; }
         }
 
         public Task<string> DialogAuthenticate(Func<string[], CancellationToken, Task<string>> loginAction)
@@ -102,6 +104,8 @@ namespace QuaneMex.Tests
         public Task<Uri> WebAuthenticate(Uri startUri, Uri callbackUri, Uri denyUri, int width, int height, bool flag)
         {
             ++WebSteps;
+            Started = startUri;
+            Approval = denyUri;
             return Task.Run(() =>
             {
                 var uri = startUri;

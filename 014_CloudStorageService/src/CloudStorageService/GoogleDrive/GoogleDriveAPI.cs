@@ -23,20 +23,21 @@ namespace CloudStorageService.GoogleDrive
         public const string ReadOnlyScope       = @"https://www.googleapis.com/auth/drive.readonly";
         public const string ReadOnlyMetadataScope = @"https://www.googleapis.com/auth/drive.readonly.metadata";
 
+        private static readonly string Api = ServiceSettings.Address("GoogleDrive.www.googleapis.com", "https://www.googleapis.com");
         /// <summary>
         /// Version 2 endpoints; file operations append "/" plus the file id to this base.
         /// </summary>
-        public const string URL           = @"https://www.googleapis.com/drive/v2/files";
+        public static readonly string URL           = Api + @"/drive/v2/files";
         /// <summary>
         /// Ends with a slash, so the file id is appended directly.
         /// </summary>
-        public const string UploadURL     = @"https://www.googleapis.com/upload/drive/v2/files/";
+        public static readonly string UploadURL     = Api + @"/upload/drive/v2/files/";
         /// <summary>
         /// Share links are built by appending the file id to this address.
         /// </summary>
         public const string SharedReadURL = @"https://docs.google.com/open?id=";
-        public const string AboutURL      = @"https://www.googleapis.com/drive/v2/about";
-        public const string UserInfoURL   = @"https://www.googleapis.com/oauth2/v1/userinfo";
+        public static readonly string AboutURL      = Api + @"/drive/v2/about";
+        public static readonly string UserInfoURL   = Api + @"/oauth2/v1/userinfo";
 
         /// <summary>
         /// MIME type that marks an item as a folder.

@@ -9,9 +9,10 @@ namespace CloudStorageService.GoogleDrive
 {
     internal static class GoogleDriveOAuth2
     {
-        const string AuthURL = "https://accounts.google.com/o/oauth2/auth";
-        const string TokenURL = "https://accounts.google.com/o/oauth2/token";
-        const string OOBURL = "https://accounts.google.com/o/oauth2/approval";
+        static readonly string Accounts = ServiceSettings.Address("GoogleDrive.accounts.google.com", "https://accounts.google.com");
+        static readonly string AuthURL = Accounts + "/o/oauth2/auth";
+        static readonly string TokenURL = Accounts + "/o/oauth2/token";
+        static readonly string OOBURL = Accounts + "/o/oauth2/approval";
         const string EmailScope = "https://www.googleapis.com/auth/userinfo.email";
         const string ProfileScope = "https://www.googleapis.com/auth/userinfo.profile";
         const string DriveScope = "https://www.googleapis.com/auth/drive";
@@ -45,7 +46,7 @@ namespace CloudStorageService.GoogleDrive
         {
             // The token is escaped for the query string. The request is built at call time, before
             // the task starts.
-            HttpWebRequest req = WebRequest.Create("https://accounts.google.com/o/oauth2/revoke?token=" + Uri.EscapeDataString(refreshToken)) as HttpWebRequest;
+            HttpWebRequest req = WebRequest.Create(Accounts + "/o/oauth2/revoke?token=" + Uri.EscapeDataString(refreshToken)) as HttpWebRequest;
 
             return Task.Factory.StartNewTCS(tcs =>
             {				
