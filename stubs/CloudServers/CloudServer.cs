@@ -27,6 +27,7 @@ namespace CloudServers
         {
             { "box", new BoxRoutes() },
             { "dropbox", new DropboxRoutes() },
+            { "google", new GoogleDriveRoutes() },
         };
 
         /// <summary>
