@@ -43,6 +43,9 @@ namespace CloudServers
             BaseUrl = request.Url.GetLeftPart(UriPartial.Authority);
             var body = new MemoryStream();
             request.InputStream.CopyTo(body);
+            // Mono's listener ends an aborted request's body early, without an error.
+            if (body.Length < request.ContentLength64)
+                throw new IOException("The request ended before its body did");
             Body = body.ToArray();
         }
 

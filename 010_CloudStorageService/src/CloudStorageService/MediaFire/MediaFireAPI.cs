@@ -20,11 +20,12 @@ namespace CloudStorageService.MediaFire
     {
         #region MediaFire API
 
-        private const string MediaFireAPIURL = "https://www.mediafire.com/api/{0}/{1}.php?response_format=json";
-        private const string MediaFireUserAPIURL = "https://www.mediafire.com/api/user/{0}.php?response_format=json";
-        private const string MediaFireFileAPIURL = "https://www.mediafire.com/api/file/{0}.php?quick_key={1}&response_format=json";
-        private const string MediaFireFolderAPIURL = "https://www.mediafire.com/api/folder/{0}.php?folder_key={1}&response_format=json";
-        internal const string MediaFireUploadAPIURL = "https://www.mediafire.com/api/upload/{0}.php?response_format=json";
+        private static readonly string MediaFire = ServiceSettings.Address("MediaFire.www.mediafire.com", "https://www.mediafire.com");
+        private static readonly string MediaFireAPIURL = MediaFire + "/api/{0}/{1}.php?response_format=json";
+        private static readonly string MediaFireUserAPIURL = MediaFire + "/api/user/{0}.php?response_format=json";
+        private static readonly string MediaFireFileAPIURL = MediaFire + "/api/file/{0}.php?quick_key={1}&response_format=json";
+        private static readonly string MediaFireFolderAPIURL = MediaFire + "/api/folder/{0}.php?folder_key={1}&response_format=json";
+        internal static readonly string MediaFireUploadAPIURL = MediaFire + "/api/upload/{0}.php?response_format=json";
 
         #endregion
 

@@ -19,7 +19,7 @@ namespace CloudStorageService.MediaFire
                 {
                     if (resumableMessageContent.resumableUploadDetails != null) //resumble upload
                     {
-                        var url = String.Format("http://www.mediafire.com/api/upload/{0}.php?response_format=json", "upload") + "&uploadkey=" + folderId;
+                        var url = String.Format(ServiceSettings.Address("MediaFire.www.mediafire.com", "http://www.mediafire.com") + "/api/upload/{0}.php?response_format=json", "upload") + "&uploadkey=" + folderId;
                         if (updateId != null)
                         {
                             url += "&quickkey=" + updateId;
