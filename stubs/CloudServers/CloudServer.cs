@@ -28,6 +28,7 @@ namespace CloudServers
             { "box", new BoxRoutes() },
             { "dropbox", new DropboxRoutes() },
             { "google", new GoogleDriveRoutes() },
+            { "mediafire", new MediaFireRoutes() },
         };
 
         /// <summary>
