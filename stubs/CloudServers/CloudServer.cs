@@ -29,6 +29,7 @@ namespace CloudServers
             { "dropbox", new DropboxRoutes() },
             { "google", new GoogleDriveRoutes() },
             { "mediafire", new MediaFireRoutes() },
+            { "sugarsync", new SugarSyncRoutes() },
         };
 
         /// <summary>
