@@ -218,7 +218,7 @@ namespace CloudStorageService.SharePoint
 
                 req.SetStringBody(GetListCollectionSOAPTemplate).ContinueWithExceptionHandlerTCS(tcs, () =>
                     {
-                        req.GetXMLResponse(AllListsSerializer).ContinueWithExceptionHandlerTCS(tcs, (AllLists allLists) =>
+                        req.GetXMLResponse<AllLists>(AllListsSerializer).ContinueWithExceptionHandlerTCS(tcs, (AllLists allLists) =>
                         {
                             var tempListItem = allLists.listsBody.listsResponse.listsResult.lists.listItems[0];
 
@@ -242,7 +242,7 @@ namespace CloudStorageService.SharePoint
 
                     req.SetStringBody(SharePointAPI.GetListCollectionSOAPTemplate).ContinueWithExceptionHandlerTCS(tcs, () =>
                     {
-                        req.GetXMLResponse(AllListsSerializer).CompleteWithExceptionHandlerTCS(tcs, SharePointAPI.HandleException);
+                        req.GetXMLResponse<AllLists>(AllListsSerializer).CompleteWithExceptionHandlerTCS(tcs, SharePointAPI.HandleException);
                     },
                     SharePointAPI.HandleException);
                 });
@@ -262,7 +262,7 @@ namespace CloudStorageService.SharePoint
 
                     req.SetStringBody(body, cancellationToken).ContinueWithExceptionHandlerTCS(tcs, () =>
                     {
-                        req.GetXMLResponse(UserInfoSerializer).CompleteWithExceptionHandlerTCS(tcs, SharePointAPI.HandleException);
+                        req.GetXMLResponse<UserInfo>(UserInfoSerializer).CompleteWithExceptionHandlerTCS(tcs, SharePointAPI.HandleException);
                     },
                     SharePointAPI.HandleException);
                 });
@@ -290,7 +290,7 @@ namespace CloudStorageService.SharePoint
 
                     req.SetStringBody(body).ContinueWithExceptionHandlerTCS(tcs, () =>
                     {
-                        req.GetXMLResponse(ItemsSerializer).CompleteWithExceptionHandlerTCS(tcs, SharePointAPI.HandleException);
+                        req.GetXMLResponse<Items>(ItemsSerializer).CompleteWithExceptionHandlerTCS(tcs, SharePointAPI.HandleException);
                     },
                     SharePointAPI.HandleException);
                 });
@@ -309,7 +309,7 @@ namespace CloudStorageService.SharePoint
 
                     req.SetStringBody(body).ContinueWithExceptionHandlerTCS(tcs, () =>
                     {
-                        req.GetXMLResponse(ListInfoSerializer).CompleteWithExceptionHandlerTCS(tcs, SharePointAPI.HandleException);
+                        req.GetXMLResponse<ListInfo>(ListInfoSerializer).CompleteWithExceptionHandlerTCS(tcs, SharePointAPI.HandleException);
                     },
                     SharePointAPI.HandleException);
                 });
@@ -340,7 +340,7 @@ namespace CloudStorageService.SharePoint
 
                     req.SetStringBody(body).ContinueWithExceptionHandlerTCS(tcs, () =>
                     {
-                        req.GetXMLResponse(ItemsSerializer).CompleteWithExceptionHandlerTCS(tcs, SharePointAPI.HandleException);
+                        req.GetXMLResponse<Items>(ItemsSerializer).CompleteWithExceptionHandlerTCS(tcs, SharePointAPI.HandleException);
                     },
                     SharePointAPI.HandleException);
                 });
@@ -364,7 +364,7 @@ namespace CloudStorageService.SharePoint
 
                     req.SetStringBody(body, cancellationToken).ContinueWithExceptionHandlerTCS(tcs, () =>
                     {
-                        req.GetXMLResponse(NewListSerializer, cancellationToken).CompleteWithExceptionHandlerTCS(tcs, SharePointAPI.HandleException);
+                        req.GetXMLResponse<NewList>(NewListSerializer, cancellationToken).CompleteWithExceptionHandlerTCS(tcs, SharePointAPI.HandleException);
                     },
                     SharePointAPI.HandleException);
                 });
@@ -397,7 +397,7 @@ namespace CloudStorageService.SharePoint
 
                     req.SetStringBody(body, cancellationToken).ContinueWithExceptionHandlerTCS(tcs, () =>
                     {
-                        req.GetXMLResponse(UpdateItemsSerializer, cancellationToken).ContinueWithExceptionHandlerTCS(tcs, (UpdateItems updateItem) =>
+                        req.GetXMLResponse<UpdateItems>(UpdateItemsSerializer, cancellationToken).ContinueWithExceptionHandlerTCS(tcs, (UpdateItems updateItem) =>
                         {
                             // Only the first result of the batch is read, because each batch sent
                             // here holds a single Method, with ID 1.
@@ -517,7 +517,7 @@ namespace CloudStorageService.SharePoint
 
                     req.SetStringBody(body).ContinueWithExceptionHandlerTCS(tcs, () =>
                     {
-                        req.GetXMLResponse(UpdateItemsSerializer).ContinueWithExceptionHandlerTCS(tcs, (UpdateItems updateItem) =>
+                        req.GetXMLResponse<UpdateItems>(UpdateItemsSerializer).ContinueWithExceptionHandlerTCS(tcs, (UpdateItems updateItem) =>
                         {
                             var result = updateItem.itemBody.listItemsResponse.listItemsResult.results.result[0];
 
@@ -573,7 +573,7 @@ namespace CloudStorageService.SharePoint
 
                     req.SetStringBody(body).ContinueWithExceptionHandlerTCS(tcs, () =>
                     {
-                        req.GetXMLResponse(UpdateItemsSerializer).ContinueWithExceptionHandlerTCS(tcs, (UpdateItems updateItem) =>
+                        req.GetXMLResponse<UpdateItems>(UpdateItemsSerializer).ContinueWithExceptionHandlerTCS(tcs, (UpdateItems updateItem) =>
                         {
                             var result = updateItem.itemBody.listItemsResponse.listItemsResult.results.result[0];
 
@@ -636,7 +636,7 @@ namespace CloudStorageService.SharePoint
 
                     req.SetStringBody(body).ContinueWithExceptionHandlerTCS(tcs, () =>
                     {
-                        req.GetXMLResponse(UpdateItemsSerializer).ContinueWithExceptionHandlerTCS(tcs, (UpdateItems updateItem) =>
+                        req.GetXMLResponse<UpdateItems>(UpdateItemsSerializer).ContinueWithExceptionHandlerTCS(tcs, (UpdateItems updateItem) =>
                         {
                             var result = updateItem.itemBody.listItemsResponse.listItemsResult.results.result[0];
 
@@ -827,7 +827,7 @@ namespace CloudStorageService.SharePoint
 
                     // The fault body is read asynchronously, so tcs is completed later inside this
                     // continuation rather than before the method returns.
-                    response.GetXMLResponse(ErrorStatusSerializer).ContinueWithTCSTask(tcs, new Action<Task<ErrorStatus>>(task =>
+                    response.GetXMLResponse<ErrorStatus>(ErrorStatusSerializer).ContinueWithTCSTask(tcs, new Action<Task<ErrorStatus>>(task =>
                     {
                         switch (task.Status)
                         {

@@ -239,7 +239,7 @@ namespace CloudStorageService.SharePoint
                 var pareId = ParentId;
             if(pareId!=null)
             {
-            _parentFolder = new SharePointFolder(pareId, null, null, _service);
+            _parentFolder = new SharePointFolder(pareId, (string)null, null, _service);
             }
             }
             _loaded = true;
@@ -340,7 +340,7 @@ namespace CloudStorageService.SharePoint
                 // characters.
                 _createdDate = Convert.ToDateTime(result.createdData.Insert(4, "-").Insert(7, "-"));
                 _modifiedDate = Convert.ToDateTime(result.modifiedData.Insert(4, "-").Insert(7, "-"));
-                _parentFolder = new SharePointFolder(DefaultRootName, null, null, _service);
+                _parentFolder = new SharePointFolder(DefaultRootName, (string)null, null, _service);
                 _loaded = true;
                 tcs.TrySetResult();                
             });

@@ -265,7 +265,7 @@ namespace CloudStorageService.SharePoint {
             switch (key) {
                 case KnownFolderKey.Documents:
                 case KnownFolderKey.Libraries:
-                    folder = new SharePointFolder("SharePoint", null, null, this);
+                    folder = new SharePointFolder("SharePoint", (string)null, null, this);
                     break;
                 default:
                     throw new ArgumentOutOfRangeException("key", key, "Not supported KnownFolderKey");
