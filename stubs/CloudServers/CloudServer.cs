@@ -30,6 +30,7 @@ namespace CloudServers
             { "google", new GoogleDriveRoutes() },
             { "mediafire", new MediaFireRoutes() },
             { "sugarsync", new SugarSyncRoutes() },
+            { "sharepoint", new SharePointRoutes() },
         };
 
         /// <summary>
