@@ -36,6 +36,10 @@ namespace CloudStorageService
         /// </summary>
         public static Task<WebResponse> GetResponseAsync(this HttpWebRequest req, CancellationToken cancellationToken)
         {
+            // A POST or PUT with no body sends "Content-Length: 0", as on .NET Framework (Mono's
+            // sends no length, which servers may refuse with 411).
+            if (req.ContentLength < 0 && !req.SendChunked && (req.Method == "POST" || req.Method == "PUT"))
+                req.ContentLength = 0;
             return FromAsync(req, req.BeginGetResponse, req.EndGetResponse, cancellationToken);
         }
 

@@ -15,20 +15,25 @@ namespace CloudStorageService.ZipShare
     /// </summary>
     internal static class ZipShareAPI
     {
-        private const string ZipShareAuthorizeURL = "https://www.zipshare.com/api/v2/auth/authorize";
-        private const string ZipShareSignupURL = "https://www.zipshare.com/api/v2/auth/signup";
-        private const string ZipShareGetServerInfoURL = "https://www.zipshare.com/api/v2/server/info";
-        private const string ZipShareLogoutURL = "https://www.zipshare.com/api/v2/auth/revoke";
+        /// <summary>
+        /// The server's address, read from the settings when the class is first used.
+        /// </summary>
+        private static readonly string Www = ServiceSettings.Address("ZipShare.www.zipshare.com", "https://www.zipshare.com");
 
-        private const string ZipShareGetUserInfoURL = "https://www.zipshare.com/api/v2/users/me";
-        private const string ZiPShareUpgradeURL = "https://www.zipshare.com/api/v2/users/upgrade";
+        private static readonly string ZipShareAuthorizeURL = Www + "/api/v2/auth/authorize";
+        private static readonly string ZipShareSignupURL = Www + "/api/v2/auth/signup";
+        private static readonly string ZipShareGetServerInfoURL = Www + "/api/v2/server/info";
+        private static readonly string ZipShareLogoutURL = Www + "/api/v2/auth/revoke";
+
+        private static readonly string ZipShareGetUserInfoURL = Www + "/api/v2/users/me";
+        private static readonly string ZiPShareUpgradeURL = Www + "/api/v2/users/upgrade";
 
 
-        private const string ZipShareUploadURL = "https://www.zipshare.com/api/v2/item/upload";
-        private const string ZipShareGetSharedFileListURL = "https://www.zipshare.com/api/v2/item/list";
-        private const string ZipShareDownLoadFileURL = "https://www.zipshare.com/api/v2/item/content";
-        private const string ZipShareRenameFileURL = "https://www.zipshare.com/api/v2/item/rename";
-        private const string ZipShareDeleteFileURL = "https://www.zipshare.com/api/v2/item";
+        private static readonly string ZipShareUploadURL = Www + "/api/v2/item/upload";
+        private static readonly string ZipShareGetSharedFileListURL = Www + "/api/v2/item/list";
+        private static readonly string ZipShareDownLoadFileURL = Www + "/api/v2/item/content";
+        private static readonly string ZipShareRenameFileURL = Www + "/api/v2/item/rename";
+        private static readonly string ZipShareDeleteFileURL = Www + "/api/v2/item";
 
         /// <summary>
         /// Format string for a public blob link; the two placeholders are filled by callers, not
@@ -68,7 +73,7 @@ namespace CloudStorageService.ZipShare
 
             return Task<AuthorizationInfo>.Factory.StartNewTCS(tcs =>
             {
-                req.GetJsonResponse(AuthInfoSerializer).ContinueWithExceptionHandlerTCS(tcs, authInfo =>
+                req.GetJsonResponse<AuthorizationInfo>(AuthInfoSerializer).ContinueWithExceptionHandlerTCS(tcs, authInfo =>
                 {
                     tcs.TrySetResult(authInfo);
                 }, HandleException);
@@ -90,7 +95,7 @@ namespace CloudStorageService.ZipShare
 
             return Task<AuthorizationInfo>.Factory.StartNewTCS(tcs =>
             {
-                req.GetJsonResponse(AuthInfoSerializer).ContinueWithExceptionHandlerTCS(tcs, authInfo =>
+                req.GetJsonResponse<AuthorizationInfo>(AuthInfoSerializer).ContinueWithExceptionHandlerTCS(tcs, authInfo =>
                 {
                     tcs.TrySetResult(authInfo);
                 }, HandleException);
@@ -109,7 +114,7 @@ namespace CloudStorageService.ZipShare
 
             return Task<ServerInfo>.Factory.StartNewTCS(tcs =>
             {
-                req.GetJsonResponse(ServerInfoSerializer).ContinueWithExceptionHandlerTCS(tcs, serverInfo =>
+                req.GetJsonResponse<ServerInfo>(ServerInfoSerializer).ContinueWithExceptionHandlerTCS(tcs, serverInfo =>
                 {
                     tcs.TrySetResult(serverInfo);
                 }, HandleException);
@@ -208,6 +213,7 @@ namespace CloudStorageService.ZipShare
             // multipart field.
             return service.HttpExecute<FileInfo>(ZipShareUploadURL+"?", (tcs, req) =>
                 {
+                    req.Method = "POST";
                     MultiPart.Part token = new MultiPart.ParameterPart("accessToken", service.AccessToken);
                     MultiPart.Part size = new MultiPart.ParameterPart("fileSize", Convert.ToString(length));
                     // Overwrite is always "true", so an upload with an existing name replaces that
@@ -222,7 +228,7 @@ namespace CloudStorageService.ZipShare
                     req.SetMultipart(new[] { token, size, overwrite, stream }, cancellationToken)
                                        .ContinueWithExceptionHandlerTCS(tcs, () =>
                                        {
-                                           req.GetJsonResponse(FileInfoSerializer, cancellationToken).ContinueWithExceptionHandlerTCS(tcs, fileInfo =>
+                                           req.GetJsonResponse<FileInfo>(FileInfoSerializer, cancellationToken).ContinueWithExceptionHandlerTCS(tcs, fileInfo =>
                                            {
                                                tcs.TrySetResult(fileInfo);
                                            }, HandleException);
@@ -256,7 +262,7 @@ namespace CloudStorageService.ZipShare
             return service.HttpExecute<FileList>(ZipShareGetSharedFileListURL + @params, (tcs, req) =>
                 {
                     req.Method = "GET";
-                    req.GetJsonResponse(FileListSerializer).ContinueWithExceptionHandlerTCS(tcs, fileList =>
+                    req.GetJsonResponse<FileList>(FileListSerializer).ContinueWithExceptionHandlerTCS(tcs, fileList =>
                     {
                         tcs.TrySetResult(fileList);
                     },HandleException);
@@ -281,7 +287,7 @@ namespace CloudStorageService.ZipShare
                     req.Method = "POST";
                     // The parsed FileInfo becomes the task result through
                     // CompleteWithExceptionHandlerTCS, with no separate success callback.
-                    req.GetJsonResponse(FileInfoSerializer).CompleteWithExceptionHandlerTCS(tcs, HandleException);
+                    req.GetJsonResponse<FileInfo>(FileInfoSerializer).CompleteWithExceptionHandlerTCS(tcs, HandleException);
                 });
         }
 
@@ -374,7 +380,7 @@ namespace CloudStorageService.ZipShare
                     // If the error body cannot be parsed as Error, the original WebException is
                     // surfaced unchanged; the task is completed on a later continuation, not
                     // before this method returns.
-                    response.GetJsonResponse(ErrorSerializer).IgnoreExceptions()
+                    response.GetJsonResponse<Error>(ErrorSerializer).IgnoreExceptions()
                         .ContinueWith(task =>
                         {
                             if (task.Status == TaskStatus.RanToCompletion)

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 
 namespace CloudStorageService.ZipShare
 {
-    internal class ZipShareFile : ZipShareEntry, ICloudFile
+    internal class ZipShareFile : ZipShareEntry, ICloudFile, ICloudFileReadWrite
     {
         private long _size;
 
