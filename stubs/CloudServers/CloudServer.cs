@@ -31,6 +31,7 @@ namespace CloudServers
             { "mediafire", new MediaFireRoutes() },
             { "sugarsync", new SugarSyncRoutes() },
             { "sharepoint", new SharePointRoutes() },
+            { "zipshare", new ZipShareRoutes() },
         };
 
         /// <summary>
