@@ -36,6 +36,10 @@ namespace CloudStorageService
         /// </summary>
         public static Task<WebResponse> GetResponseAsync(this HttpWebRequest req, CancellationToken cancellationToken)
         {
+            // A POST or PUT without a body is sent with "Content-Length: 0", as .NET does (Mono sends
+            // no length, which servers refuse with 411).
+            if (req.ContentLength < 0 && !req.SendChunked && (req.Method == "POST" || req.Method == "PUT"))
+                req.ContentLength = 0;
             return FromAsync(req, req.BeginGetResponse, req.EndGetResponse, cancellationToken);
         }
 

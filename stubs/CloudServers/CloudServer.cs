@@ -26,6 +26,7 @@ namespace CloudServers
         private readonly Dictionary<string, IRoutes> _services = new Dictionary<string, IRoutes>(StringComparer.OrdinalIgnoreCase)
         {
             { "dropbox", new DropboxRoutes() },
+            { "obvoria", new ObvoRiaRoutes() },
         };
 
         /// <summary>

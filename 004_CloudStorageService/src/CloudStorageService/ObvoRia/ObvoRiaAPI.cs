@@ -15,11 +15,17 @@ namespace CloudStorageService.ObvoRia
     /// </summary>
     internal class ObvoRiaAPI
     {
-        private const string AUTH_URL = "https://obvoria.com/cgi-bin/login.cgi";
-        private const string CHECKIN_URL = "https://obvoria.com/cgi-bin/checkin.cgi";
-        public const string FOLDER_COMMON_URL = "https://dpi.yousendit.com/dpi/v1/folder";
-        public const string FILE_COMMON_URL = "https://dpi.yousendit.com/dpi/v1/folder/file";
-        private const string USER_INFO_URL = "https://dpi.yousendit.com/dpi/v2/user";
+        /// <summary>
+        /// The servers' addresses, read from the settings when the class is first used.
+        /// </summary>
+        private static readonly string Auth = ServiceSettings.Address("ObvoRia.obvoria.com", "https://obvoria.com");
+        private static readonly string Dpi = ServiceSettings.Address("ObvoRia.dpi.yousendit.com", "https://dpi.yousendit.com");
+
+        private static readonly string AUTH_URL = Auth + "/cgi-bin/login.cgi";
+        private static readonly string CHECKIN_URL = Auth + "/cgi-bin/checkin.cgi";
+        public static readonly string FOLDER_COMMON_URL = Dpi + "/dpi/v1/folder";
+        public static readonly string FILE_COMMON_URL = Dpi + "/dpi/v1/folder/file";
+        private static readonly string USER_INFO_URL = Dpi + "/dpi/v2/user";
 
         private static readonly DataContractJsonSerializer UserDCSerializer = new DataContractJsonSerializer(typeof(UserInfo));
         /// <summary>
@@ -274,7 +280,7 @@ namespace CloudStorageService.ObvoRia
         private static Task<PreUploadInfo> InitUpload(ObvoRiaService obvoRiaService)
         {
             return obvoRiaService.HttpExecute<PreUploadInfo>(
-                "https://dpi.yousendit.com/dpi/v1/folder/file/initUpload",
+                Dpi + "/dpi/v1/folder/file/initUpload",
                 (tcs, req) =>
                 {
                     req.Method = "POST";
@@ -285,7 +291,7 @@ namespace CloudStorageService.ObvoRia
         private static Task<FileInfo> CommitUpload(string fileId, string fileName, string parentId, ObvoRiaService obvoRiaService)
         {
             return obvoRiaService.HttpExecute<FileInfo>(
-                "https://dpi.yousendit.com/dpi/v1/folder/file/commitUpload",
+                Dpi + "/dpi/v1/folder/file/commitUpload",
                 (tcs, req) =>
                 {
                     req.Method = "POST";
@@ -301,7 +307,7 @@ namespace CloudStorageService.ObvoRia
         public static Task DownloadFile(string url, Func<long, Stream, Task> readAction, ObvoRiaService obvoRiaService, CancellationToken cancellationToken)
         {
             return obvoRiaService.HttpExecute<VoidTaskResult>(
-                "https://dpi.yousendit.com" + url,
+                Dpi + url,
                 (tcs, req) =>
                 {
                     req.Method = "GET";
