@@ -32,6 +32,7 @@ namespace CloudServers
             { "sugarsync", new SugarSyncRoutes() },
             { "sharepoint", new SharePointRoutes() },
             { "zipshare", new ZipShareRoutes() },
+            { "obvoria", new ObvoRiaRoutes() },
         };
 
         /// <summary>
