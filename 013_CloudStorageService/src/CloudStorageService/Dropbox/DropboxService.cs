@@ -10,7 +10,7 @@ namespace CloudStorageService.Dropbox
         /// The key and secret are placeholder values that must be replaced before sign-in can work.
         /// </summary>
         private static readonly OAuthConfig dropboxConfig =
-            DropboxOAuth.CreateConfig("YOUR_APP_KEY", "YOUR_APP_SECRET", "http://www.callback.example/");
+            DropboxOAuth.CreateConfig("YOUR_APP_KEY", "YOUR_APP_SECRET", ServiceSettings.Address("Dropbox.www.callback.example", "http://www.callback.example") + "/");
 
         public static ICloudService Create(IAuthHandler handler, string locale, string callbackLang)
         {

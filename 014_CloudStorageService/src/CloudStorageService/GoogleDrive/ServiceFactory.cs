@@ -7,12 +7,12 @@ namespace CloudStorageService.GoogleDrive
         static readonly OAuth2Config googleDriveConfigOOB = GoogleDriveOAuth2.CreateConfig(
             "YOUR_OOB_CLIENT_ID.apps.googleusercontent.com",
             "YOUR_OOB_CLIENT_SECRET",
-            "http://localhost",
+            ServiceSettings.Address("GoogleDrive.localhost", "http://localhost"),
             true);
         static readonly OAuth2Config googleDriveConfigNoOOB = GoogleDriveOAuth2.CreateConfig(
             "YOUR_WEB_CLIENT_ID.apps.googleusercontent.com",
             "YOUR_WEB_CLIENT_SECRET",
-            "http://www.callback.example/",
+            ServiceSettings.Address("GoogleDrive.www.callback.example", "http://www.callback.example") + "/",
             false);
 
         public static ICloudService Create(IAuthHandler handler)
