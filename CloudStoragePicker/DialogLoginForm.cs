@@ -39,11 +39,11 @@ namespace CloudStoragePicker
                 if (IsDisposed)
                     return;
                 OnEndLogin();
-                if (e.GetBaseException() is UnauthorizedAccessException)
+                if (Picker.Unwrap(e) is UnauthorizedAccessException)
                     OnLoginUnauthorized();
                 else if (!(e is OperationCanceledException))
                 {
-                    MessageBox.Show(this, e.GetBaseException().Message, Text);
+                    MessageBox.Show(this, Picker.Unwrap(e).Message, Text);
                     OnLoginException();
                 }
                 return;

@@ -7,7 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Runtime.ExceptionServices;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -278,6 +277,14 @@ namespace CloudStoragePicker
             var patterns = (filter ?? "").Split('|');
             return patterns.Length < 2 || patterns[1].Split(';').Any(pattern => pattern.Trim() == "*.*" ||
                 Regex.IsMatch(entry.Name, "^" + Regex.Escape(pattern.Trim()).Replace(@"\*", ".*").Replace(@"\?", ".") + "$", RegexOptions.IgnoreCase));
+        }
+
+        /// <summary>
+        /// The failure an AggregateException carries, or e itself.
+        /// </summary>
+        internal static Exception Unwrap(Exception e)
+        {
+            return e is AggregateException ? e.GetBaseException() : e;
         }
 
         #endregion

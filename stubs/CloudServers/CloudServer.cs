@@ -1,7 +1,8 @@
 // Stands in for the cloud-storage services' remote servers, which can't be reached from here: one
 // HttpListener on 127.0.0.1 that hands each request to the routes registered for the first segment
 // of its path (/dropbox/... to DropboxRoutes). Each service keeps its own FileTree.
-// Start: mono CloudServers.exe [port] (default 8790); the tests start it in-process.
+// Start: mono CloudServers.exe [port] (default 8790; each service then holds a little sample
+// content, see FileTree); the tests start it in-process.
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -49,6 +50,7 @@ namespace CloudServers
 
         public static void Main(string[] args)
         {
+            FileTree.WithSamples = true;
             using (var server = new CloudServer(args.Length > 0 ? int.Parse(args[0]) : 8790))
             {
                 Console.WriteLine("Cloud stand-in on " + server.Url + " (" + string.Join(", ", server.Services) + "); Ctrl+C stops it.");

@@ -36,9 +36,20 @@ namespace CloudServers
         private int _lastId;
         public readonly Node Root;
 
+        /// <summary>
+        /// Set when the stand-in is started on its own (for the examples): each tree then starts
+        /// with a little sample content.
+        /// </summary>
+        public static bool WithSamples;
+
         public FileTree()
         {
             Root = Add(null, "", true, null);
+            if (!WithSamples)
+                return;
+            var samples = Add(Root, "Samples", true, null);
+            Add(samples, "hello.txt", false, System.Text.Encoding.UTF8.GetBytes("Hello from the cloud stand-in.\n"));
+            Add(Add(samples, "Notes", true, null), "readme.txt", false, System.Text.Encoding.UTF8.GetBytes("A file in a sub-folder.\n"));
         }
 
         public Node ById(string id)

@@ -105,6 +105,25 @@ namespace QuaneMex.Tests
         }
 
         [Fact]
+        public void MediaFireSignsInThroughItsLoginFormAfterARefusedPassword()
+        {
+            var open = Open(Create(CloudStoragePicker.MediaFire.PickerFactory.Create, Picker.Providers.MEDIAFIRE, false));
+            On("MediaFireLoginForm", form => true, form => LogIn(form, "wrong"));
+            On("MediaFireLoginForm", form => Find<Label>(form, "labelErrorMessage").Text != "", form =>
+            {
+                // OnEndLogin ran: the cleared password box is enabled again.
+                Assert.Equal("The e-mail address or password is incorrect.", Find<Label>(form, "labelErrorMessage").Text);
+                Assert.Equal("", Find<TextBox>(form, "textBoxPassword").Text);
+                Assert.True(Find<TextBox>(form, "textBoxPassword").Enabled);
+                LogIn(form, CloudServers.MediaFireRoutes.Password);
+            });
+            On("PickerBrowseForm", form => Find<Label>(form, "labelPath").Text == "MediaFire: /" && Find<Label>(form, "labelStatus").Text == "",
+               form => Find<Button>(form, "buttonCancel").PerformClick());
+            Assert.Null(Await(open));
+            Assert.StartsWith(CloudServers.MediaFireRoutes.Email + "|", (string)keys.OpenSubKey("MEDIAFIRE").GetValue("RefreshToken"));
+        }
+
+        [Fact]
         public void ComboPickerSwitchesProviderAndAnotherPickerDownloadsTheChoice()
         {
             restricted = (int)Picker.Providers.GOOGLEDRIVE;
@@ -185,7 +204,8 @@ namespace QuaneMex.Tests
         {
             for (var deadline = DateTime.UtcNow.AddSeconds(30); ; Thread.Sleep(50))
             {
-                Assert.True(DateTime.UtcNow < deadline, "timed out waiting for " + name);
+                Assert.True(DateTime.UtcNow < deadline, "timed out waiting for " + name + "; open: " + string.Join(", ", Application.OpenForms.Cast<Form>()
+                    .Select(open => open.Name + " " + string.Join(" ", open.Controls.OfType<Label>().Select(label => "'" + label.Text + "'")))));
                 try
                 {
                     var form = Application.OpenForms.Cast<Form>().LastOrDefault(open => open.Name == name && open.Visible);
@@ -208,6 +228,13 @@ namespace QuaneMex.Tests
         private static T Find<T>(Form form, string name) where T : Control
         {
             return (T)form.Controls.Find(name, true).Single();
+        }
+
+        private static void LogIn(Form form, string password)
+        {
+            Find<TextBox>(form, "textBoxUsername").Text = CloudServers.MediaFireRoutes.Email;
+            Find<TextBox>(form, "textBoxPassword").Text = password;
+            Find<Button>(form, "buttonLogin").PerformClick();
         }
 
         private static bool Lists(Form form, params string[] names)
