@@ -44,12 +44,20 @@ namespace QuaneMex.Tests
             // Mono builds AppSettings afresh from its cached Configuration at each read: that is
             // where the values are re-pointed. (System.Web's HttpUtility reloads that Configuration
             // on Mono and so undoes this; neither the stand-in nor the tests use it.)
-            var system = typeof(ConfigurationManager).GetProperty("ConfigurationSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            var config = (Configuration)system.GetType().GetProperty("Configuration", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(system);
-            foreach (KeyValueConfigurationElement setting in config.AppSettings.Settings)
+            foreach (KeyValueConfigurationElement setting in AppSettings())
                 if (setting.Value.StartsWith(ConfigBase))
                     setting.Value = server.Url + setting.Value.Substring(ConfigBase.Length);
             return server;
+        }
+
+        /// <summary>
+        /// The cached settings that every appSettings read is built from (see Start).
+        /// </summary>
+        public static KeyValueConfigurationCollection AppSettings()
+        {
+            var system = typeof(ConfigurationManager).GetProperty("ConfigurationSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var config = (Configuration)system.GetType().GetProperty("Configuration", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(system);
+            return config.AppSettings.Settings;
         }
 
         /// <summary>

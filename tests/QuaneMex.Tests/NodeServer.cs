@@ -1,0 +1,57 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Xunit;
+
+namespace QuaneMex.Tests
+{
+    /// <summary>
+    /// A served stand-in from stubs/STUB (node start.js PORT ARGUMENTS, installed by .ci/run) on a
+    /// free 127.0.0.1 port, with the given files ("path=text") under Data/files; setting is pointed
+    /// at it. {0} in arguments is the port, {1} the Data folder.
+    /// </summary>
+    public class NodeServer : IDisposable
+    {
+        public readonly string Data = Path.Combine(Path.GetTempPath(), "node-" + Guid.NewGuid().ToString("N"));
+        readonly Process _process;
+
+        public NodeServer(string stub, string setting, string arguments, params string[] files)
+        {
+            foreach (var file in files)
+            {
+                var path = Path.Combine(Data, "files", file.Split('=')[0]);
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllText(path, file.Split('=')[1]);
+            }
+            var tcp = new TcpListener(IPAddress.Loopback, 0);
+            tcp.Start(); // a free port
+            int port = ((IPEndPoint)tcp.LocalEndpoint).Port;
+            tcp.Stop();
+            var stubs = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(stubs, "stubs", stub)))
+                stubs = Path.GetDirectoryName(stubs.TrimEnd('/'));
+            _process = Process.Start(new ProcessStartInfo("node", string.Format("start.js {0} " + arguments, port, Data))
+            { WorkingDirectory = Path.Combine(stubs, "stubs", stub), UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            _process.OutputDataReceived += (s, e) => { }; // drain its output
+            _process.ErrorDataReceived += (s, e) => { };
+            _process.BeginOutputReadLine();
+            _process.BeginErrorReadLine();
+            for (var until = DateTime.Now.AddSeconds(20); ; Thread.Sleep(100))
+            {
+                try { using (new TcpClient("127.0.0.1", port)) break; }
+                catch (SocketException) { if (DateTime.Now > until || _process.HasExited) { Dispose(); throw; } }
+            }
+            CloudServerFixture.AppSettings()[setting].Value = "http://127.0.0.1:" + port;
+        }
+
+        public void Dispose()
+        {
+            if (!_process.HasExited) _process.Kill();
+            _process.WaitForExit(5000);
+            Directory.Delete(Data, true);
+        }
+    }
+}
