@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using GlobalManager.GlobalService;
 using System.Windows.Threading;
 
 namespace QuaneMex.Global.Controls
