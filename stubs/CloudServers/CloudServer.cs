@@ -34,6 +34,7 @@ namespace CloudServers
             { "sharepoint", new SharePointRoutes() },
             { "zipshare", new ZipShareRoutes() },
             { "obvoria", new ObvoRiaRoutes() },
+            { "skydrive", new SkyDriveRoutes() },
         };
 
         /// <summary>

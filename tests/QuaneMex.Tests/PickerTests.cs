@@ -105,6 +105,20 @@ namespace QuaneMex.Tests
         }
 
         [Fact]
+        public void SkyDriveSignsInInTheBrowserAndDownloadsAChosenFile()
+        {
+            var picker = Create(CloudStoragePicker.SkyDrive.PickerFactory.Create, Picker.Providers.SKYDRIVE, false);
+            var open = Open(picker);
+            On("PickerBrowseForm", form => Lists(form, "Documents", "Pictures"), form => Activate(form, "Documents"));
+            On("PickerBrowseForm", form => Lists(form, "Welcome.txt"), form => Choose(form, "Welcome.txt"));
+            var list = Await(open);
+
+            Assert.True(Await(Download(picker, list)));
+            Assert.Equal("Welcome to SkyDrive.\n", File.ReadAllText(Path.Combine(localFolder, "Welcome.txt")));
+            Assert.NotNull(keys.OpenSubKey("SKYDRIVE").GetValue("RefreshToken"));
+        }
+
+        [Fact]
         public void MediaFireSignsInThroughItsLoginFormAfterARefusedPassword()
         {
             var open = Open(Create(CloudStoragePicker.MediaFire.PickerFactory.Create, Picker.Providers.MEDIAFIRE, false));
