@@ -145,6 +145,20 @@ namespace QuaneMex.Tests
             Assert.Equal("beta", File.ReadAllText(Path.Combine(localFolder, folder, "sub", "b.txt")));
         }
 
+        [Fact]
+        public void SugarSyncSignsInThroughItsLoginFormAndDownloadsAChosenFolder()
+        {
+            var service = CloudStorageService.SugarSync.ServiceFactory.Create(new TestAuthHandler("user@127.0.0.1", "secret"));
+            Assert.Null(Failure(service.Login()));
+            var chosen = Folder(Await(service.GetKnownFolder(KnownFolderKey.MagicBriefcase)), "s.txt", "sugar");
+
+            var picker = Create(CloudStoragePicker.SugarSync.PickerFactory.Create, Picker.Providers.SUGARSYNC, false);
+            var open = Open(picker);
+            On("SugarSyncLoginForm", form => true, form => Fill(form, "buttonSignIn", "textBoxEmail", "user@127.0.0.1", "textBoxPassword", "secret"));
+            ChooseAndDownload(picker, open, "Magic Briefcase", chosen.Name);
+            Assert.Equal("sugar", File.ReadAllText(Path.Combine(localFolder, chosen.Name, "s.txt")));
+        }
+
         #region Host and user
 
         private static void Browser(bool on)
@@ -152,10 +166,23 @@ namespace QuaneMex.Tests
             Environment.SetEnvironmentVariable("PATH", (on ? BrowserFolder + ":" : "") + SystemPath);
         }
 
-        private static void Upload(ICloudFolderCreateFileWrite into, string name, string text)
+        private static void Upload(ICloudFolder into, string name, string text)
         {
             var bytes = Encoding.UTF8.GetBytes(text);
-            Await(into.CreateFileWriteStream(name, bytes.Length, (length, stream) => stream.WriteAsync(bytes, 0, bytes.Length), CancellationToken.None));
+            Func<long, Stream, Task> write = (length, stream) => stream.WriteAsync(bytes, 0, bytes.Length);
+            var direct = into as ICloudFolderCreateFileWrite;
+            Await(direct != null ? direct.CreateFileWriteStream(name, bytes.Length, write, CancellationToken.None)
+                : ((ICloudFileReadWrite)Await(into.CreateFile(name, CancellationToken.None))).WriteStream(bytes.Length, write, CancellationToken.None));
+        }
+
+        /// <summary>
+        /// A fresh folder (named as the test's download folder) holding the file name, made in parent.
+        /// </summary>
+        private ICloudFolder Folder(ICloudFolder parent, string name, string text)
+        {
+            var created = Await(parent.CreateFolder(Path.GetFileName(localFolder), CancellationToken.None));
+            Upload(created, name, text);
+            return created;
         }
 
         private Picker Create(Func<RegistryKey, RegistryKey, IPickerCallback, int, string, int, bool, ulong, Picker> factory, Picker.Providers id, bool combo)
@@ -240,6 +267,31 @@ namespace QuaneMex.Tests
         private static bool Lists(Form form, params string[] names)
         {
             return names.All(name => Find<ListView>(form, "listEntries").Items.Cast<ListViewItem>().Any(item => item.Text == name));
+        }
+
+        /// <summary>
+        /// In the browse window, opens the folders of path one by one, chooses its last entry and
+        /// downloads the choice.
+        /// </summary>
+        private void ChooseAndDownload(Picker picker, Task<DownloadList> open, params string[] path)
+        {
+            for (var i = 0; i < path.Length; i++)
+            {
+                var name = path[i];
+                var last = i == path.Length - 1;
+                On("PickerBrowseForm", form => Lists(form, name), form => { if (last) Choose(form, name); else Activate(form, name); });
+            }
+            Assert.True(Await(Download(picker, Await(open))));
+        }
+
+        /// <summary>
+        /// Types texts into the boxes (name, text, name, text...) and clicks button.
+        /// </summary>
+        private static void Fill(Form form, string button, params string[] boxesAndTexts)
+        {
+            for (var i = 0; i < boxesAndTexts.Length; i += 2)
+                Find<TextBox>(form, boxesAndTexts[i]).Text = boxesAndTexts[i + 1];
+            Find<Button>(form, button).PerformClick();
         }
 
         private static void Choose(Form form, params string[] names)
