@@ -37,6 +37,9 @@ namespace CloudServers
 
         public SharePointRoutes()
         {
+            // Started on its own, the tree's sample folder is a library too.
+            foreach (var samples in _tree.Root.Children.ToList())
+                _lists["{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}"] = samples;
             AddLibrary("Documents");
         }
 

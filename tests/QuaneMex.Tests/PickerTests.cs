@@ -45,10 +45,12 @@ namespace QuaneMex.Tests
         private readonly RegistryKey keys;
         private readonly string localFolder = Path.Combine(Path.GetTempPath(), "CloudDownload", Guid.NewGuid().ToString("N"));
         private readonly string folder; // a fresh Dropbox folder holding a.txt and sub/b.txt
+        private readonly CloudServerFixture fixture;
         private int restricted = -1;
 
         public PickerTests(CloudServerFixture fixture)
         {
+            this.fixture = fixture;
             Browser(true);
             CloudStorageService.DesktopExtension.DesktopExtension.Install();
             keys = Registry.CurrentUser.CreateSubKey(keyName);
@@ -157,6 +159,21 @@ namespace QuaneMex.Tests
             On("SugarSyncLoginForm", form => true, form => Fill(form, "buttonSignIn", "textBoxEmail", "user@127.0.0.1", "textBoxPassword", "secret"));
             ChooseAndDownload(picker, open, "Magic Briefcase", chosen.Name);
             Assert.Equal("sugar", File.ReadAllText(Path.Combine(localFolder, chosen.Name, "s.txt")));
+        }
+
+        [Fact]
+        public void SharePointSignsInThroughItsLoginFormAndDownloadsAChosenFile()
+        {
+            var site = fixture.Server.Url + "sharepoint/site";
+            var service = CloudStorageService.SharePoint.ServiceFactory.Create(new TestAuthHandler(site + "/", @"STANDIN\user", "secret"));
+            Assert.Null(Failure(service.Login()));
+            var chosen = Folder(Await(service.GetKnownFolder(KnownFolderKey.Documents)), "p.txt", "point");
+
+            var picker = Create(CloudStoragePicker.SharePoint.PickerFactory.Create, Picker.Providers.SHAREPOINT, false);
+            var open = Open(picker);
+            On("SharePointLoginForm", form => true, form => Fill(form, "buttonSignIn", "textBoxSiteUrl", site, "textBoxUsername", @"STANDIN\user", "textBoxPassword", "secret"));
+            ChooseAndDownload(picker, open, chosen.Name, "p.txt");
+            Assert.Equal("point", File.ReadAllText(Path.Combine(localFolder, "p.txt")));
         }
 
         #region Host and user
