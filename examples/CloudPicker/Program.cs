@@ -24,6 +24,7 @@ namespace CloudPicker
             var keys = Application.UserAppDataRegistry;
             CloudStoragePicker.Dropbox.PickerFactory.Create(keys.CreateSubKey("Dropbox"), keys, this, (int)Picker.Providers.DROPBOX, "DROPBOX", int.MaxValue, true, 0);
             CloudStoragePicker.GoogleDrive.PickerFactory.Create(keys.CreateSubKey("GoogleDrive"), keys, this, (int)Picker.Providers.GOOGLEDRIVE, "GOOGLEDRIVE", int.MaxValue, true, 0);
+            CloudStoragePicker.Box.PickerFactory.Create(keys.CreateSubKey("Box"), keys, this, (int)Picker.Providers.BOX, "BOX", int.MaxValue, true, 0);
             CloudStoragePicker.SugarSync.PickerFactory.Create(keys.CreateSubKey("SugarSync"), keys, this, (int)Picker.Providers.SUGARSYNC, "SUGARSYNC", int.MaxValue, true, 0);
             CloudStoragePicker.SharePoint.PickerFactory.Create(keys.CreateSubKey("SharePoint"), keys, this, (int)Picker.Providers.SHAREPOINT, "SHAREPOINT", int.MaxValue, true, 0);
             var picker = CloudStoragePicker.MediaFire.PickerFactory.Create(keys.CreateSubKey("MediaFire"), keys, this, (int)Picker.Providers.MEDIAFIRE, "MEDIAFIRE", int.MaxValue, true, 0);

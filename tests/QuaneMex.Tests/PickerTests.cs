@@ -162,6 +162,18 @@ namespace QuaneMex.Tests
         }
 
         [Fact]
+        public void BoxSignsInInTheBrowserAndDownloadsAChosenFile()
+        {
+            var service = CloudStorageService.Box.ServiceFactory.Create(new TestAuthHandler());
+            Assert.Null(Failure(service.Login()));
+            var chosen = Folder(Await(service.GetKnownFolder(KnownFolderKey.None)), "b.txt", "box");
+
+            var picker = Create(CloudStoragePicker.Box.PickerFactory.Create, Picker.Providers.BOX, false);
+            ChooseAndDownload(picker, Open(picker), chosen.Name, "b.txt");
+            Assert.Equal("box", File.ReadAllText(Path.Combine(localFolder, "b.txt")));
+        }
+
+        [Fact]
         public void SharePointSignsInThroughItsLoginFormAndDownloadsAChosenFile()
         {
             var site = fixture.Server.Url + "sharepoint/site";

@@ -13,7 +13,7 @@ namespace CloudStorageService.Box
             OAuthURL + "/authorize",
             OAuthURL + "/token",
             null,
-            "http://localhost/",
+            ServiceSettings.Address("Box.localhost", "http://localhost") + "/",
             "YOUR_CLIENT_ID",
             "YOUR_CLIENT_SECRET",
             new[] { "root_readwrite" },
