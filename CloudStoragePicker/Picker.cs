@@ -36,6 +36,7 @@ namespace CloudStoragePicker
             AMAZONS3,
             SHAREPOINT,
             MEDIAFIRE,
+            OBVORIA,
         }
 
         private const string RefreshTokenValue = "RefreshToken";

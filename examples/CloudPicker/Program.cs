@@ -27,6 +27,7 @@ namespace CloudPicker
             CloudStoragePicker.Box.PickerFactory.Create(keys.CreateSubKey("Box"), keys, this, (int)Picker.Providers.BOX, "BOX", int.MaxValue, true, 0);
             CloudStoragePicker.SugarSync.PickerFactory.Create(keys.CreateSubKey("SugarSync"), keys, this, (int)Picker.Providers.SUGARSYNC, "SUGARSYNC", int.MaxValue, true, 0);
             CloudStoragePicker.SharePoint.PickerFactory.Create(keys.CreateSubKey("SharePoint"), keys, this, (int)Picker.Providers.SHAREPOINT, "SHAREPOINT", int.MaxValue, true, 0);
+            CloudStoragePicker.ObvoRia.PickerFactory.Create(keys.CreateSubKey("ObvoRia"), keys, this, (int)Picker.Providers.OBVORIA, "OBVORIA", int.MaxValue, true, 0);
             var picker = CloudStoragePicker.MediaFire.PickerFactory.Create(keys.CreateSubKey("MediaFire"), keys, this, (int)Picker.Providers.MEDIAFIRE, "MEDIAFIRE", int.MaxValue, true, 0);
             try
             {

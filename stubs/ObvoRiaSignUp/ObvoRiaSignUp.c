@@ -5,8 +5,14 @@
  * login callback, and the status that the callback reports through the result callback (from any
  * thread) is returned. Without an account in the environment the dialog is closed (ZS_CANCEL), as it
  * is when no status comes within a minute. Strings cross as UTF-16 (CharSet.Unicode).
+ * The real dialog is modal: while it waits it runs the calling thread's message loop, where the
+ * picker's result callback arrives (posted to the thread's SynchronizationContext). A program's
+ * message loop here is Mono's WinForms one, so, when the program has WinForms loaded, the wait runs
+ * Application.DoEvents (found through Mono's embedding API) every 10 ms.
  * .ci/run builds it with cc as libObvoRiaSignUp64.so, the name Mono tries for "ObvoRiaSignUp64.dll".
  */
+#define _GNU_SOURCE
+#include <dlfcn.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <stdlib.h>
@@ -73,14 +79,48 @@ static uint16_t *utf16(const char *text)
     return out;
 }
 
+/* now + ms, as pthread_cond_timedwait takes it */
+static struct timespec later(long ms)
+{
+    struct timespec t;
+    clock_gettime(CLOCK_REALTIME, &t);
+    t.tv_sec += ms / 1000;
+    t.tv_nsec += ms % 1000 * 1000000L;
+    if (t.tv_nsec >= 1000000000L) {
+        t.tv_sec++;
+        t.tv_nsec -= 1000000000L;
+    }
+    return t;
+}
+
+typedef void (*do_events)(void **exception);
+
+/* Application.DoEvents of the program's WinForms, or NULL when it has none loaded */
+static do_events message_loop(void)
+{
+    void *(*image_loaded)(const char *) = (void *(*)(const char *))dlsym(RTLD_DEFAULT, "mono_image_loaded");
+    void *(*class_from_name)(void *, const char *, const char *) = (void *(*)(void *, const char *, const char *))dlsym(RTLD_DEFAULT, "mono_class_from_name");
+    void *(*method_from_name)(void *, const char *, int) = (void *(*)(void *, const char *, int))dlsym(RTLD_DEFAULT, "mono_class_get_method_from_name");
+    void *(*thunk)(void *) = (void *(*)(void *))dlsym(RTLD_DEFAULT, "mono_method_get_unmanaged_thunk");
+    void *image, *application, *method;
+
+    if (!image_loaded || !class_from_name || !method_from_name || !thunk || !(image = image_loaded("System.Windows.Forms")) ||
+        !(application = class_from_name(image, "System.Windows.Forms", "Application")) || !(method = method_from_name(application, "DoEvents", 0)))
+        return NULL;
+    return (do_events)thunk(method);
+}
+
 int32_t ObvoRiaLogin(void *owner, const uint16_t *prod, const uint16_t *language, const uint16_t *account,
                      int64_t filesize, int32_t must_obvoria, login_callback callback, void *context)
 {
     const char *address = getenv("OBVORIA_ACCOUNT"), *secret = getenv("OBVORIA_PASSWORD");
     struct dialog *dialog;
-    struct timespec until;
+    struct timespec wait;
     uint16_t *user, *password;
     int32_t status;
+    time_t start = time(NULL);
+    do_events pump;
+    void *exception;
     (void)owner; (void)prod; (void)language; (void)account; (void)filesize; (void)must_obvoria;
 
     if (address == NULL || *address == 0 || (dialog = calloc(1, sizeof *dialog)) == NULL)
@@ -93,11 +133,18 @@ int32_t ObvoRiaLogin(void *owner, const uint16_t *prod, const uint16_t *language
     password = utf16(secret ? secret : "");
     callback(user, password, 0, context, on_result, dialog);
 
-    clock_gettime(CLOCK_REALTIME, &until);
-    until.tv_sec += 60;
+    pump = message_loop();
     pthread_mutex_lock(&dialog->lock);
-    while (!dialog->done && pthread_cond_timedwait(&dialog->answered, &dialog->lock, &until) == 0)
-        ;
+    while (!dialog->done && time(NULL) < start + 60) {
+        if (pump) {
+            pthread_mutex_unlock(&dialog->lock);
+            pump(&exception);
+            pthread_mutex_lock(&dialog->lock);
+        }
+        wait = later(pump ? 10 : 60000);
+        if (!dialog->done)
+            pthread_cond_timedwait(&dialog->answered, &dialog->lock, &wait);
+    }
     status = dialog->status;
     pthread_mutex_unlock(&dialog->lock);
     leave(dialog);

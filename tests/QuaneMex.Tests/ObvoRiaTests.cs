@@ -5,7 +5,6 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using CloudStoragePicker.ObvoRia;
 using CloudStorageService;
 using CloudStorageService.ObvoRia;
 using Xunit;
@@ -157,32 +156,6 @@ namespace QuaneMex.Tests
                 mistake == "read a deleted file" ? ((ICloudFileReadWrite)file).ReadStream((length, stream) => Task.FromResult(0), CancellationToken.None) :
                 file.Delete();
             Assert.IsType<CloudFileNotFoundException>(Failure(task));
-        }
-
-        // The sign-in dialog's stand-in (stubs/ObvoRiaSignUp) through the picker's own import: it
-        // hands the environment's account and password (as UTF-16) to the login callback and returns
-        // the status reported later, from another thread, as the picker's DialogLogin reports it.
-        [Fact]
-        public void SignInDialogHandsOverTheAccountAndReturnsTheReportedStatus()
-        {
-            Environment.SetEnvironmentVariable("OBVORIA_ACCOUNT", "zoë@example.com");
-            Environment.SetEnvironmentVariable("OBVORIA_PASSWORD", "pa𝄞ss");
-            try
-            {
-                string[] given = null;
-                var status = ObvoRiaSignUp.ObvoRiaLogin(IntPtr.Zero, "QuaneMex", "en-US", null, 1, false, (account, password, acceptUnconfirmed, context, resultCallback, caller) =>
-                {
-                    given = new[] { account, password };
-                    Task.Delay(100).ContinueWith(_ => resultCallback(ZSStatus.ZS_UNCONFIRMED, null, caller));
-                }, IntPtr.Zero);
-                Assert.Equal(new[] { "zoë@example.com", "pa𝄞ss" }, given);
-                Assert.Equal(ZSStatus.ZS_UNCONFIRMED, status);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("OBVORIA_ACCOUNT", null);
-                Environment.SetEnvironmentVariable("OBVORIA_PASSWORD", null);
-            }
         }
     }
 }

@@ -174,6 +174,29 @@ namespace QuaneMex.Tests
         }
 
         [Fact]
+        public void ObvoRiaSignsInThroughItsNativeDialogAndDownloadsAChosenFile()
+        {
+            var service = CloudStorageService.ObvoRia.ServiceFactory.Create(new TestAuthHandler("zoë@example.com", "pa𝄞ss"));
+            Assert.Null(Failure(service.Login()));
+            var chosen = Folder(Await(service.GetKnownFolder(KnownFolderKey.MyComputer)), "o.txt", "obvo");
+
+            // What the user types into the dialog (its stand-in reads it as UTF-8, hands it on as UTF-16).
+            Environment.SetEnvironmentVariable("OBVORIA_ACCOUNT", "zoë@example.com");
+            Environment.SetEnvironmentVariable("OBVORIA_PASSWORD", "pa𝄞ss");
+            try
+            {
+                var picker = Create(CloudStoragePicker.ObvoRia.PickerFactory.Create, Picker.Providers.OBVORIA, false);
+                ChooseAndDownload(picker, Open(picker), chosen.Name, "o.txt");
+                Assert.Equal("obvo", File.ReadAllText(Path.Combine(localFolder, "o.txt")));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("OBVORIA_ACCOUNT", null);
+                Environment.SetEnvironmentVariable("OBVORIA_PASSWORD", null);
+            }
+        }
+
+        [Fact]
         public void SharePointSignsInThroughItsLoginFormAndDownloadsAChosenFile()
         {
             var site = fixture.Server.Url + "sharepoint/site";
