@@ -24,6 +24,9 @@ namespace CloudPicker
             var keys = Application.UserAppDataRegistry;
             CloudStoragePicker.Dropbox.PickerFactory.Create(keys.CreateSubKey("Dropbox"), keys, this, (int)Picker.Providers.DROPBOX, "DROPBOX", int.MaxValue, true, 0);
             CloudStoragePicker.GoogleDrive.PickerFactory.Create(keys.CreateSubKey("GoogleDrive"), keys, this, (int)Picker.Providers.GOOGLEDRIVE, "GOOGLEDRIVE", int.MaxValue, true, 0);
+            CloudStoragePicker.CloudMe.PickerFactory.Create(keys.CreateSubKey("CloudMe"), keys, this, (int)Picker.Providers.CLOUDME, "CLOUDME", int.MaxValue, true, 0);
+            CloudStoragePicker.FTP.PickerFactory.Create(keys.CreateSubKey("FTP"), keys, this, (int)Picker.Providers.FTP, "FTP", int.MaxValue, true, 0);
+            CloudStoragePicker.AmazonS3.PickerFactory.Create(keys.CreateSubKey("AmazonS3"), keys, this, (int)Picker.Providers.AMAZONS3, "AMAZONS3", int.MaxValue, true, 0);
             var picker = CloudStoragePicker.MediaFire.PickerFactory.Create(keys.CreateSubKey("MediaFire"), keys, this, (int)Picker.Providers.MEDIAFIRE, "MEDIAFIRE", int.MaxValue, true, 0);
             try
             {

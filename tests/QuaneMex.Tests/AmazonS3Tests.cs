@@ -13,7 +13,7 @@ namespace QuaneMex.Tests
     [Collection("CloudServers")]
     public class AmazonS3Tests : IClassFixture<AmazonS3Tests.Server>
     {
-        const string Key = "AKIDBURNER", Secret = "s3cret/Key+1";
+        internal const string Key = "AKIDBURNER", Secret = "s3cret/Key+1";
 
         public class Server : NodeServer
         {

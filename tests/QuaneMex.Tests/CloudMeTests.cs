@@ -13,7 +13,7 @@ namespace QuaneMex.Tests
     [Collection("CloudServers")]
     public class CloudMeTests : IClassFixture<CloudMeTests.Server>
     {
-        const string User = "burner", Password = "s3cret";
+        internal const string User = "burner", Password = "s3cret";
 
         public class Server : NodeServer
         {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -17,6 +18,8 @@ namespace QuaneMex.Tests
     {
         public readonly string Data = Path.Combine(Path.GetTempPath(), "node-" + Guid.NewGuid().ToString("N"));
         readonly Process _process;
+        // A service reads its address once: a stub started again keeps its first port.
+        static readonly Dictionary<string, int> Ports = new Dictionary<string, int>();
 
         public NodeServer(string stub, string setting, string arguments, params string[] files)
         {
@@ -26,10 +29,14 @@ namespace QuaneMex.Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
                 File.WriteAllText(path, file.Split('=')[1]);
             }
-            var tcp = new TcpListener(IPAddress.Loopback, 0);
-            tcp.Start(); // a free port
-            int port = ((IPEndPoint)tcp.LocalEndpoint).Port;
-            tcp.Stop();
+            int port;
+            if (!Ports.TryGetValue(stub, out port))
+            {
+                var tcp = new TcpListener(IPAddress.Loopback, 0);
+                tcp.Start(); // a free port
+                Ports[stub] = port = ((IPEndPoint)tcp.LocalEndpoint).Port;
+                tcp.Stop();
+            }
             var stubs = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(stubs, "stubs", stub)))
                 stubs = Path.GetDirectoryName(stubs.TrimEnd('/'));

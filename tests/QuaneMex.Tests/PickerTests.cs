@@ -19,7 +19,7 @@ namespace QuaneMex.Tests
     // on the windows through their controls, on that thread. The user's web browser is the
     // stand-in stubs/WebBrowser/xdg-open, put first on PATH.
     [Collection("CloudServers")]
-    public class PickerTests : IPickerCallback, IDisposable
+    public partial class PickerTests : IPickerCallback, IDisposable
     {
         private static readonly string SystemPath = Environment.GetEnvironmentVariable("PATH");
         private static readonly string BrowserFolder = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/WebBrowser"));
@@ -47,8 +47,9 @@ namespace QuaneMex.Tests
         private readonly string folder; // a fresh Dropbox folder holding a.txt and sub/b.txt
         private int restricted = -1;
 
-        public PickerTests(CloudServerFixture fixture)
+        public PickerTests(CloudServerFixture fixture, FtpServer ftp)
         {
+            this.ftp = ftp;
             Browser(true);
             CloudStorageService.DesktopExtension.DesktopExtension.Install();
             keys = Registry.CurrentUser.CreateSubKey(keyName);
