@@ -9,7 +9,8 @@
  * picker's result callback arrives (posted to the thread's SynchronizationContext). A program's
  * message loop here is Mono's WinForms one, so, when the program has WinForms loaded, the wait runs
  * Application.DoEvents (found through Mono's embedding API) every 10 ms.
- * .ci/run builds it with cc as libObvoRiaSignUp64.so, the name Mono tries for "ObvoRiaSignUp64.dll".
+ * The build compiles it with cc (ObvoRiaSignUp.targets) as libObvoRiaSignUp64.so, the name Mono tries
+ * for "ObvoRiaSignUp64.dll".
  */
 #define _GNU_SOURCE
 #include <dlfcn.h>
