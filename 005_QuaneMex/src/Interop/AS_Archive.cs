@@ -50,6 +50,13 @@ namespace QuaneMex.Interop
             AS_Archive_RC_VerifyEncryption = 20,
             AS_Archive_RC_VerifyMasterName = 21,
             AS_Archive_RC_VerifyMasterKey = 22,
+
+            // The names the restore code uses, by meaning.
+            AS_Archive_AddCallback = AS_Archive_RC_LoadProject,
+            AS_Archive_PasswordCheck = AS_Archive_RC_VerifyPwd,
+            AS_Archive_SetPasswordString = AS_Archive_RC_VerifyEncryptionKey,
+            AS_Archive_MasterKeyNameCheck = AS_Archive_RC_VerifyMasterName,
+            AS_Archive_MasterPasswordCheck = AS_Archive_RC_VerifyMasterKey,
         }
 
         /// <summary>
@@ -78,6 +85,14 @@ namespace QuaneMex.Interop
             AS_Archive_RD_DiscSetGUID,
             AS_Archive_RD_MasterName,
             AS_Archive_RD_MasterKeyEncrypt,
+
+            // The names the restore code uses, by meaning.
+            AS_Archive_OperationState = AS_Archive_RD_ParseState,
+            AS_Archive_IsEncrypted = AS_Archive_RD_Encrypt,
+            AS_Archive_IsGroupEncrypted = AS_Archive_RD_GroupIDEncrypt,
+            AS_Archive_IsPasswordEncrypted = AS_Archive_RD_GroupIDEncryptPASSWORD,
+            AS_Archive_GetMasterKeyName = AS_Archive_RD_MasterName,
+            AS_Archive_IsMasterKeyEncrypted = AS_Archive_RD_MasterKeyEncrypt,
         }
 
         /// <summary>

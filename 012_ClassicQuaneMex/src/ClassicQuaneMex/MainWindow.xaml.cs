@@ -2,11 +2,9 @@
 
 using ClassicQuaneMex.DataSourceFactory;
 using CloudStoragePicker;
-using RBCommonUI.MessageBoxPromter;
 using QuaneMex.Controls;
 using QuaneMex.DataSourceFactory;
 using QuaneMex.Interop;
-using QuaneMex.Theme;
 using QuaneMex.Windows.Interop;
 using MelsaZa;
 using RxCertificatesDLL;
@@ -1510,8 +1508,8 @@ namespace ClassicQuaneMex
 		{
 
 			int ret = StorageError.None;
-			// The selected index is cast to unsigned before the check.
-			UInt32 driveIndex = (UInt32)DriverComboBox.SelectedIndex;
+			// -1 when no drive is selected.
+			int driveIndex = DriverComboBox.SelectedIndex;
 			if (driveIndex < 0)
 			{
 				return;

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 
 using Welrano.ManagedStorage;
-using Welrano.ManagedStorage.Audio;
+using FileType = Welrano.ManagedStorage.Audio.FileType;
 
 namespace QuaneMex.DataSourceFactory
 {
@@ -192,23 +192,23 @@ namespace QuaneMex.DataSourceFactory
         {
             switch (type)
             {
-                case FileType.FTypePcm:
+                case FileType.PCM:
                     return "pcm";
-                case FileType.FTypeWav:
+                case FileType.WAV:
                     return "wav";
-                case FileType.FTypeMp3:
+                case FileType.MP3:
                     return "mp3";
-                case FileType.FTypeWma:
+                case FileType.WMA:
                     return "wma";
-                case FileType.FTypeM4a:
+                case FileType.M4A:
                     return "m4a";
-                case FileType.FTypeOgg:
+                case FileType.OGG:
                     return "ogg";
-                case FileType.FTypeAac:
+                case FileType.AAC:
                     return "aac";
-                case FileType.FTypeAiff:
+                case FileType.AIFF:
                     return "aiff";
-                case FileType.FTypeFlac:
+                case FileType.FLAC:
                     return "flac";
                 default:
                     return string.Empty;
@@ -243,7 +243,7 @@ namespace QuaneMex.DataSourceFactory
 
         /// <summary>
         /// Matching ignores case and expects no leading dot, so "MP3" works but ".mp3" returns
-        /// FTypeUnknown; null input throws.
+        /// AutoDetect; null input throws.
         /// </summary>
         public static FileType GetAudioFileType(string extension)
         {
@@ -253,42 +253,42 @@ namespace QuaneMex.DataSourceFactory
             // not the exact inverse of GetAudioFileExtension.
             if (ext == "pcm" || ext == "raw")
             {
-                return FileType.FTypePcm;
+                return FileType.PCM;
             }
             else if (ext == "wav")
             {
-                return FileType.FTypeWav;
+                return FileType.WAV;
             }
             else if (ext == "mp3")
             {
-                return FileType.FTypeMp3;
+                return FileType.MP3;
             }
             else if (ext == "wma")
             {
-                return FileType.FTypeWma;
+                return FileType.WMA;
             }
             else if (ext == "m4a")
             {
-                return FileType.FTypeM4a;
+                return FileType.M4A;
             }
             else if (ext == "ogg")
             {
-                return FileType.FTypeOgg;
+                return FileType.OGG;
             }
             else if (ext == "aac")
             {
-                return FileType.FTypeAac;
+                return FileType.AAC;
             }
             else if (ext == "aif" || ext == "aifc" || ext == "aiff")
             {
-                return FileType.FTypeAiff;
+                return FileType.AIFF;
             }
             else if (ext == "flac")
             {
-                return FileType.FTypeFlac;
+                return FileType.FLAC;
             }
 
-            return FileType.FTypeUnknown;
+            return FileType.AutoDetect;
         }
 
 

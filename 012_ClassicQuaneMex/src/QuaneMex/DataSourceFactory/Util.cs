@@ -4,10 +4,11 @@ using System.IO;
 using System.Windows.Interop;
 using System.Windows.Media.Imaging;
 using System.Runtime.InteropServices;
-using Interop = QuaneMex.Windows.Interop;
 
 namespace QuaneMex.DataSourceFactory
 {
+    using Interop = QuaneMex.Windows.Interop;
+
     class Util
     {
         public static int getFileNameLength(string fileName)
