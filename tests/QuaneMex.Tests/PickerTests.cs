@@ -45,10 +45,12 @@ namespace QuaneMex.Tests
         private readonly RegistryKey keys;
         private readonly string localFolder = Path.Combine(Path.GetTempPath(), "CloudDownload", Guid.NewGuid().ToString("N"));
         private readonly string folder; // a fresh Dropbox folder holding a.txt and sub/b.txt
+        private readonly CloudServerFixture fixture;
         private int restricted = -1;
 
         public PickerTests(CloudServerFixture fixture)
         {
+            this.fixture = fixture;
             Browser(true);
             CloudStorageService.DesktopExtension.DesktopExtension.Install();
             keys = Registry.CurrentUser.CreateSubKey(keyName);
@@ -105,6 +107,20 @@ namespace QuaneMex.Tests
         }
 
         [Fact]
+        public void SkyDriveSignsInInTheBrowserAndDownloadsAChosenFile()
+        {
+            var picker = Create(CloudStoragePicker.SkyDrive.PickerFactory.Create, Picker.Providers.SKYDRIVE, false);
+            var open = Open(picker);
+            On("PickerBrowseForm", form => Lists(form, "Documents", "Pictures"), form => Activate(form, "Documents"));
+            On("PickerBrowseForm", form => Lists(form, "Welcome.txt"), form => Choose(form, "Welcome.txt"));
+            var list = Await(open);
+
+            Assert.True(Await(Download(picker, list)));
+            Assert.Equal("Welcome to SkyDrive.\n", File.ReadAllText(Path.Combine(localFolder, "Welcome.txt")));
+            Assert.NotNull(keys.OpenSubKey("SKYDRIVE").GetValue("RefreshToken"));
+        }
+
+        [Fact]
         public void MediaFireSignsInThroughItsLoginFormAfterARefusedPassword()
         {
             var open = Open(Create(CloudStoragePicker.MediaFire.PickerFactory.Create, Picker.Providers.MEDIAFIRE, false));
@@ -145,6 +161,70 @@ namespace QuaneMex.Tests
             Assert.Equal("beta", File.ReadAllText(Path.Combine(localFolder, folder, "sub", "b.txt")));
         }
 
+        [Fact]
+        public void SugarSyncSignsInThroughItsLoginFormAndDownloadsAChosenFolder()
+        {
+            var service = CloudStorageService.SugarSync.ServiceFactory.Create(new TestAuthHandler("user@127.0.0.1", "secret"));
+            Assert.Null(Failure(service.Login()));
+            var chosen = Folder(Await(service.GetKnownFolder(KnownFolderKey.MagicBriefcase)), "s.txt", "sugar");
+
+            var picker = Create(CloudStoragePicker.SugarSync.PickerFactory.Create, Picker.Providers.SUGARSYNC, false);
+            var open = Open(picker);
+            On("SugarSyncLoginForm", form => true, form => Fill(form, "buttonSignIn", "textBoxEmail", "user@127.0.0.1", "textBoxPassword", "secret"));
+            ChooseAndDownload(picker, open, "Magic Briefcase", chosen.Name);
+            Assert.Equal("sugar", File.ReadAllText(Path.Combine(localFolder, chosen.Name, "s.txt")));
+        }
+
+        [Fact]
+        public void BoxSignsInInTheBrowserAndDownloadsAChosenFile()
+        {
+            var service = CloudStorageService.Box.ServiceFactory.Create(new TestAuthHandler());
+            Assert.Null(Failure(service.Login()));
+            var chosen = Folder(Await(service.GetKnownFolder(KnownFolderKey.None)), "b.txt", "box");
+
+            var picker = Create(CloudStoragePicker.Box.PickerFactory.Create, Picker.Providers.BOX, false);
+            ChooseAndDownload(picker, Open(picker), chosen.Name, "b.txt");
+            Assert.Equal("box", File.ReadAllText(Path.Combine(localFolder, "b.txt")));
+        }
+
+        [Fact]
+        public void ObvoRiaSignsInThroughItsNativeDialogAndDownloadsAChosenFile()
+        {
+            var service = CloudStorageService.ObvoRia.ServiceFactory.Create(new TestAuthHandler("zoë@example.com", "pa𝄞ss"));
+            Assert.Null(Failure(service.Login()));
+            var chosen = Folder(Await(service.GetKnownFolder(KnownFolderKey.MyComputer)), "o.txt", "obvo");
+
+            // What the user types into the dialog (its stand-in reads it as UTF-8, hands it on as UTF-16).
+            Environment.SetEnvironmentVariable("OBVORIA_ACCOUNT", "zoë@example.com");
+            Environment.SetEnvironmentVariable("OBVORIA_PASSWORD", "pa𝄞ss");
+            try
+            {
+                var picker = Create(CloudStoragePicker.ObvoRia.PickerFactory.Create, Picker.Providers.OBVORIA, false);
+                ChooseAndDownload(picker, Open(picker), chosen.Name, "o.txt");
+                Assert.Equal("obvo", File.ReadAllText(Path.Combine(localFolder, "o.txt")));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("OBVORIA_ACCOUNT", null);
+                Environment.SetEnvironmentVariable("OBVORIA_PASSWORD", null);
+            }
+        }
+
+        [Fact]
+        public void SharePointSignsInThroughItsLoginFormAndDownloadsAChosenFile()
+        {
+            var site = fixture.Server.Url + "sharepoint/site";
+            var service = CloudStorageService.SharePoint.ServiceFactory.Create(new TestAuthHandler(site + "/", @"STANDIN\user", "secret"));
+            Assert.Null(Failure(service.Login()));
+            var chosen = Folder(Await(service.GetKnownFolder(KnownFolderKey.Documents)), "p.txt", "point");
+
+            var picker = Create(CloudStoragePicker.SharePoint.PickerFactory.Create, Picker.Providers.SHAREPOINT, false);
+            var open = Open(picker);
+            On("SharePointLoginForm", form => true, form => Fill(form, "buttonSignIn", "textBoxSiteUrl", site, "textBoxUsername", @"STANDIN\user", "textBoxPassword", "secret"));
+            ChooseAndDownload(picker, open, chosen.Name, "p.txt");
+            Assert.Equal("point", File.ReadAllText(Path.Combine(localFolder, "p.txt")));
+        }
+
         #region Host and user
 
         private static void Browser(bool on)
@@ -152,10 +232,23 @@ namespace QuaneMex.Tests
             Environment.SetEnvironmentVariable("PATH", (on ? BrowserFolder + ":" : "") + SystemPath);
         }
 
-        private static void Upload(ICloudFolderCreateFileWrite into, string name, string text)
+        private static void Upload(ICloudFolder into, string name, string text)
         {
             var bytes = Encoding.UTF8.GetBytes(text);
-            Await(into.CreateFileWriteStream(name, bytes.Length, (length, stream) => stream.WriteAsync(bytes, 0, bytes.Length), CancellationToken.None));
+            Func<long, Stream, Task> write = (length, stream) => stream.WriteAsync(bytes, 0, bytes.Length);
+            var direct = into as ICloudFolderCreateFileWrite;
+            Await(direct != null ? direct.CreateFileWriteStream(name, bytes.Length, write, CancellationToken.None)
+                : ((ICloudFileReadWrite)Await(into.CreateFile(name, CancellationToken.None))).WriteStream(bytes.Length, write, CancellationToken.None));
+        }
+
+        /// <summary>
+        /// A fresh folder (named as the test's download folder) holding the file name, made in parent.
+        /// </summary>
+        private ICloudFolder Folder(ICloudFolder parent, string name, string text)
+        {
+            var created = Await(parent.CreateFolder(Path.GetFileName(localFolder), CancellationToken.None));
+            Upload(created, name, text);
+            return created;
         }
 
         private Picker Create(Func<RegistryKey, RegistryKey, IPickerCallback, int, string, int, bool, ulong, Picker> factory, Picker.Providers id, bool combo)
@@ -240,6 +333,31 @@ namespace QuaneMex.Tests
         private static bool Lists(Form form, params string[] names)
         {
             return names.All(name => Find<ListView>(form, "listEntries").Items.Cast<ListViewItem>().Any(item => item.Text == name));
+        }
+
+        /// <summary>
+        /// In the browse window, opens the folders of path one by one, chooses its last entry and
+        /// downloads the choice.
+        /// </summary>
+        private void ChooseAndDownload(Picker picker, Task<DownloadList> open, params string[] path)
+        {
+            for (var i = 0; i < path.Length; i++)
+            {
+                var name = path[i];
+                var last = i == path.Length - 1;
+                On("PickerBrowseForm", form => Lists(form, name), form => { if (last) Choose(form, name); else Activate(form, name); });
+            }
+            Assert.True(Await(Download(picker, Await(open))));
+        }
+
+        /// <summary>
+        /// Types texts into the boxes (name, text, name, text...) and clicks button.
+        /// </summary>
+        private static void Fill(Form form, string button, params string[] boxesAndTexts)
+        {
+            for (var i = 0; i < boxesAndTexts.Length; i += 2)
+                Find<TextBox>(form, boxesAndTexts[i]).Text = boxesAndTexts[i + 1];
+            Find<Button>(form, button).PerformClick();
         }
 
         private static void Choose(Form form, params string[] names)
