@@ -29,6 +29,9 @@ namespace CloudPicker
             CloudStoragePicker.SugarSync.PickerFactory.Create(keys.CreateSubKey("SugarSync"), keys, this, (int)Picker.Providers.SUGARSYNC, "SUGARSYNC", int.MaxValue, true, 0);
             CloudStoragePicker.SharePoint.PickerFactory.Create(keys.CreateSubKey("SharePoint"), keys, this, (int)Picker.Providers.SHAREPOINT, "SHAREPOINT", int.MaxValue, true, 0);
             CloudStoragePicker.ObvoRia.PickerFactory.Create(keys.CreateSubKey("ObvoRia"), keys, this, (int)Picker.Providers.OBVORIA, "OBVORIA", int.MaxValue, true, 0);
+            CloudStoragePicker.CloudMe.PickerFactory.Create(keys.CreateSubKey("CloudMe"), keys, this, (int)Picker.Providers.CLOUDME, "CLOUDME", int.MaxValue, true, 0);
+            CloudStoragePicker.FTP.PickerFactory.Create(keys.CreateSubKey("FTP"), keys, this, (int)Picker.Providers.FTP, "FTP", int.MaxValue, true, 0);
+            CloudStoragePicker.AmazonS3.PickerFactory.Create(keys.CreateSubKey("AmazonS3"), keys, this, (int)Picker.Providers.AMAZONS3, "AMAZONS3", int.MaxValue, true, 0);
             var picker = CloudStoragePicker.MediaFire.PickerFactory.Create(keys.CreateSubKey("MediaFire"), keys, this, (int)Picker.Providers.MEDIAFIRE, "MEDIAFIRE", int.MaxValue, true, 0);
             try
             {
