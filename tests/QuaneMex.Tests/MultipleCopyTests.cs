@@ -15,7 +15,7 @@ namespace QuaneMex.Tests
     // MultipleCopy (009) through what its MainWindow calls: FileListDataMgr for the editor's list,
     // MultipleBurnerMessageManager (and its JobGenerator) for the job files, DeviceListMgr for the
     // drives. The app data folder is moved (Mono takes LocalApplicationData from XDG_DATA_HOME) and
-    // the options' temp folder set, so these tests run alone.
+    // the temp folder set (Utils.REG_DDT_PATH), so these tests run alone.
     [CollectionDefinition("MultipleCopy", DisableParallelization = true)]
     public class MultipleCopyCollection
     {
@@ -33,13 +33,13 @@ namespace QuaneMex.Tests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", temp);
             appData = Path.Combine(temp, "Valletra", "QuaneMex");
             Directory.CreateDirectory(Path.Combine(appData, "jobdata"));
-            Registry.CurrentUser.CreateSubKey("Software\\Valletra\\Valletra Burn").SetValue("TempPath", Path.Combine(temp, "options"));
+            Registry.CurrentUser.CreateSubKey(Utils.REG_DDT_PATH).SetValue(Utils.REG_KEY_TEMPPATH, Path.Combine(temp, "options"));
         }
 
         public void Dispose()
         {
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", xdgDataHome);
-            Registry.CurrentUser.DeleteSubKeyTree("Software\\Valletra\\Valletra Burn", false);
+            Registry.CurrentUser.DeleteSubKeyTree(Utils.REG_DDT_PATH, false);
             Directory.Delete(temp, true);
         }
 
@@ -153,7 +153,7 @@ namespace QuaneMex.Tests
             Assert.Equal("1", sent["burnnumber"].InnerText);
         }
 
-        // DoCopy, then DoCopyToGIFinish: D's disc goes to an image in the options' temp folder (read
+        // DoCopy, then DoCopyToGIFinish: D's disc goes to an image in the temp folder (read
         // again when the options change), the burner writes the disc's format and type into that job,
         // and each target then gets an image-to-disc job with its share of 7 copies (as MainWindow
         // splits them over E, F, D: 3, 2, 2).
@@ -161,7 +161,7 @@ namespace QuaneMex.Tests
         public void CopyGoesThroughAnImageToEachTarget()
         {
             object manager = Manager();
-            Registry.CurrentUser.CreateSubKey("Software\\Valletra\\Valletra Burn").SetValue("TempPath", temp);
+            Registry.CurrentUser.CreateSubKey(Utils.REG_DDT_PATH).SetValue(Utils.REG_KEY_TEMPPATH, temp);
             UpToHandOff(manager, "UpdateJobFilePath");
             DeviceListMgr devices = DeviceListMgr.GetDeviceListMgrInstance();
             devices.ResetBurnOrCopyCountList();
