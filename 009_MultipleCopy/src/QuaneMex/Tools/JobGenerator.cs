@@ -7,7 +7,7 @@ namespace QuaneMex.Tools
 {
     /// <summary>
     /// Writes the job files that the burner windows are handed, into the app data folder, and
-    /// names the image files of disc copies, in the temp folder set in the options.
+    /// names the image files of disc copies, in the temp folder (Utils.GetOptionTempFilePath).
     /// </summary>
     class JobGenerator
     {
