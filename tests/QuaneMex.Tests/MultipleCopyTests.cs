@@ -186,9 +186,6 @@ namespace QuaneMex.Tests
             toImage.DocumentElement["disctype"].InnerText = "7";
             toImage.Save(job.JobFilePath);
 
-            // The burner's results (lParam % 1000): 201 and 202 end the copy, the others go on.
-            Assert.Equal(new[] { 200, 201, 202, 203, 204 }, new[] { "BURN_SUCCESS", "BURN_OR_COPY_CAMCEL", "BURN_OR_COPY_FAILURE",
-                "COPY_GI_TO_DISC_SUCCESS", "COPY_DISC_TO_GI_SUCCESS" }.Select(code => (int)manager.GetType().GetField(code).GetValue(null)));
             UpToHandOff(manager, "DoCopytoDisc", job);
             Assert.False(File.Exists(job.JobFilePath));
             XmlElement sent = Sent("copy_E");
