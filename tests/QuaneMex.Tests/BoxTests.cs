@@ -29,13 +29,6 @@ namespace QuaneMex.Tests
             folder = Await(root.CreateFolder("t" + Guid.NewGuid().ToString("N"), CancellationToken.None));
         }
 
-        private static string Read(ICloudFile file)
-        {
-            var text = new MemoryStream();
-            Assert.Null(Failure(((ICloudFileReadWrite)file).ReadStream((length, stream) => stream.CopyToAsync(text), CancellationToken.None)));
-            return Encoding.UTF8.GetString(text.ToArray());
-        }
-
         private static ICloudFile Write(ICloudFile file, string text)
         {
             var bytes = Encoding.UTF8.GetBytes(text);

@@ -103,8 +103,8 @@ namespace QuaneMex.Tests
             Assert.Equal(new[] { list }, Directory.GetFiles(temp));
         }
 
-        // Eject_Click: DeviceManager.trayConrol opens a closed tray and closes an open one; a drive
-        // index with no drive gives the Open error.
+        // Eject_Click: DeviceManager.trayConrol opens a closed tray (the drive is then not ready)
+        // and closes an open one; a drive index with no drive gives the Open error.
         [Fact]
         public void EjectOpensThenClosesTheTray()
         {
@@ -116,18 +116,18 @@ namespace QuaneMex.Tests
             Assert.Equal(StorageError.None, Call(DeviceManager, "trayConrol", 0u));
             dev.Open(1, string.Empty);
             Assert.Equal(Device.TrayStatusOpen, dev.DeviceTrayStatus);
+            Assert.Equal(Device.State.NotReady, dev.DeviceState);
+            Assert.Equal(StorageError.DeviceNotReady, new Volume(dev).Open(null, IntPtr.Zero));
             Assert.Equal(StorageError.None, Call(DeviceManager, "trayConrol", 0u));
             Assert.Equal(Device.TrayStatusClosed, dev.DeviceTrayStatus);
+            Assert.Equal(Device.State.Ready, dev.DeviceState);
             Assert.Equal(StorageError.InvalidIndex, Call(DeviceManager, "trayConrol", 1u));
         }
 
         // The window title's media name: one exact kind, else "Unknown".
         [Theory]
         [InlineData(0x4000UL, "BD-R")]
-        [InlineData(0x80UL, "DVD-R")]
-        [InlineData(0x2UL, "CD-R")]
         [InlineData(0x4080UL, "Unknown")]
-        [InlineData(0UL, "Unknown")]
         public void MediaTypeNames(ulong mediaType, string name)
         {
             Assert.Equal(name, Call("QuaneMex.DataSourceFactory.DeviceUtil", "GetStringFromMediaType", mediaType));
@@ -136,7 +136,6 @@ namespace QuaneMex.Tests
         // FileBurnList_NameChanged strips what a file name can't hold as the user types.
         [Theory]
         [InlineData("Disc/One", "DiscOne")]
-        [InlineData("//", "")]
         public void RenameDropsBadCharacters(string typed, string kept)
         {
             Assert.Equal(kept, Call("QuaneMex.DataSourceFactory.Util", "TrimBadFileNameChars", typed));

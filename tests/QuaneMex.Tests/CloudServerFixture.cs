@@ -1,8 +1,12 @@
 using System;
 using System.Configuration;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using CloudServers;
@@ -36,11 +40,7 @@ namespace QuaneMex.Tests
 
         private static CloudServer Start()
         {
-            var tcp = new TcpListener(IPAddress.Loopback, 0);
-            tcp.Start(); // a free port
-            var port = ((IPEndPoint)tcp.LocalEndpoint).Port;
-            tcp.Stop();
-            var server = new CloudServer(port);
+            var server = new CloudServer(FreePort());
             // Mono builds AppSettings afresh from its cached Configuration at each read: that is
             // where the values are re-pointed. (System.Web's HttpUtility reloads that Configuration
             // on Mono and so undoes this; neither the stand-in nor the tests use it.)
@@ -74,6 +74,68 @@ namespace QuaneMex.Tests
             Assert.Null(Failure(task));
             return task.Result;
         }
+
+        public static Func<long, Stream, Task> Bytes(string text)
+        {
+            var bytes = Encoding.UTF8.GetBytes(text);
+            return (length, stream) => stream.WriteAsync(bytes, 0, bytes.Length);
+        }
+
+        public static string Read(ICloudFile file)
+        {
+            var text = new MemoryStream();
+            Assert.Null(Failure(((ICloudFileReadWrite)file).ReadStream((length, stream) => stream.CopyToAsync(text), CancellationToken.None)));
+            return Encoding.UTF8.GetString(text.ToArray());
+        }
+
+        /// <summary>
+        /// A file of text made in the folder, in one step where the folder writes a new file itself.
+        /// </summary>
+        public static ICloudFile Upload(ICloudFolder into, string name, string text)
+        {
+            var direct = into as ICloudFolderCreateFileWrite;
+            return Await(direct != null ? direct.CreateFileWriteStream(name, Encoding.UTF8.GetByteCount(text), Bytes(text), CancellationToken.None)
+                : ((ICloudFileReadWrite)Await(into.CreateFile(name, CancellationToken.None))).WriteStream(Encoding.UTF8.GetByteCount(text), Bytes(text), CancellationToken.None));
+        }
+
+        public static string[] Names(ICloudFolder folder)
+        {
+            return Await(folder.List()).Select(entry => entry.Name).ToArray();
+        }
+
+        public static int FreePort()
+        {
+            var tcp = new TcpListener(IPAddress.Loopback, 0);
+            tcp.Start();
+            var port = ((IPEndPoint)tcp.LocalEndpoint).Port;
+            tcp.Stop();
+            return port;
+        }
+
+        /// <summary>
+        /// A served stand-in's process, its output drained, once its port takes connections (bounded).
+        /// </summary>
+        public static Process StartServer(ProcessStartInfo start, int port)
+        {
+            start.UseShellExecute = false;
+            start.RedirectStandardOutput = start.RedirectStandardError = true;
+            var process = Process.Start(start);
+            process.OutputDataReceived += (s, e) => { };
+            process.ErrorDataReceived += (s, e) => { };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            for (var until = DateTime.Now.AddSeconds(20); ; Thread.Sleep(100))
+            {
+                try { using (new TcpClient("127.0.0.1", port)) return process; }
+                catch (SocketException) { if (DateTime.Now > until || process.HasExited) { StopServer(process); throw; } }
+            }
+        }
+
+        public static void StopServer(Process process)
+        {
+            if (!process.HasExited) process.Kill();
+            process.WaitForExit(5000);
+        }
     }
 
     /// <summary>
@@ -83,7 +145,7 @@ namespace QuaneMex.Tests
     public class TestAuthHandler : IAuthHandler
     {
         private readonly string[] _fields;
-        public int WebSteps;
+        public int WebSteps, Dialogs;
         public WebAuthenticationMode Mode = WebAuthenticationMode.InternalWebView;
         public Uri Started, Approval; // the last web step's start and approval (deny) pages
 
@@ -101,6 +163,7 @@ namespace QuaneMex.Tests
 
         public Task<string> DialogAuthenticate(Func<string[], CancellationToken, Task<string>> loginAction)
         {
+            ++Dialogs;
             return loginAction(_fields, CancellationToken.None);
         }
 

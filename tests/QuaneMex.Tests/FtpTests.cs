@@ -9,6 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using CloudStorageService;
 using Xunit;
+using static QuaneMex.Tests.CloudServerFixture;
 
 namespace QuaneMex.Tests
 {
@@ -25,66 +26,29 @@ namespace QuaneMex.Tests
             Directory.CreateDirectory(Path.Combine(Root, "sub"));
             File.WriteAllText(Path.Combine(Root, "a.txt"), "hello");
             File.WriteAllText(Path.Combine(Root, "sub", "b.txt"), "in sub");
-            var tcp = new TcpListener(IPAddress.Loopback, 0);
-            tcp.Start(); // a free port
-            int port = ((IPEndPoint)tcp.LocalEndpoint).Port;
-            tcp.Stop();
+            int port = CloudServerFixture.FreePort();
             Site = "ftp://127.0.0.1:" + port;
-            _process = Process.Start(new ProcessStartInfo("/usr/bin/python3",
-                $"-m pyftpdlib -i 127.0.0.1 -p {port} -w -d {Root} -u {User} -P {Password}")
-            { UseShellExecute = false, RedirectStandardError = true });
-            _process.ErrorDataReceived += (s, e) => { }; // drain its log
-            _process.BeginErrorReadLine();
-            for (var until = DateTime.Now.AddSeconds(15); ; Thread.Sleep(100))
-            {
-                try { using (new TcpClient("127.0.0.1", port)) return; }
-                catch (SocketException) { if (DateTime.Now > until || _process.HasExited) { Dispose(); throw; } }
-            }
+            _process = CloudServerFixture.StartServer(new ProcessStartInfo("/usr/bin/python3",
+                $"-m pyftpdlib -i 127.0.0.1 -p {port} -w -d {Root} -u {User} -P {Password}"), port);
         }
 
         public void Dispose()
         {
-            if (!_process.HasExited) _process.Kill();
-            _process.WaitForExit(5000);
+            CloudServerFixture.StopServer(_process);
             Directory.Delete(Root, true);
         }
     }
 
     public class FtpTests : IClassFixture<FtpServer>
     {
-        /// <summary>The host's part: the login form gives fields, RefreshToken is kept.</summary>
-        class AuthHandler : IAuthHandler
-        {
-            readonly string[] _fields;
-            public int Dialogs;
-            public AuthHandler(params string[] fields) { _fields = fields; }
-            public string RefreshToken { get; set; }
-            public WebAuthenticationMode SupportedWebAuthenticationMode => WebAuthenticationMode.None;
-            public Task<string> DialogAuthenticate(Func<string[], CancellationToken, Task<string>> loginAction)
-            {
-                Dialogs++;
-                return loginAction(_fields, CancellationToken.None);
-            }
-            public Task<IShareData> AcquireShareData(bool exclusive) => Task.FromResult<IShareData>(null);
-            public Task<Uri> WebAuthenticate(Uri startUri, Uri callbackUri, Uri denyUri, int width, int height, bool flag) => throw new NotSupportedException();
-        }
-
         readonly FtpServer _server;
         public FtpTests(FtpServer server) { _server = server; }
 
-        static Exception Failure(Task task)
-        {
-            Assert.True(Task.WhenAny(task, Task.Delay(20000)).Result == task, "timed out");
-            return task.IsFaulted ? task.Exception.InnerException : null;
-        }
-
-        static T Await<T>(Task<T> task) { Assert.Null(Failure(task)); return task.Result; }
-
         string OnDisk(params string[] path) => Path.Combine(new[] { _server.Root }.Concat(path).ToArray());
 
-        ICloudService SignIn(AuthHandler handler = null)
+        ICloudService SignIn(TestAuthHandler handler = null)
         {
-            var service = CloudStorageService.FTP.ServiceFactory.Create(handler ?? new AuthHandler(_server.Site, FtpServer.User, FtpServer.Password, "", ""));
+            var service = CloudStorageService.FTP.ServiceFactory.Create(handler ?? new TestAuthHandler(_server.Site, FtpServer.User, FtpServer.Password, "", ""));
             Assert.Null(Failure(service.Login()));
             return service;
         }
@@ -94,7 +58,7 @@ namespace QuaneMex.Tests
         [Fact]
         public void SignInKeepsTheSiteAndCredentialsAndSignsInAgainSilently()
         {
-            var handler = new AuthHandler(_server.Site, FtpServer.User, FtpServer.Password, "sub", "x");
+            var handler = new TestAuthHandler(_server.Site, FtpServer.User, FtpServer.Password, "sub", "x");
             var service = SignIn(handler);
             Assert.Equal(_server.Site + "|" + FtpServer.User + "," + FtpServer.Password + ",x", handler.RefreshToken);
             Assert.Equal("sub/b.txt", Await(Await(service.GetKnownFolder(KnownFolderKey.TopFolder)).List()).Single().Id);
@@ -106,7 +70,7 @@ namespace QuaneMex.Tests
         [Fact]
         public void WrongPasswordIsUnauthorizedAndKeepsNoToken()
         {
-            var handler = new AuthHandler(_server.Site, FtpServer.User, "wrong", "", "");
+            var handler = new TestAuthHandler(_server.Site, FtpServer.User, "wrong", "", "");
             var error = Failure(CloudStorageService.FTP.ServiceFactory.Create(handler).Login());
             Assert.IsType<UnauthorizedAccessException>(error);
             Assert.IsType<WebException>(error.InnerException);

@@ -30,25 +30,6 @@ namespace QuaneMex.Tests
             folder = Await(root.CreateFolder("t" + Guid.NewGuid().ToString("N"), CancellationToken.None));
         }
 
-        private static Func<long, Stream, Task> Bytes(string text)
-        {
-            var bytes = Encoding.UTF8.GetBytes(text);
-            return (length, stream) => stream.WriteAsync(bytes, 0, bytes.Length);
-        }
-
-        private static string Read(ICloudFile file)
-        {
-            var text = new MemoryStream();
-            Assert.Null(Failure(((ICloudFileReadWrite)file).ReadStream((length, stream) => stream.CopyToAsync(text), CancellationToken.None)));
-            return Encoding.UTF8.GetString(text.ToArray());
-        }
-
-        private static ICloudFile Upload(ICloudFolder into, string name, string text)
-        {
-            var file = Await(into.CreateFile(name, CancellationToken.None));
-            return Await(((ICloudFileReadWrite)file).WriteStream(Encoding.UTF8.GetByteCount(text), Bytes(text), CancellationToken.None));
-        }
-
         // A Drive API call as another program of the account makes it, with the service's token.
         private string Api(string method, string path, string json = null)
         {

@@ -34,12 +34,6 @@ namespace QuaneMex.Tests
             folder = Await(root.CreateFolder("t" + Guid.NewGuid().ToString("N"), CancellationToken.None));
         }
 
-        private static Func<long, Stream, Task> Bytes(string text)
-        {
-            var bytes = Encoding.UTF8.GetBytes(text);
-            return (length, stream) => stream.WriteAsync(bytes, 0, bytes.Length);
-        }
-
         private static byte[] Read(ICloudFile file)
         {
             var received = new MemoryStream();
@@ -50,16 +44,6 @@ namespace QuaneMex.Tests
         private static string Text(ICloudFile file)
         {
             return Encoding.UTF8.GetString(Read(file));
-        }
-
-        private static ICloudFile Upload(ICloudFolder into, string name, string text)
-        {
-            return Await(((ICloudFolderCreateFileWrite)into).CreateFileWriteStream(name, Encoding.UTF8.GetByteCount(text), Bytes(text), CancellationToken.None));
-        }
-
-        private static string[] Names(ICloudFolder folder)
-        {
-            return Await(folder.List()).Select(entry => entry.Name).ToArray();
         }
 
         [Fact]

@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading;
 using Xunit;
 
 namespace QuaneMex.Tests
@@ -31,33 +28,18 @@ namespace QuaneMex.Tests
             }
             int port;
             if (!Ports.TryGetValue(stub, out port))
-            {
-                var tcp = new TcpListener(IPAddress.Loopback, 0);
-                tcp.Start(); // a free port
-                Ports[stub] = port = ((IPEndPoint)tcp.LocalEndpoint).Port;
-                tcp.Stop();
-            }
+                Ports[stub] = port = CloudServerFixture.FreePort();
             var stubs = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(stubs, "stubs", stub)))
                 stubs = Path.GetDirectoryName(stubs.TrimEnd('/'));
-            _process = Process.Start(new ProcessStartInfo("node", string.Format("start.js {0} " + arguments, port, Data))
-            { WorkingDirectory = Path.Combine(stubs, "stubs", stub), UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-            _process.OutputDataReceived += (s, e) => { }; // drain its output
-            _process.ErrorDataReceived += (s, e) => { };
-            _process.BeginOutputReadLine();
-            _process.BeginErrorReadLine();
-            for (var until = DateTime.Now.AddSeconds(20); ; Thread.Sleep(100))
-            {
-                try { using (new TcpClient("127.0.0.1", port)) break; }
-                catch (SocketException) { if (DateTime.Now > until || _process.HasExited) { Dispose(); throw; } }
-            }
+            _process = CloudServerFixture.StartServer(new ProcessStartInfo("node", string.Format("start.js {0} " + arguments, port, Data))
+            { WorkingDirectory = Path.Combine(stubs, "stubs", stub) }, port);
             CloudServerFixture.AppSettings()[setting].Value = "http://127.0.0.1:" + port;
         }
 
         public void Dispose()
         {
-            if (!_process.HasExited) _process.Kill();
-            _process.WaitForExit(5000);
+            CloudServerFixture.StopServer(_process);
             Directory.Delete(Data, true);
         }
     }

@@ -31,19 +31,6 @@ namespace QuaneMex.Tests
             folder = Await(root.CreateFolder("t" + Guid.NewGuid().ToString("N"), CancellationToken.None));
         }
 
-        private static string Read(ICloudFile file)
-        {
-            var text = new MemoryStream();
-            Assert.Null(Failure(((ICloudFileReadWrite)file).ReadStream((length, stream) => stream.CopyToAsync(text), CancellationToken.None)));
-            return Encoding.UTF8.GetString(text.ToArray());
-        }
-
-        private static ICloudFile Upload(ICloudFolder into, string name, string text)
-        {
-            var bytes = Encoding.UTF8.GetBytes(text);
-            return Await(((ICloudFolderCreateFileWrite)into).CreateFileWriteStream(name, bytes.Length, (length, stream) => stream.WriteAsync(bytes, 0, bytes.Length), CancellationToken.None));
-        }
-
         [Fact]
         public void SignInKeepsTheSessionForTheNextLogin()
         {

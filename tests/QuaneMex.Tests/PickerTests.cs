@@ -233,15 +233,6 @@ namespace QuaneMex.Tests
             Environment.SetEnvironmentVariable("PATH", (on ? BrowserFolder + ":" : "") + SystemPath);
         }
 
-        private static void Upload(ICloudFolder into, string name, string text)
-        {
-            var bytes = Encoding.UTF8.GetBytes(text);
-            Func<long, Stream, Task> write = (length, stream) => stream.WriteAsync(bytes, 0, bytes.Length);
-            var direct = into as ICloudFolderCreateFileWrite;
-            Await(direct != null ? direct.CreateFileWriteStream(name, bytes.Length, write, CancellationToken.None)
-                : ((ICloudFileReadWrite)Await(into.CreateFile(name, CancellationToken.None))).WriteStream(bytes.Length, write, CancellationToken.None));
-        }
-
         /// <summary>
         /// A fresh folder (named as the test's download folder) holding the file name, made in parent.
         /// </summary>
@@ -298,10 +289,10 @@ namespace QuaneMex.Tests
         {
             for (var deadline = DateTime.UtcNow.AddSeconds(30); ; Thread.Sleep(50))
             {
-                Assert.True(DateTime.UtcNow < deadline, "timed out waiting for " + name + "; open: " + string.Join(", ", Application.OpenForms.Cast<Form>()
-                    .Select(open => open.Name + " " + string.Join(" ", open.Controls.OfType<Label>().Select(label => "'" + label.Text + "'")))));
                 try
                 {
+                    Assert.True(DateTime.UtcNow < deadline, "timed out waiting for " + name + "; open: " + string.Join(", ", Application.OpenForms.Cast<Form>()
+                        .Select(open => open.Name + " " + string.Join(" ", open.Controls.OfType<Label>().Select(label => "'" + label.Text + "'")))));
                     var form = Application.OpenForms.Cast<Form>().LastOrDefault(open => open.Name == name && open.Visible);
                     if (form != null && (bool)form.Invoke(new Func<bool>(() => ready(form) && Act(act, form))))
                         return;

@@ -41,24 +41,6 @@ namespace QuaneMex.Tests
             library = Await(root.CreateFolder("t" + Guid.NewGuid().ToString("N"), CancellationToken.None));
         }
 
-        private static Func<long, Stream, Task> Bytes(string text)
-        {
-            var bytes = Encoding.UTF8.GetBytes(text);
-            return (length, stream) => stream.WriteAsync(bytes, 0, bytes.Length);
-        }
-
-        private static string Read(ICloudFile file)
-        {
-            var text = new MemoryStream();
-            Assert.Null(Failure(((ICloudFileReadWrite)file).ReadStream((length, stream) => stream.CopyToAsync(text), CancellationToken.None)));
-            return Encoding.UTF8.GetString(text.ToArray());
-        }
-
-        private static ICloudFile Upload(ICloudFolder into, string name, string text)
-        {
-            return Await(((ICloudFolderCreateFileWrite)into).CreateFileWriteStream(name, Encoding.UTF8.GetByteCount(text), Bytes(text), CancellationToken.None));
-        }
-
         private string[] Names(ICloudFolder folder)
         {
             return Await(folder.List()).Select(entry => entry.Name).OrderBy(name => name).ToArray();

@@ -27,13 +27,6 @@ namespace QuaneMex.Tests
             root = Await(service.GetKnownFolder(KnownFolderKey.None));
         }
 
-        private static string Read(ICloudFile file)
-        {
-            var text = new MemoryStream();
-            Assert.Null(Failure(((ICloudFileReadWrite)file).ReadStream((length, stream) => stream.CopyToAsync(text), CancellationToken.None)));
-            return Encoding.UTF8.GetString(text.ToArray());
-        }
-
         private ICloudFile Welcome()
         {
             var documents = (ICloudFolder)Await(root.List()).Single(entry => entry.Name == "Documents");

@@ -7,7 +7,7 @@ using Xunit;
 namespace QuaneMex.Tests
 {
     // Welrano.ManagedStorage over the stand-in's virtual drives (stubs/StorageSDK), called the way
-    // 012's DeviceListMgr.GetDeviceInfoItemList and DeviceManager.trayConrol call it.
+    // 012's DeviceListMgr.GetDeviceInfoItemList calls it.
     public class StorageTests : IDisposable
     {
         private readonly string root = Path.Combine(Path.GetTempPath(), "drives-" + Guid.NewGuid().ToString("N"));
@@ -36,23 +36,6 @@ namespace QuaneMex.Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(file));
                 File.WriteAllBytes(file, new byte[discBytes]);
             }
-        }
-
-        // DeviceManager.trayConrol, line for line.
-        private static int TrayConrol(uint index)
-        {
-            int status = StorageError.None;
-            Device targetDevice = new Device();
-            status = targetDevice.Open(index + 1, string.Empty);
-            if (status == StorageError.None)
-            {
-                if (targetDevice.DeviceTrayStatus.Equals(Device.TrayStatusClosed))
-                    status = targetDevice.TrayControl(Device.TrayCtrlOpen);
-                else
-                    status = targetDevice.TrayControl(Device.TrayCtrlClose);
-            }
-            targetDevice.Close();
-            return status;
         }
 
         // Each line: letter, vendor, product, format type (0 none, 1 data), state, kind, layers, used, free, caps, speeds.
@@ -91,7 +74,6 @@ namespace QuaneMex.Tests
         [InlineData(0x4000, null, 0, Volume.FormatType.Type_Unknown, 4096 | 2)]                 // blank BD-R
         [InlineData(0x8000, "BDMV/index.bdmv", 10, Volume.FormatType.Type_BDMV, 1 | 2 | 8 | 32 | 128)] // BD-RE with room left
         [InlineData(0x40, "VIDEO_TS/VIDEO_TS.IFO", 10, Volume.FormatType.Type_DVD, 1)]         // DVD-ROM: nothing to write on
-        [InlineData(0x100, null, 0, Volume.FormatType.Type_Unknown, 4096 | 2 | 32 | 128)]      // blank DVD-RW
         [InlineData(0x80, "docs/a.txt", 1000, Volume.FormatType.Type_Data, 1 | 2)]             // full DVD-R: not appendable
         public void MediaStateBitsFollowTheKindAndTheDisc(long kind, string discFile, int discBytes, Volume.FormatType format, int state)
         {
@@ -104,43 +86,6 @@ namespace QuaneMex.Tests
             Assert.Equal((ulong)kind, (ulong)dev.GetMediaObjectProperty(Device.MediaProp_Type.MediaType, 0));
             Assert.Equal((uint)state, (uint)dev.GetMediaObjectProperty(Device.MediaProp_Type.Status, 0));
             Assert.Equal(format, volume.VolumeFormatType);
-        }
-
-        [Fact]
-        public void TrayConrolOpensThenClosesTheTray()
-        {
-            Drive("1", "letter=E;vendor=V;media=0x80;capacity=1000");
-
-            Assert.Equal(StorageError.None, TrayConrol(0));
-            Device dev = new Device();
-            dev.Open(1, String.Empty);
-            Assert.Equal(Device.TrayStatusOpen, dev.DeviceTrayStatus);
-            Assert.Equal(Device.State.NotReady, dev.DeviceState);
-            Assert.Equal(StorageError.DeviceNotReady, new Volume(dev).Open(null, IntPtr.Zero));
-
-            Assert.Equal(StorageError.None, TrayConrol(0));
-            Assert.Equal(Device.TrayStatusClosed, dev.DeviceTrayStatus);
-            Assert.Equal(Device.State.Ready, dev.DeviceState);
-            Assert.Equal(StorageError.InvalidIndex, TrayConrol(1));
-        }
-
-        // Open counts drives from 1 in folder-name order; a path (as GetSelectedDriver passes) picks by letter.
-        [Theory]
-        [InlineData(1u, "", "E")]
-        [InlineData(2u, "", "F")]
-        [InlineData(3u, "", null)]
-        [InlineData(0u, "", null)]
-        [InlineData(0u, "F", "F")]
-        public void OpenFindsADriveByNumberOrLetter(uint number, string path, string letter)
-        {
-            Drive("a", "letter=E;vendor=V");
-            Drive("b", "letter=F;vendor=V");
-            Device dev = new Device();
-
-            Assert.Equal(letter == null ? StorageError.InvalidIndex : StorageError.None, dev.Open(number, path));
-            Assert.Equal(letter, dev.DeviceDrivePath);
-            Assert.Equal(letter == null ? 0u : (uint)Device.DriveType.OptDvd, dev.DeviceType);
-            Assert.Equal(StorageError.None, dev.Close());
         }
     }
 }

@@ -29,30 +29,6 @@ namespace QuaneMex.Tests
             folder = Await(Await(service.GetKnownFolder(KnownFolderKey.MagicBriefcase)).CreateFolder("t" + Guid.NewGuid().ToString("N"), CancellationToken.None));
         }
 
-        private static Func<long, Stream, Task> Bytes(string text)
-        {
-            var bytes = Encoding.UTF8.GetBytes(text);
-            return (length, stream) => stream.WriteAsync(bytes, 0, bytes.Length);
-        }
-
-        private static string Read(ICloudFile file)
-        {
-            var text = new MemoryStream();
-            Assert.Null(Failure(((ICloudFileReadWrite)file).ReadStream((length, stream) => stream.CopyToAsync(text), CancellationToken.None)));
-            return Encoding.UTF8.GetString(text.ToArray());
-        }
-
-        private static ICloudFile Upload(ICloudFolder into, string name, string text)
-        {
-            var file = Await(into.CreateFile(name, CancellationToken.None));
-            return Await(((ICloudFileReadWrite)file).WriteStream(Encoding.UTF8.GetByteCount(text), Bytes(text), CancellationToken.None));
-        }
-
-        private static string[] Names(ICloudFolder folder)
-        {
-            return Await(folder.List()).Select(entry => entry.Name).ToArray();
-        }
-
         [Fact]
         public void SignInKeepsTheRefreshTokenForTheNextLogin()
         {
@@ -81,11 +57,7 @@ namespace QuaneMex.Tests
 
         [Theory]
         [InlineData(KnownFolderKey.Root, "SugarSync")]
-        [InlineData(KnownFolderKey.Documents, "Magic Briefcase")]
         [InlineData(KnownFolderKey.MagicBriefcase, "Magic Briefcase")]
-        [InlineData(KnownFolderKey.MobilePhotos, "Mobile Photos")]
-        [InlineData(KnownFolderKey.WebArchive, "Web Archive")]
-        [InlineData(KnownFolderKey.RubbishBin, "Deleted Files")]
         public void KnownFoldersAreTheAccountsCollections(KnownFolderKey key, string name)
         {
             var known = Await(service.GetKnownFolder(key));

@@ -31,13 +31,6 @@ namespace QuaneMex.Tests
             root = Await(service.GetKnownFolder(KnownFolderKey.Workspace));
         }
 
-        private static string Read(ICloudFile file)
-        {
-            var text = new MemoryStream();
-            Assert.Null(Failure(((ICloudFileReadWrite)file).ReadStream((length, stream) => stream.CopyToAsync(text), CancellationToken.None)));
-            return Encoding.UTF8.GetString(text.ToArray());
-        }
-
         private ICloudFile Upload(string name, string text)
         {
             var bytes = Encoding.UTF8.GetBytes(text);
