@@ -4,7 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
+using System.Runtime.Serialization;
 using System.Xml;
+using MelsaZa;
 using Microsoft.Win32;
 using MultipleCopy;
 using QuaneMex.Global.Controls;
@@ -195,6 +197,30 @@ namespace QuaneMex.Tests
             Assert.Equal("7", sent["disctype"].InnerText);
             Assert.Equal("3", sent["burnnumber"].InnerText);
             Assert.Equal("D", sent["sourcedrive"].InnerText);
+        }
+
+        // OptionsWindow's Apply saves the temp folder and each drive's file system through DlgConfig:
+        // a disc copy's image goes to that folder, and ClassicQuaneMex's file-name limit follows E's
+        // file system (ISO level 2: 212 characters).
+        [Fact]
+        public void OptionsReachTheImageFolderAndTheFileNameLimit()
+        {
+            string chosen = Path.Combine(temp, "chosen");
+            DlgConfig config = new DlgConfig(false);
+            config.tempPath = chosen;
+            // DriveEntry's constructor reads OptionsWindow's "Max" (a WPF window, which Mono can't
+            // load): the entry is made bare, with Max speeds, as SaveRecordSettings reads it.
+            DriveEntry drive = (DriveEntry)FormatterServices.GetUninitializedObject(typeof(DriveEntry));
+            drive.DriveIndex = 4;
+            drive.FileSystemIndex = 2;
+            config.SaveRecordSettings(drive);
+            config.Save();
+
+            object manager = Manager();
+            UpToHandOff(manager, "DoCopyJobs", new MultipleCopyJob { SourceDriver = "D", TargetDriverList = new List<string> { "E" } });
+            Assert.Equal(chosen, Path.GetDirectoryName((string)Get(manager, "DiscToGIFilePath")));
+            Assert.Equal(212, typeof(QuaneMex.DataSourceFactory.FileListDataMgr).Assembly.GetType("QuaneMex.DataSourceFactory.Util", true)
+                .GetMethod("GetFileNameMaxLength").Invoke(null, new object[] { "E:" }));
         }
 
         // UpdateDeviceState: the drive windows report drive * 100 + target * 10 + source; 0 offers

@@ -291,7 +291,7 @@ namespace ClassicQuaneMex
 				_deviceListMgr = DeviceListMgr.GetDeviceListMgrInstance(args[2]);
 				DriverComboBox.ItemsSource = _deviceListMgr.DeviceInfoItems;
 				DriverComboBox.SelectedValuePath = "DriveIndex";
-				DriverComboBox.DisplayMemberPath = "DisplayDriverName";
+				DriverComboBox.DisplayMemberPath = "DisplayDirverName";
 				DriverComboBox.SelectedIndex = 0;
 				CompilationTitle.Content = Application.Current.FindResource("Disk_Compilation");
 				burnTxt.Text = Application.Current.FindResource("Start_Now").ToString();

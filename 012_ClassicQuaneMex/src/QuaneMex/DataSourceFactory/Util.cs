@@ -194,7 +194,7 @@ namespace QuaneMex.DataSourceFactory
 
         public static Microsoft.Win32.RegistryKey baseRegistry
             = Microsoft.Win32.Registry.CurrentUser;
-        public static String REG_DDT_PATH = @"Software\Valletra\QuaneMex";
+        public static String REG_DDT_PATH = @"Software\Valletra\Valletra Burn";
         public static String REG_KEY_TEMPPATH = @"TempPath";
         public static String REG_KEY_DRIVESETTING = @"DriverRecordSettings";
 

@@ -8,7 +8,7 @@ namespace QuaneMex.Global.Controls
 {
     public class Utils
     {
-        public static string REG_DDT_PATH = @"Software\Valletra\QuaneMex";
+        public static string REG_DDT_PATH = @"Software\Valletra\Valletra Burn";
 
         public static string REG_KEY_TEMPPATH = @"TempPath"; 
 
