@@ -2,7 +2,7 @@
 // calls them:
 //   /sharepoint/site/_vti_bin/Lists.asmx      SOAP 1.1 by the body's operation: GetListCollection, GetList,
 //                                             AddList, DeleteList, GetListItems (Folder, FileLeafRef query,
-//                                             paging), UpdateListItems (New folder, Update = rename, Delete)
+//                                             paging), UpdateListItems (New folder, Update = rename, Move, Delete)
 //   /sharepoint/site/_vti_bin/usergroup.asmx  SOAP: GetUserInfo
 //   /sharepoint/site/<escaped path>           GET, HEAD and PUT of the libraries' files
 //   /sharepoint/site/_forms/default.aspx      Online: takes the token service's token, sets FedAuth and rtFa
@@ -180,7 +180,7 @@ namespace CloudServers
             var fields = method.Elements().Where(e => e.Name.LocalName == "Field").ToDictionary(e => (string)e.Attribute("Name"), e => e.Value);
             var cmd = (string)method.Attribute("Cmd");
             var result = "<Result ID=\"" + Escape((string)method.Attribute("ID") + "," + cmd) + "\">";
-            var node = cmd == "New" ? null : _tree.ById(fields["ID"]);
+            var node = cmd == "New" ? null : cmd == "Move" ? _tree.Find(fields["FileRef"]) : _tree.ById(fields["ID"]);
             if (cmd != "New" && (node == null || !Within(node, library, false)))
                 return result + Error("0x81020016", "Item does not exist. It may have been deleted by another user.");
             string name;
@@ -197,6 +197,15 @@ namespace CloudServers
                 name = path.Substring(path.LastIndexOf('/') + 1);
                 folder = _tree.Find(library.Path + "/" + path.Substring(0, Math.Max(path.LastIndexOf('/'), 0)));
                 if (folder == null || !folder.IsDir)
+                    return result + Error("0x81020020", "The folder does not exist.");
+            }
+            else if (cmd == "Move")
+            {
+                // FileRef and MoveNewUrl are the item's site paths, before and after.
+                var path = fields["MoveNewUrl"].Trim('/');
+                name = path.Substring(path.LastIndexOf('/') + 1);
+                folder = _tree.Find(path.Substring(0, Math.Max(path.LastIndexOf('/'), 0)));
+                if (folder == null || !folder.IsDir || !_lists.Values.Any(list => Within(folder, list, true)))
                     return result + Error("0x81020020", "The folder does not exist.");
             }
             else if (cmd == "Update")

@@ -130,6 +130,18 @@ namespace QuaneMex.Tests
         }
 
         [Fact]
+        public void MovesAFileIntoAFolder()
+        {
+            var file = Upload(library, "m.txt", "moved");
+            var sub = Await(library.CreateFolder("sub", CancellationToken.None));
+
+            var moved = Await(file.Move(sub));
+            Assert.Equal(new[] { "sub" }, Names(library));
+            Assert.Equal(Await(sub.List()).Single().Id, moved.Id);
+            Assert.Equal("moved", Read((ICloudFile)moved));
+        }
+
+        [Fact]
         public void SignsInToAnOnlineSiteThroughTheTokenService()
         {
             // An https site signs in through the token service and the site's cookies. The login

@@ -263,12 +263,13 @@ namespace CloudStorageService.SharePoint
             }                 
             return TaskFactoryExtension.StartNewTCS<ICloudEntry>(Task<ICloudEntry>.Factory, tcs =>
             {
-                    // folder.Id already starts with "SharePoint/", and the new id gets that prefix
-                    // again and loses its "|list id" part.
-                    string dstFilePath = folder.Id + "/" + Name;
+                    // The destination is the target folder's site path, and the moved entry keeps an
+                    // id of the same shape as the others: "SharePoint/<path>|<list id>".
+                    var target = (SharePointEntry)folder;
+                    string dstFilePath = target.Path + "/" + Name;
                     SharePointAPI.Move(Path, dstFilePath, ListId, _owsId,_service).ContinueWithTCS(tcs, () =>                    
                     {
-                       _path = DefaultRootName+"/"+dstFilePath; 
+                       _path = DefaultRootName+"/"+dstFilePath+"|"+target.ListId; 
                         tcs.TrySetResult(this);
                     });
             
