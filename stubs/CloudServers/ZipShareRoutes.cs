@@ -19,6 +19,23 @@ namespace CloudServers
         private readonly FileTree _tree = new FileTree();
         private readonly Dictionary<string, string> _tokens = new Dictionary<string, string>();
 
+        public ZipShareRoutes()
+        {
+            // Started on its own, the tree's samples become files at the root: the items are flat.
+            foreach (var folder in _tree.Root.Children.ToList())
+                Flatten(folder);
+        }
+
+        private void Flatten(FileTree.Node folder)
+        {
+            foreach (var node in folder.Children.ToList())
+                if (node.IsDir)
+                    Flatten(node);
+                else
+                    _tree.Move(node, _tree.Root, node.Name);
+            _tree.Delete(folder);
+        }
+
         public void Handle(Call call)
         {
             string path, email;

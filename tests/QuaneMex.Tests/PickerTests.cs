@@ -172,6 +172,9 @@ namespace QuaneMex.Tests
             var picker = Create(CloudStoragePicker.SugarSync.PickerFactory.Create, Picker.Providers.SUGARSYNC, false);
             var open = Open(picker);
             On("SugarSyncLoginForm", form => true, form => Fill(form, "buttonSignIn", "textBoxEmail", "user@127.0.0.1", "textBoxPassword", "secret"));
+            // SugarSync's folders have no date: their Modified cell stays empty.
+            On("PickerBrowseForm", form => Lists(form, "Magic Briefcase"), form => Assert.Equal("",
+                Find<ListView>(form, "listEntries").Items.Cast<ListViewItem>().Single(item => item.Text == "Magic Briefcase").SubItems[3].Text));
             ChooseAndDownload(picker, open, "Magic Briefcase", chosen.Name);
             Assert.Equal("sugar", File.ReadAllText(Path.Combine(localFolder, chosen.Name, "s.txt")));
         }
