@@ -338,7 +338,7 @@ namespace Welrano.ManagedStorage
         {
             get
             {
-                return Utils.ToList(Prop("MediaLayerStart"), 1);
+                return Utils.ToList(Prop("MediaLayerStart"));
             }
             set
             {

@@ -24,14 +24,13 @@ namespace Welrano.ManagedStorage
         }
 
         /// <summary>
-        /// A comma-separated property value as a list of UInt32, each multiplied by scale; none gives
-        /// null.
+        /// A comma-separated property value as a list of UInt32; none gives null.
         /// </summary>
-        static internal ValueType[] ToList(String text, Double scale)
+        static internal ValueType[] ToList(String text)
         {
             if (String.IsNullOrEmpty(text))
                 return null;
-            return Array.ConvertAll(text.Split(','), item => (ValueType)(UInt32)Math.Round(Double.Parse(item, CultureInfo.InvariantCulture) * scale));
+            return Array.ConvertAll(text.Split(','), item => (ValueType)UInt32.Parse(item, CultureInfo.InvariantCulture));
         }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the native storage SDK's functions (the C++/CLI <Module> globals that the decompiled
 // Welrano.ManagedStorage calls as Module1): operator new/delete, the std::string helpers, and the
 // AS_StorageDevice, AS_Volume, AS_File and AS_Format calls, here over the virtual drives of VirtualDrives.cs.
+// Properties are asked by their Device and Volume names, and answered as text ("" for none).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -12,6 +13,8 @@ public static unsafe class Module1
     private static uint lastFile;
     private static readonly Dictionary<IntPtr, Dictionary<AS_Format.Property, object>> formats = new Dictionary<IntPtr, Dictionary<AS_Format.Property, object>>();
     private static readonly HashSet<IntPtr> playlists = new HashSet<IntPtr>();
+    // Files staged by a volume's CreateEntryFromHD, as hard-disk source and disc path; Flush writes them.
+    private static readonly Dictionary<IntPtr, List<string[]>> staged = new Dictionary<IntPtr, List<string[]>>();
 
     public static void* @new(uint size)
     {
@@ -56,17 +59,21 @@ public static unsafe class Module1
 
     public static string AS_StorageDevice_GetProp(AS_StorageDevice* device, string key)
     {
-        return device == null ? null : GetProp(device->number, key);
+        return VirtualDrives.Property(device == null ? 0 : device->number, key);
     }
 
     public static bool AS_StorageDevice_SetProp(AS_StorageDevice* device, string key, string value)
     {
-        return device != null && SetProp(device->number, key, value);
+        return device != null && VirtualDrives.SetProperty(device->number, key, value);
     }
 
-    public static string AS_StorageDevice_Disc(AS_StorageDevice* device, bool create)
+    // Open (2, or 4 waiting) and Close (3, or 5 waiting); locking is not supported (-97015), nor a closed device (-97044).
+    public static int AS_StorageDevice_TrayControl(AS_StorageDevice* device, int ctrl)
     {
-        return device == null ? null : Disc(device->number, create);
+        string tray = ctrl == 2 || ctrl == 4 ? "open" : ctrl == 3 || ctrl == 5 ? "closed" : null;
+        if (tray == null)
+            return -97015;
+        return AS_StorageDevice_SetProp(device, "tray", tray) ? 0 : -97044;
     }
 
     public static AS_Volume* AS_Volume_Open(AS_StorageDevice* device)
@@ -78,31 +85,88 @@ public static unsafe class Module1
         return volume;
     }
 
-    // A volume holds nothing open.
+    // A volume holds nothing open but what it has staged.
     public static int AS_Volume_Close(AS_Volume* volume)
     {
+        staged.Remove((IntPtr)volume);
         return 0;
     }
 
     public static string AS_Volume_GetProp(AS_Volume* volume, string key)
     {
-        return volume == null ? null : GetProp(volume->unused, key);
+        return VirtualDrives.Property(volume == null ? 0 : volume->unused, key);
     }
 
     public static bool AS_Volume_SetProp(AS_Volume* volume, string key, string value)
     {
-        return volume != null && SetProp(volume->unused, key, value);
+        return volume != null && VirtualDrives.SetProperty(volume->unused, key, value);
     }
 
-    public static string AS_Volume_Disc(AS_Volume* volume, bool create)
+    // Succeeds on a blank or written disc in a ready drive; else -97061 (DeviceNotReady).
+    public static int AS_Volume_Load(AS_Volume* volume)
     {
-        return volume == null ? null : Disc(volume->unused, create);
+        return VirtualDrives.Property(volume == null ? 0 : volume->unused, "DeviceState") == VirtualDrives.Ready ? 0 : -97061;
+    }
+
+    public static int AS_Volume_Create(AS_Volume* volume, uint fsType, string volumeName)
+    {
+        Staged(volume).Clear();
+        AS_Volume_SetProp(volume, "VolumeName", volumeName);
+        AS_Volume_SetProp(volume, "FileSystemType", fsType.ToString());
+        return AS_Volume_Load(volume);
+    }
+
+    // A disc with a file system mounts; a blank one has none (-97037, InvalidOperation).
+    public static int AS_Volume_Mount(AS_Volume* volume)
+    {
+        Staged(volume).Clear();
+        return AS_Volume_GetProp(volume, "FileSystemType") != "0" ? 0 : -97037;
+    }
+
+    // -97081: no such file on the hard disk (FileNotFound).
+    public static int AS_Volume_CreateEntryFromHD(AS_Volume* volume, string sourcePath, string destPath)
+    {
+        if (!File.Exists(sourcePath))
+            return -97081;
+        Staged(volume).Add(new[] { sourcePath, destPath });
+        return 0;
+    }
+
+    // -97063: the staged files don't fit on the disc (MediaFull).
+    public static int AS_Volume_Prepare(AS_Volume* volume)
+    {
+        ulong size = 0;
+        foreach (string[] entry in Staged(volume))
+            size += (ulong)new FileInfo(entry[0]).Length;
+        return size > ulong.Parse(AS_Volume_GetProp(volume, "MediaBytesFree")) ? -97063 : 0;
+    }
+
+    // Copies the staged files into the disc's folder.
+    public static int AS_Volume_Flush(AS_Volume* volume)
+    {
+        string disc = VirtualDrives.Disc(volume->unused, true);
+        foreach (string[] entry in Staged(volume))
+        {
+            string target = Path.Combine(disc, entry[1].TrimStart('/', '\\'));
+            Directory.CreateDirectory(Path.GetDirectoryName(target));
+            File.Copy(entry[0], target, true);
+        }
+        Staged(volume).Clear();
+        return 0;
+    }
+
+    private static List<string[]> Staged(AS_Volume* volume)
+    {
+        List<string[]> entries;
+        if (!staged.TryGetValue((IntPtr)volume, out entries))
+            staged[(IntPtr)volume] = entries = new List<string[]>();
+        return entries;
     }
 
     // Opens a file of the disc to read, or to append to (creating it and its folders). Null when it can't.
     public static AS_File* AS_File_Open(AS_Volume* volume, string path, bool write)
     {
-        string disc = AS_Volume_Disc(volume, write);
+        string disc = volume == null ? null : VirtualDrives.Disc(volume->unused, write);
         if (disc == null || !Directory.Exists(disc))
             return null;
         string full = Path.Combine(disc, path.TrimStart('/', '\\'));
@@ -163,31 +227,5 @@ public static unsafe class Module1
     public static string AS_SDK_GetProp(string key)
     {
         return VirtualDrives.Get(Path.Combine(VirtualDrives.Root, "sdk.txt"), key);
-    }
-
-    private static string GetProp(uint number, string key)
-    {
-        string folder = VirtualDrives.Folder(number);
-        return folder == null ? null : VirtualDrives.Get(Path.Combine(folder, "drive.txt"), key);
-    }
-
-    private static bool SetProp(uint number, string key, string value)
-    {
-        string folder = VirtualDrives.Folder(number);
-        if (folder != null)
-            VirtualDrives.Set(Path.Combine(folder, "drive.txt"), key, value);
-        return folder != null;
-    }
-
-    // The disc's content, or null for a blank disc; create makes it a folder first.
-    private static string Disc(uint number, bool create)
-    {
-        string folder = VirtualDrives.Folder(number);
-        if (folder == null)
-            return null;
-        string disc = Path.Combine(folder, "disc");
-        if (create && !File.Exists(disc))
-            Directory.CreateDirectory(disc);
-        return File.Exists(disc) || Directory.Exists(disc) ? disc : null;
     }
 }

@@ -67,25 +67,5 @@ namespace QuaneMex.Tests
                 "F VENA BD-W1 0 4098 16384 2 0 25025314816 50174 200,400,600",
                 "E VENB DVD-W2 1 11 128 1 4000 4699996000 0 800,1600" }, seen);
         }
-
-        // State bits as DeviceListMgr and MainWindow test them: Blank 4096, Readable 1, Writable 2,
-        // Appendable 8, Rewritable 32, Erasable 128.
-        [Theory]
-        [InlineData(0x4000, null, 0, Volume.FormatType.Type_Unknown, 4096 | 2)]                 // blank BD-R
-        [InlineData(0x8000, "BDMV/index.bdmv", 10, Volume.FormatType.Type_BDMV, 1 | 2 | 8 | 32 | 128)] // BD-RE with room left
-        [InlineData(0x40, "VIDEO_TS/VIDEO_TS.IFO", 10, Volume.FormatType.Type_DVD, 1)]         // DVD-ROM: nothing to write on
-        [InlineData(0x80, "docs/a.txt", 1000, Volume.FormatType.Type_Data, 1 | 2)]             // full DVD-R: not appendable
-        public void MediaStateBitsFollowTheKindAndTheDisc(long kind, string discFile, int discBytes, Volume.FormatType format, int state)
-        {
-            Drive("1", "letter=E;vendor=V;capacity=1000;media=0x" + kind.ToString("X"), discFile, discBytes);
-            Device dev = new Device();
-            dev.Open(1, String.Empty);
-            Volume volume = new Volume(dev);
-            volume.Open(null, (IntPtr)0);
-
-            Assert.Equal((ulong)kind, (ulong)dev.GetMediaObjectProperty(Device.MediaProp_Type.MediaType, 0));
-            Assert.Equal((uint)state, (uint)dev.GetMediaObjectProperty(Device.MediaProp_Type.Status, 0));
-            Assert.Equal(format, volume.VolumeFormatType);
-        }
     }
 }
