@@ -27,9 +27,9 @@ namespace CloudServers
         public readonly NameValueCollection Headers;
         public readonly byte[] Body;
         /// <summary>
-        /// The client's end of the connection the request came on, e.g. "127.0.0.1:50312".
+        /// The client's address, e.g. "127.0.0.1".
         /// </summary>
-        public readonly string Connection;
+        public readonly string Client;
 
         public int Status = 404;
         public string ContentType = "text/plain";
@@ -44,7 +44,7 @@ namespace CloudServers
             Path = question < 0 ? rawUrl : rawUrl.Substring(0, question);
             Query = ParseForm(question < 0 ? "" : rawUrl.Substring(question + 1));
             Headers = request.Headers;
-            Connection = request.RemoteEndPoint.ToString();
+            Client = request.RemoteEndPoint.Address.ToString();
             BaseUrl = request.Url.GetLeftPart(UriPartial.Authority);
             var body = new MemoryStream();
             request.InputStream.CopyTo(body);

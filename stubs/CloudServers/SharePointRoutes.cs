@@ -10,8 +10,8 @@
 // The site is the web /sharepoint/site; its document libraries are the top folders of its FileTree.
 // Windows sign-in (NTLM) binds to the connection. Here the client's NetworkCredential arrives as Basic
 // "DOMAIN\user:password" for the one account STANDIN\user, password "secret", and a HEAD that signed in
-// leaves its connection signed in for the next request on it (the client uploads with a HEAD, then an
-// unbuffered PUT on that connection). Online requests carry a FedAuth cookie given out here. Else: 401.
+// leaves its client signed in for its next request (the client uploads with a HEAD, then an unbuffered
+// PUT, which Mono may send on another of its pooled connections). Online requests carry a FedAuth cookie given out here. Else: 401.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -32,7 +32,7 @@ namespace CloudServers
         private readonly Dictionary<string, FileTree.Node> _lists = new Dictionary<string, FileTree.Node>(); // libraries by list id
         private readonly Dictionary<string, string> _tokens = new Dictionary<string, string>(); // the token service's, to their user
         private readonly Dictionary<string, string> _fedAuth = new Dictionary<string, string>(); // cookies to their user
-        private readonly Dictionary<string, string> _signedIn = new Dictionary<string, string>(); // connections to their user
+        private readonly Dictionary<string, string> _signedIn = new Dictionary<string, string>(); // clients to their user
         private string _web;
 
         public SharePointRoutes()
@@ -78,8 +78,8 @@ namespace CloudServers
         private string User(Call call)
         {
             string user;
-            var signedIn = _signedIn.TryGetValue(call.Connection, out user);
-            _signedIn.Remove(call.Connection);
+            var signedIn = _signedIn.TryGetValue(call.Client, out user);
+            _signedIn.Remove(call.Client);
             var authorization = call.Headers["Authorization"] ?? "";
             var fedAuth = Regex.Match(call.Headers["Cookie"] ?? "", "FedAuth=([^;]*)");
             if (authorization.StartsWith("Basic "))
@@ -92,7 +92,7 @@ namespace CloudServers
             else if (!signedIn)
                 user = null;
             if (user != null && call.Method == "HEAD")
-                _signedIn[call.Connection] = user;
+                _signedIn[call.Client] = user;
             return user;
         }
 
