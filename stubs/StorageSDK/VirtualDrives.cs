@@ -66,14 +66,15 @@ internal static class VirtualDrives
     {
         string folder = Folder(number), disc = Disc(number, false);
         ulong kind = Number(Line(folder, "media"));
+        bool ready = Tray(folder) == TrayClosed && kind != 0;
         switch (key)
         {
             case "DeviceTrayStatus":
                 return Tray(folder).ToString();
             case "DeviceState":
-                return Tray(folder) == TrayClosed && kind != 0 ? Ready : NotReady;
+                return ready ? Ready : NotReady;
             case "MediaCurrentState":
-                if (Property(number, "DeviceState") != Ready)
+                if (!ready)
                     return "0";
                 uint state = disc == null ? Blank : Readable;
                 if ((kind & ReadOnlyKinds) == 0)
