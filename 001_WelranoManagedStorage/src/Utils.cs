@@ -21,9 +21,9 @@ namespace Welrano.ManagedStorage
 
         internal Utils(String folderPath, [MarshalAs(UnmanagedType.U1)] bool appendFlag, Encoding encoding, Int32 bufSize)
         {
-            LogFullPath = FolderString + LogFileName;
             FolderString = folderPath;
-            if (Writer != null)
+            LogFullPath = FolderString + LogFileName;
+            if (Writer == null)
                 Writer = new StreamWriter(LogFullPath, appendFlag, encoding, bufSize);
         }
         internal Utils(String moduleName, String moduleDesc)
