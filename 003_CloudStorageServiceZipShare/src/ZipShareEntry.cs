@@ -110,17 +110,24 @@ namespace CloudStorageService.ZipShare
                         switch (task.Status)
                         {
                             case TaskStatus.RanToCompletion:
-                                var fileList = task.Result;
-                                // Every match calls OnLoad, so with duplicate ids the last one
-                                // wins.
-                                foreach (var item in fileList.items)
+                                try
                                 {
-                                    if (item.id==_id)
+                                    var fileList = task.Result;
+                                    // Every match calls OnLoad, so with duplicate ids the last one
+                                    // wins.
+                                    foreach (var item in fileList.items)
                                     {
-                                        OnLoad(item);
+                                        if (item.id==_id)
+                                        {
+                                            OnLoad(item);
+                                        }
                                     }
+                                    tcs.TrySetResult();
                                 }
-                                tcs.TrySetResult();
+                                catch (Exception ex)
+                                {
+                                    tcs.TrySetException(ex);
+                                }
                                 break;
                             case TaskStatus.Faulted:
                                 tcs.TrySetException(task.Exception.InnerExceptions);
