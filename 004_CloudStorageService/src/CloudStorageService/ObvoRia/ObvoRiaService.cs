@@ -54,12 +54,14 @@ namespace CloudStorageService.ObvoRia
                                     {
                                         // An error in the reply means the stored login is no
                                         // longer accepted, so the user is asked to sign in again.
+                                        shareData.SafeDispose();
                                         showAuthAction(tcs);
                                         break;
                                     }
 
                                     _emailAddress = userInfo.Profile.addr;
                                     _maxUploadFileSize = userInfo.AcctMaxFileSize;
+                                    _authHandler.RefreshToken = userInfo.Success;
                                     _accessToken = userInfo.authtoken;
                                     _tokenValidStart = Environment.TickCount;
                                     // The token is treated as valid for 3600 - 300 = 3300 seconds,
