@@ -78,6 +78,10 @@ namespace QuaneMex.Controls
                 // selected item still updates the selection.
                 base.OnMouseLeftButtonDown(e);
             }
+            if (Mouse.Captured == this)
+            {
+                this.ReleaseMouseCapture();
+            }
         }
     }
 
