@@ -104,8 +104,14 @@ namespace CloudStorageService.FTP
         {
             return Task.Factory.StartNewTCS(tcs =>
             {
-                // Only the root has a null parent, so the root lists itself under the empty id and
-                // compares against its own empty name.
+                // Only the root has a null parent. It has no listing entry of its own, so it
+                // loads without a listing.
+                if (Parent == null)
+                {
+                    _loaded = true;
+                    tcs.TrySetResult();
+                    return;
+                }
                 var parentId = ((Parent != null) ? Parent.Id : string.Empty);
                 var fileName = (Parent != null)
                                    ? _id.Substring(_id.LastIndexOf('/') + 1)
