@@ -104,13 +104,13 @@ namespace CloudStorageService.FTP
             {
                 // The rename target gets a leading slash, making it absolute on the server, while
                 // the returned id has none, matching the ids used elsewhere.
-                FTPAPI.Rename(_id, "/" + (folder as ICloudEntry).Id + "/" + _name, _service)
+                string folderId = (folder as ICloudEntry).Id;
+                string fileid = string.IsNullOrEmpty(folderId) ? _name : folderId + "/" + _name;
+                FTPAPI.Rename(_id, "/" + fileid, _service)
                     .ContinueWithTCS(tcs, () =>
                     {
                         // This instance no longer matches the server, so it is marked to reload.
                         _loaded = false;
-
-                        string fileid = (folder as ICloudEntry).Id + "/" + _name;
 
                         tcs.TrySetResult(new FTPFile(fileid, _service));
                     });
@@ -123,10 +123,11 @@ namespace CloudStorageService.FTP
             {
                 // The target path uses Name, so this entry's name must be loaded or set for the
                 // path to be correct.
-                FTPAPI.CopyFile(_id, destFolderId + "/" + Name, _service)
+                string target = string.IsNullOrEmpty(destFolderId) ? Name : destFolderId + "/" + Name;
+                FTPAPI.CopyFile(_id, target, _service)
                     .ContinueWithTCS(tcs, () =>
                     {
-                        tcs.TrySetResult(new FTPFile(destFolderId + "/" + Name, _service));
+                        tcs.TrySetResult(new FTPFile(target, _service));
                     });
             });
         }
