@@ -136,12 +136,11 @@ namespace CloudStorageService.FTP
         {
             return Task<ICloudEntry>.Factory.StartNewTCS(tcs =>
             {
-                FTPAPI.Rename(_id, "/" + (folder as ICloudEntry).Id + "/" + _name, _service)
+                string newfolderid = (folder as ICloudEntry).Id.Length > 0 ? (folder as ICloudEntry).Id + "/" + _name : _name;
+                FTPAPI.Rename(_id, "/" + newfolderid, _service)
                     .ContinueWithTCS(tcs, () =>
                     {
                         _loaded = false;
-
-                        string newfolderid = (folder as ICloudEntry).Id + "/" + _name;
 
                         tcs.TrySetResult(new FTPFolder(newfolderid, _service));
                     });
@@ -176,10 +175,16 @@ namespace CloudStorageService.FTP
                                         if (copyTasks.Count > 0)
                                             Task.Factory.ContinueWhenAll(copyTasks.ToArray(), (Task[] tasks) =>
                                                     {
-                                                        tcs.TrySetResult(new FTPFolder(destFolderId + "/" + Name, _service));
+                                                        Task failed = Array.Find(tasks, t => t.IsFaulted);
+                                                        if (failed != null)
+                                                            tcs.TrySetException(failed.Exception.InnerExceptions);
+                                                        else if (Array.Exists(tasks, t => t.IsCanceled))
+                                                            tcs.TrySetCanceled();
+                                                        else
+                                                            tcs.TrySetResult(new FTPFolder(dFolder.Id, _service));
                                                     }, CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
                                         else// if no subfolders - copy is finished
-                                            tcs.TrySetResult(new FTPFolder(destFolderId + "/" + Name, _service));
+                                            tcs.TrySetResult(new FTPFolder(dFolder.Id, _service));
                                     });
                         });
                 }
