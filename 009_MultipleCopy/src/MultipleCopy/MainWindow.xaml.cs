@@ -902,9 +902,9 @@ namespace MultipleCopy
                 int posX = (int)temPos.X;
                 int posY = (int)temPos.Y;
 
-                // The offset is converted to device pixels; a move along only one axis is ignored,
-                // because both parts must be nonzero.
-                if(posX != 0 && posY != 0)
+                // The offset is converted to device pixels; the window moves whenever either part
+                // is nonzero.
+                if(posX != 0 || posY != 0)
                 {
                     QuaneMexPositionManager.AdjustQuaneMexPosition('\0', '\0', posX, posY);
                 }
