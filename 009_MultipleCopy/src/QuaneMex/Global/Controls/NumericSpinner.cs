@@ -82,7 +82,7 @@ namespace QuaneMex.Global.Controls
                 new CoerceValueCallback(ConstrainToRange)));
             MaximumProperty = DependencyProperty.Register("Maximum", typeof(decimal), typeof(NumericSpinner),
                 new FrameworkPropertyMetadata(decimal.MaxValue, new PropertyChangedCallback(OnMaximumChanged),
-                new CoerceValueCallback(ConstrainToRange)));
+                new CoerceValueCallback(ConstrainMaximum)));
             // Stored as a string so it can carry the out-of-range display text. Numeric access
             // goes through Value or DecimalValue.
             ValueProperty = DependencyProperty.Register("Value", typeof(string), typeof(NumericSpinner),
@@ -241,10 +241,17 @@ namespace QuaneMex.Global.Controls
             return ConstrainToRange(d, Convert.ToDecimal(value));
         }
 
+        /// <summary>Coerce Maximum to be at least 1.</summary>
+        private static object ConstrainMaximum(DependencyObject d, object value)
+        {
+            decimal decValue = Convert.ToDecimal(value);
+            return decValue < 1 ? 1M : decValue;
+        }
+
         /// <summary>
         /// Clamps to [1, Maximum]. The lower bound is always 1, not Minimum. Clamping at the top
         /// also sends the main window Maximum + 1; for example, 15 with Maximum 10 yields 10 and a
-        /// wParam of 11. This runs on every coercion of Value, Minimum and Maximum.
+        /// wParam of 11. This runs on every coercion of Value and Minimum.
         /// </summary>
         private static decimal ConstrainToRange(DependencyObject d, decimal value)
         {
@@ -284,9 +291,9 @@ namespace QuaneMex.Global.Controls
             }
             set 
             {
-                // Exactly the id is shown as the display text rather than as a number. Every other
-                // value is stored as its decimal string and then coerced.
-                if ((decimal)value == _outofRangeDisplayStringID)
+                // Exactly the id is shown as the display text, once one is set, rather than as a
+                // number. Every other value is stored as its decimal string and then coerced.
+                if ((decimal)value == _outofRangeDisplayStringID && _outofRangeDisplayString != null)
                 {
                     SetValue(ValueProperty, _outofRangeDisplayString);
                 }
@@ -317,7 +324,7 @@ namespace QuaneMex.Global.Controls
         {
             NumericSpinner spinner = (NumericSpinner)d;
             // Re-raises the property change as the bubbling ValueChanged routed event, carrying
-            // the old and new text.
+            // the old and new text, which is raised as numbers the way Value reads them.
             RoutedPropertyChangedEventArgs<string> eMod = new RoutedPropertyChangedEventArgs<string>((string)e.OldValue, (string)e.NewValue, NumericSpinner.ValueChangedEvent);
             spinner.OnValueChanged(eMod);
         }
@@ -459,7 +466,17 @@ namespace QuaneMex.Global.Controls
         /// <summary>Raise the ValueChanged event.</summary>
         protected virtual void OnValueChanged(RoutedPropertyChangedEventArgs<string> e)
         {
-            RaiseEvent(e);
+            RaiseEvent(new RoutedPropertyChangedEventArgs<decimal>(TextToValue(e.OldValue), TextToValue(e.NewValue), e.RoutedEvent));
+        }
+
+        private decimal TextToValue(string text)
+        {
+            if (text == _outofRangeDisplayString)
+            {
+                return _outofRangeDisplayStringID;
+            }
+
+            return Convert.ToDecimal(text);
         }
 
         #endregion
