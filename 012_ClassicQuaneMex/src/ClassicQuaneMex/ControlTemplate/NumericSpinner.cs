@@ -108,7 +108,7 @@ namespace ClassicQuaneMex.ControlTemplate
          DependencyProperty.Register("Maximum", typeof(decimal), typeof(NumericSpinner),
              new FrameworkPropertyMetadata(Decimal.MaxValue,
              new PropertyChangedCallback(OnMaximumChanged),
-             new CoerceValueCallback(ConstrainToRange)));
+             null));
 
         /// <summary>
         /// Gets or sets the Maximum This is a dependency property.
@@ -200,8 +200,8 @@ namespace ClassicQuaneMex.ControlTemplate
             }
             set
             {
-                // Assigning the ID stores the label text instead of digits.
-                if (value == this._outofRangeDisplayStringID)
+                // Assigning the ID stores the label text instead of digits, once a label is set.
+                if (value == this._outofRangeDisplayStringID && this._outofRangeDisplayString != null)
                 {
                     SetValue(ValueProperty, this._outofRangeDisplayString);
                 }
@@ -315,7 +315,14 @@ namespace ClassicQuaneMex.ControlTemplate
         /// </param>
         protected virtual void OnValueChanged(RoutedPropertyChangedEventArgs<string> e)
         {
-            RaiseEvent(e);
+            RoutedPropertyChangedEventArgs<decimal> args = new RoutedPropertyChangedEventArgs<decimal>(ToDecimalValue(e.OldValue), ToDecimalValue(e.NewValue), e.RoutedEvent);
+            RaiseEvent(args);
+            e.Handled = args.Handled;
+        }
+
+        private decimal ToDecimalValue(string s)
+        {
+            return (s == this._outofRangeDisplayString) ? this._outofRangeDisplayStringID : Convert.ToDecimal(s);
         }
 
         private static void OnQueryDecreaseCommand(object target, CanExecuteRoutedEventArgs args)
@@ -420,7 +427,7 @@ namespace ClassicQuaneMex.ControlTemplate
                 {
                     int i = tBox.Text.Length - newString.Length;//Offset
                     tmpString = newString.ToString();
-                    oldIndex = oldIndex - i;
+                    oldIndex = Math.Max(0, oldIndex - i);
                 }
 
                 if (tBox.Text != tmpString)
