@@ -48,14 +48,14 @@ namespace ClassicQuaneMex.DataSourceFactory
             {
                 fileWriter.WriteLine("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");// W A R N I N G Please use "UTF - 8" 
                 fileWriter.WriteLine("<MultipleBurnerJob>");
-                fileWriter.WriteLine("\t<type>" + job.TYPE + "</type>");
+                fileWriter.WriteLine("\t<type>" + xmlText(job.TYPE) + "</type>");
 
-                fileWriter.WriteLine("\t<disctogi>" + job.DISCTOGI + "</disctogi>");
-                fileWriter.WriteLine("\t<source>" + job.SOURCE + "</source>");
-                fileWriter.WriteLine("    <disctype>" + job.DISCTYPE + "</disctype>");
-                fileWriter.WriteLine("    <burnnumber>" + job.BurnNumber + "</burnnumber>");
-                fileWriter.WriteLine("    <password>" + job.PASSWORD + "</password>");
-                fileWriter.WriteLine("    <volumnlabel>" + job.VOLUMNLABLE + "</volumnlabel>");
+                fileWriter.WriteLine("\t<disctogi>" + xmlText(job.DISCTOGI) + "</disctogi>");
+                fileWriter.WriteLine("\t<source>" + xmlText(job.SOURCE) + "</source>");
+                fileWriter.WriteLine("    <disctype>" + xmlText(job.DISCTYPE) + "</disctype>");
+                fileWriter.WriteLine("    <burnnumber>" + xmlText(job.BurnNumber) + "</burnnumber>");
+                fileWriter.WriteLine("    <password>" + xmlText(job.PASSWORD) + "</password>");
+                fileWriter.WriteLine("    <volumnlabel>" + xmlText(job.VOLUMNLABLE) + "</volumnlabel>");
 
                 fileWriter.WriteLine("</MultipleBurnerJob>");
             }
@@ -64,6 +64,11 @@ namespace ClassicQuaneMex.DataSourceFactory
 
         }
 
+
+        private static String xmlText(Object value)
+        {
+            return value == null ? null : System.Security.SecurityElement.Escape(value.ToString());
+        }
 
         private void backupFileListToBurn(ref CommandBurnerJob job)
         {
