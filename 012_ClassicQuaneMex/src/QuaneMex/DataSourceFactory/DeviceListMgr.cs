@@ -328,7 +328,10 @@ namespace QuaneMex.DataSourceFactory
                     item.DeviceDriverPath = dev.DeviceDrivePath;
                     // A drive reporting no path or no vendor is dropped from the list.
                     if (item.DeviceDriverPath == string.Empty || item.DeviceVendor == String.Empty)
+                    {
+                        dev.Close();
                         continue;
+                    }
                     item.DriveProduct = dev.DeviceProduct;
                     item.DeviceType = dev.DeviceType;
                     item.DeviceState = dev.DeviceState;
@@ -340,6 +343,7 @@ namespace QuaneMex.DataSourceFactory
                         Volume.InfoCallback infoCallBack = null;
                         volume.Open(infoCallBack, (IntPtr)0);
                         item.FormatType = volume.VolumeFormatType;
+                        volume.Close();
                         item.MediaState = (uint)dev.GetMediaObjectProperty(Device.MediaProp_Type.Status, 0);
                         item.MediaType = (ulong)dev.GetMediaObjectProperty(Device.MediaProp_Type.MediaType, 0);
                         item.MediaBytesOriginalUsed = dev.MediaBytesUsed;
@@ -413,6 +417,7 @@ namespace QuaneMex.DataSourceFactory
                     }
                     list.Add(item);
                 }
+                dev.Close();
             }
             // Sorted by the first character of the path, so drives appear in drive-letter order.
             SortDeviceList(list);
@@ -446,7 +451,7 @@ namespace QuaneMex.DataSourceFactory
             if (deviceInfoItem != null && deviceInfoItem.DriveIndex >= 0 && _deviceMgr != null)
             {
                 driver = new Device();
-                driver.Open(deviceInfoItem.DriveIndex, deviceInfoItem.DeviceDriverPath);
+                driver.Open(deviceInfoItem.DriveIndex + 1, deviceInfoItem.DeviceDriverPath);
             }
             return driver;
         }
