@@ -37,6 +37,7 @@ namespace QuaneMex.DataSourceFactory
                     CurrentInfoItem.DriveProduct = targetDevice.DeviceProduct;
                     resList.Add(CurrentInfoItem);
                 }
+                targetDevice.Close();
             }
             return resList;
         }
@@ -223,11 +224,11 @@ namespace QuaneMex.DataSourceFactory
                     }
                 }
             }
-            status = file.Close();
+            int closeStatus = file.Close();
             file.Dispose();
             br.Close();
             fs.Close();
-            return status;
+            return status != StorageError.None ? status : closeStatus;
         }
 
         private int WriteFileFromHD(ref Volume volume, ref string srcPath, ref string dstPath)
@@ -316,14 +317,17 @@ namespace QuaneMex.DataSourceFactory
                     if (status != StorageError.None)
                     {
                         Console.WriteLine("Device [{0}] is in use by [{1}].", targetPaths[UIindex], currentLockHolder);
+                        tempDevice.Close();
                         return status;
                     }
                     if (tempDevice.DeviceState != Device.DevStateReady)
                     {
                         Console.WriteLine("Device [{0}] is not ready or no media is present.", targetPaths[UIindex]);
+                        tempDevice.Close();
                         return StorageError.DeviceNotReady;
                     }
                 }
+                targetDevice = tempDevice;
             }
             return status;
         }
