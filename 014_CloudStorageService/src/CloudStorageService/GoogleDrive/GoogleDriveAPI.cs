@@ -66,8 +66,8 @@ namespace CloudStorageService.GoogleDrive
         {
             // Title is escaped by hand for the JSON string: backslash first, so the backslashes
             // added for quotes are not doubled again. Example: a"b becomes a\"b. A single quote
-            // becomes \', which is not a standard JSON escape.
-            StringBuilder json = new StringBuilder(@"{""title"":""").Append(name.Replace("\\", @"\\").Replace("'", @"\'").Replace("\"", "\\\""))
+            // is left as is.
+            StringBuilder json = new StringBuilder(@"{""title"":""").Append(name.Replace("\\", @"\\").Replace("\"", "\\\""))
                                                                        .Append('"');
             // Null parent or content type omits the field, leaving the server defaults in place.
             if (parentFolderId != null)
@@ -172,7 +172,7 @@ namespace CloudStorageService.GoogleDrive
         public static Task<File> Rename(string fileId, string newTitle, OAuth2Service oauth)
         {
             // Same hand escaping as Create.
-            StringBuilder json = new StringBuilder(@"{""title"":""").Append(newTitle.Replace("\\", @"\\").Replace("'", @"\'").Replace("\"", "\\\""))
+            StringBuilder json = new StringBuilder(@"{""title"":""").Append(newTitle.Replace("\\", @"\\").Replace("\"", "\\\""))
                                                                        .Append('"').Append('}');
             return oauth.HttpExecute<File>(URL + '/' + fileId,
                 (tcs, req) =>
