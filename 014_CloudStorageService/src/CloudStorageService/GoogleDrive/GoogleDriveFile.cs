@@ -57,10 +57,11 @@ namespace CloudStorageService.GoogleDrive
         protected override void OnLoad(File file)
         {
             base.OnLoad(file);
-            // Size and direct link are refreshed here; _mimeType and the export links keep their
-            // values from construction.
+            // Size, direct link, MIME type and export links are refreshed here.
             _fileSize = file.fileSize;
             _downloadURL = file.downloadUrl;
+            _mimeType = file.mimeType;
+            _googleDocExportLinksConfig = new GoogleDriveDocExportLinksConfig(file.exportLinks);
         }
         
         public Task ReadStream(Func<long, Stream, Task> readAction, CancellationToken cancellationToken)
