@@ -215,6 +215,7 @@ namespace CloudStorageService.SharePoint
             return Task<string>.Factory.StartNewTCS(tcs =>
             {
                 var req = SharePointAPI.CreateHttp(siteUrl + "_vti_bin/Lists.asmx", accessToken, cookie, isSharePointOnline);
+                req.Headers["SOAPAction"] = SharePointAPI.GetListCollectionSOAPAction;
 
                 req.SetStringBody(GetListCollectionSOAPTemplate).ContinueWithExceptionHandlerTCS(tcs, () =>
                     {
