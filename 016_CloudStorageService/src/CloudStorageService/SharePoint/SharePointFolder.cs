@@ -51,7 +51,7 @@ internal class SharePointFolder : SharePointEntry, ICloudFolder, ICloudFolderFin
                 // be renamed, moved, deleted or given new files.
                 if (_parentFolder != null)// is null if it's the root folder - it cannot create sub files or sub folders
                 {
-                    return base.Capability | EntryCapability.ReadFolder|EntryCapability.ReadStream;
+                    return base.Capability | EntryCapability.ReadFolder|EntryCapability.Write|EntryCapability.CreateFolder;
                 }
                 return EntryCapability.ReadFolder;
             }
