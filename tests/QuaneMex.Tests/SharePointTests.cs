@@ -22,7 +22,7 @@ namespace QuaneMex.Tests
     public class SharePointTests
     {
         private const string User = "STANDIN\\user", Password = "secret";
-        private static string httpsFront;
+        private static int httpsFront;
         private readonly CloudServerFixture fixture;
         private readonly string site;
         private readonly TestAuthHandler handler;
@@ -144,15 +144,21 @@ namespace QuaneMex.Tests
         [Fact]
         public void SignsInToAnOnlineSiteThroughTheTokenService()
         {
-            // An https site signs in through the token service and the site's cookies. The login
-            // form's https address keeps only its host (ParseSiteUrl), so the stand-in's (behind a
-            // TLS front, on its own port) is given as a kept sign-in.
-            var online = HttpsFront(new Uri(fixture.Server.Url).Port) + "sharepoint/site/";
+            // A *.sharepoint.com site signs in through the token service and the site's cookies.
+            // The login form's address keeps only its host (ParseSiteUrl), so the stand-in's
+            // (behind a TLS front) is given as a kept sign-in.
+            var front = HttpsFront(new Uri(fixture.Server.Url).Port);
+            var online = "https://team.sharepoint.com/sharepoint/site/";
             var onlineService = ServiceFactory.Create(new TestAuthHandler { RefreshToken = online + "|STANDIN:user:secret" });
             Assert.Null(Failure(onlineService.Login()));
             Assert.Equal(User, Await(onlineService.GetAccountInfo()).userName);
             var libraries = Await(Await(onlineService.GetKnownFolder(KnownFolderKey.Documents)).List());
             Assert.Equal("data", Read(Upload(libraries.OfType<ICloudFolder>().Single(entry => entry.Name == library.Name), "o.txt", "data")));
+
+            // Any other https site is on the premises: it signs in with the user and password.
+            var premises = new TestAuthHandler("https://127.0.0.1:" + front + "/sharepoint/site/", User, Password);
+            Assert.Null(Failure(ServiceFactory.Create(premises).Login()));
+            Assert.StartsWith("https://127.0.0.1:" + front + "/sharepoint/site/|STANDIN:user:secret|", premises.RefreshToken);
         }
 
         [Theory]
@@ -173,12 +179,14 @@ namespace QuaneMex.Tests
         }
 
         /// <summary>
-        /// An https address in front of the stand-in's port: TLS with a self-signed certificate
-        /// made by Mono's makecert, which this process alone trusts.
+        /// The port of an https front for the stand-in's port, also reached as
+        /// https://team.sharepoint.com through this process's proxy (loopback addresses bypass it),
+        /// which it tunnels: TLS with a self-signed certificate made by Mono's makecert, which
+        /// this process alone trusts.
         /// </summary>
-        private static string HttpsFront(int port)
+        private static int HttpsFront(int port)
         {
-            if (httpsFront != null)
+            if (httpsFront != 0)
                 return httpsFront;
             var file = Path.Combine(Path.GetTempPath(), "sharepoint-" + Guid.NewGuid().ToString("N"));
             using (var makecert = Process.Start(new ProcessStartInfo("makecert", "-r -n CN=127.0.0.1 -p12 " + file + ".pfx pw " + file + ".cer") { UseShellExecute = false, RedirectStandardOutput = true }))
@@ -197,7 +205,9 @@ namespace QuaneMex.Tests
                 while (true)
                     Relay(listener.AcceptTcpClient(), certificate, port).IgnoreExceptions();
             }) { IsBackground = true }.Start();
-            return httpsFront = "https://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
+            httpsFront = ((IPEndPoint)listener.LocalEndpoint).Port;
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + httpsFront + "/", true);
+            return httpsFront;
         }
 
         private static async Task Relay(TcpClient client, X509Certificate2 certificate, int port)
@@ -206,9 +216,31 @@ namespace QuaneMex.Tests
             using (var tls = new SslStream(client.GetStream()))
             using (var server = new TcpClient())
             {
+                var first = new byte[1];
+                client.Client.Receive(first, SocketFlags.Peek);
+                for (var head = ""; first[0] == 'C' && !head.EndsWith("\r\n\r\n"); ) // a proxy's CONNECT request
+                    head += (char)client.GetStream().ReadByte();
+                var established = Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection established\r\n\r\n");
+                if (first[0] == 'C')
+                    client.GetStream().Write(established, 0, established.Length);
                 await tls.AuthenticateAsServerAsync(certificate);
                 await server.ConnectAsync(IPAddress.Loopback, port);
-                await Task.WhenAny(tls.CopyToAsync(server.GetStream()), server.GetStream().CopyToAsync(tls));
+                await Task.WhenAny(ToServer(tls, server.GetStream(), "Host: 127.0.0.1:" + port), server.GetStream().CopyToAsync(tls));
+            }
+        }
+
+        /// <summary>
+        /// Copies the requests, each with the stand-in's own Host (its listener serves no other).
+        /// </summary>
+        private static async Task ToServer(Stream from, Stream to, string host)
+        {
+            var latin1 = Encoding.GetEncoding(28591);
+            var buffer = new byte[65536];
+            int read;
+            while ((read = await from.ReadAsync(buffer, 0, buffer.Length)) > 0)
+            {
+                var bytes = latin1.GetBytes(latin1.GetString(buffer, 0, read).Replace("Host: team.sharepoint.com", host));
+                await to.WriteAsync(bytes, 0, bytes.Length);
             }
         }
     }

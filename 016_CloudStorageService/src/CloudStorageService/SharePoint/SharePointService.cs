@@ -25,7 +25,7 @@ namespace CloudStorageService.SharePoint {
                 var showAuthAction = new Action<TaskCompletionSource<VoidTaskResult>>(ShowAuth).CreateAction();
                 var refreshToken = _authHandler.RefreshToken;
                 if (refreshToken != null) {
-                    var token = refreshToken.Split('|');
+                    var token = SplitToken(refreshToken);
                     var siteUrl = token[0];
                     var accessToken = token[1];
                     _isSharePointOnline = CheckSharePointOnlineUrl(siteUrl);
@@ -127,8 +127,15 @@ namespace CloudStorageService.SharePoint {
 
         private static bool CheckSharePointOnlineUrl(string siteUrl) {
             var uri = new Uri(siteUrl);
-            if (uri.Scheme == "https" || uri.Host.EndsWith(".sharepoint.com")) return true;
+            if (uri.Host.EndsWith(".sharepoint.com")) return true;
             return false;
+        }
+
+        private static string[] SplitToken(string token) {
+            var first = token.IndexOf('|');
+            var last = token.LastIndexOf('|');
+            if (first == last) return token.Split('|');
+            return new[] { token.Substring(0, first), token.Substring(first + 1, last - first - 1), token.Substring(last + 1) };
         }
 
         private static string ParseSiteUrl(string siteUrl) {
@@ -172,7 +179,7 @@ namespace CloudStorageService.SharePoint {
         }
 
         private void CompleteLogin(TaskCompletionSource<VoidTaskResult> tcs, string refreshToken) {
-            var token = refreshToken.Split('|');
+            var token = SplitToken(refreshToken);
             _siteUrl = token[0];
             _accessToken = token[1];
             _webFullUrl = token[2];
@@ -184,7 +191,7 @@ namespace CloudStorageService.SharePoint {
             var refreshToken = _authHandler.RefreshToken;
             if (refreshToken == null) return Task.Factory.FaultedTask(new UnauthorizedAccessException());
             return Task.Factory.StartNewTCS(tcs => {
-                var token = refreshToken.Split('|');
+                var token = SplitToken(refreshToken);
                 _isSharePointOnline = CheckSharePointOnlineUrl(token[0]);
 
                 if (_isSharePointOnline) {
@@ -229,7 +236,7 @@ namespace CloudStorageService.SharePoint {
                 if (_isSharePointOnline && _cookieContainer == null) {
                     LoginSilent()
                         .ContinueWithTCS(tcs, () => { tcs.TrySetResult(action(_siteUrl, _accessToken, _cookieContainer, _isSharePointOnline)); });
-                } else if (_isSharePointOnline && (DateTime.Now > _cookieContainer.GetCookies(SharePointAPI.FixUriForCookies(_siteUrl))["FedAuth"].Expires) || _accessToken == null || _siteUrl == null || _webFullUrl == null) {
+                } else if (_isSharePointOnline && (_cookieContainer.GetCookies(SharePointAPI.FixUriForCookies(_siteUrl))["FedAuth"] == null || DateTime.Now > _cookieContainer.GetCookies(SharePointAPI.FixUriForCookies(_siteUrl))["FedAuth"].Expires) || _accessToken == null || _siteUrl == null || _webFullUrl == null) {
                     LoginSilent()
                         .ContinueWithTCS(tcs, () => { tcs.TrySetResult(action(_siteUrl, _accessToken, _cookieContainer, _isSharePointOnline)); });
                 } else {
