@@ -16,7 +16,7 @@ namespace QuaneMex.Tests
     /// <summary>Debian's pyftpdlib on a free 127.0.0.1 port, serving a temporary folder to one user.</summary>
     public sealed class FtpServer : IDisposable
     {
-        public const string User = "burner", Password = "s3cret";
+        public const string User = "burner", Password = "s3|cret";
         public readonly string Root = Path.Combine(Path.GetTempPath(), "ftp-" + Guid.NewGuid().ToString("N"));
         public readonly string Site;
         readonly Process _process;
@@ -80,7 +80,9 @@ namespace QuaneMex.Tests
         [Fact]
         public void ListsTheRootAndASubfolder()
         {
-            var entries = Await(Root(SignIn()).List());
+            var root = Root(SignIn());
+            Assert.Null(Failure(root.Load()));
+            var entries = Await(root.List());
             var file = (ICloudFile)entries.Single(e => e.Name == "a.txt");
             Assert.Equal("a.txt", file.Id);
             Assert.Equal(5, file.FileSize);
@@ -139,6 +141,11 @@ namespace QuaneMex.Tests
             Await(service.GetFolderById("mv/inner").Rename("box"));
             Assert.True(File.Exists(OnDisk("mv", "box", "new.txt")));
             Assert.False(Directory.Exists(OnDisk("mv", "inner")));
+
+            // Into the root, ids keep no leading slash.
+            Assert.Equal("new.txt", Await(service.GetFileById("mv/box/new.txt").Move(Root(service))).Id);
+            Assert.Equal("box", Await(service.GetFolderById("mv/box").Move(Root(service))).Id);
+            Assert.True(Directory.Exists(OnDisk("box")));
         }
 
         [Fact]
