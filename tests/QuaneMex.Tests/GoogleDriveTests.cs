@@ -142,6 +142,7 @@ namespace QuaneMex.Tests
             var doc = (ICloudFile)Await(folder.List()).Single();
             Assert.Equal("Doc.doc", doc.Name); // Word, the first export type of a document
             Assert.Equal("text", Read(doc));
+            Assert.Equal("text", Read(service.GetFileById(id)));
         }
 
         [Fact]
@@ -162,6 +163,9 @@ namespace QuaneMex.Tests
             Assert.Empty(Await(sub.List()));
             Assert.Null(Failure(sub.Delete()));
             Assert.Empty(Await(folder.List()));
+
+            var quoted = Await(folder.CreateFolder("it's", CancellationToken.None));
+            Assert.Equal("Bob's", Await(quoted.Rename("Bob's")).Name);
         }
 
         [Fact]
