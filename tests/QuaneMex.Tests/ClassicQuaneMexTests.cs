@@ -70,8 +70,9 @@ namespace QuaneMex.Tests
             // JobGenerator lower-cases the list's path for its copy (no matter on Windows); Mono's
             // MONO_IOMAP doesn't map the case of folders, so the list sits on a lower-case path here.
             string jobData = Path.Combine(appData, "jobdata");
-            string list = Path.Combine(temp, "e20260101120000.xml");
+            string list = Path.Combine(temp, "rock & roll", "e20260101120000.xml");
             Directory.CreateDirectory(jobData);
+            Directory.CreateDirectory(Path.GetDirectoryName(list));
             File.WriteAllText(list, "<FileList><Volume><File><DisplayName>a.txt</DisplayName><SourcePath>/data/a.txt</SourcePath></File>" +
                 "<SourcePath /><DisplayName xml:space=\"preserve\">June 1</DisplayName></Volume></FileList>");
             new XElement("Root", new XElement("DriverPath", new XElement("Name", "E"), new XElement("SourcePath", list),
