@@ -336,8 +336,7 @@ namespace MelsaZa
                 Device devElem = new Device();
                 devElem.Open(i + 1, string.Empty);
 
-                // device type 2 is an optical drive
-                if (devElem.DeviceType == 2u && string.IsNullOrEmpty(devElem.DeviceDrivePath) == false && string.IsNullOrEmpty(devElem.DeviceVendor) == false)
+                if (devElem.DeviceType == Device.IsOptical && string.IsNullOrEmpty(devElem.DeviceDrivePath) == false && string.IsNullOrEmpty(devElem.DeviceVendor) == false)
                 {
                     // Dictionary.Add throws if two devices report the same drive path. The vendor
                     // is upper-cased, so lookups in the hide table use upper-case keys.

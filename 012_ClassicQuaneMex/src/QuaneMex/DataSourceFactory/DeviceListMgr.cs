@@ -337,7 +337,7 @@ namespace QuaneMex.DataSourceFactory
                     item.DeviceState = dev.DeviceState;
                     // Only this device state reads media data. Any other state is treated as
                     // having no disc, and all media fields are zeroed.
-                    if (item.DeviceState == (Device.State)0x11)
+                    if (item.DeviceState == Device.DevStateReady)
                     {
                         Volume volume = new Volume(dev);
                         Volume.InfoCallback infoCallBack = null;

@@ -78,9 +78,9 @@ namespace QuaneMex.DataSourceFactory
             int status = StorageError.None;
             Welrano.ManagedStorage.Device targetDevice = new Device();
             targetDevice.Open(index + 1, string.Empty);
-            // Burning needs device type 2 and the ready state. Otherwise nothing is written and
+            // Burning needs an optical drive in the ready state. Otherwise nothing is written and
             // DeviceNotReady is returned.
-            if (targetDevice.DeviceType == 2 && targetDevice.DeviceState == Device.DevStateReady)
+            if (targetDevice.DeviceType == Device.IsOptical && targetDevice.DeviceState == Device.DevStateReady)
             {
                 // The children of the chosen folder are placed directly under the disc root, not
                 // inside a folder named after it.
