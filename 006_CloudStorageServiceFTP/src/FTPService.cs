@@ -51,7 +51,7 @@ namespace CloudStorageService.FTP
                 { // Use exist data to silently login
                     // Split on the first '|' only, so a site containing '|' would be split in
                     // the wrong place.
-                    string[] ss = auth_data.Split(new[] { '|' }, 2);
+                    string[] ss = TokenFields.Split(auth_data, 2);
                     string ftpSite = ss[0];
                     string accessTokenString = ss[1];
 
@@ -108,7 +108,7 @@ namespace CloudStorageService.FTP
 
         private void CompleteLogin(TaskCompletionSource<VoidTaskResult> tcs, string refreshToken)
         {
-            string[] ss = refreshToken.Split(new[] { '|' }, 2);
+            string[] ss = TokenFields.Split(refreshToken, 2);
             this._ftpSite = ss[0];
             this._accessToken = ss[1];
 
@@ -129,7 +129,7 @@ namespace CloudStorageService.FTP
 
             return Task.Factory.StartNewTCS(tcs =>
             {
-                string[] ss = refreshToken.Split(new[] { '|' }, 2);
+                string[] ss = TokenFields.Split(refreshToken, 2);
                 string ftpSite = ss[0];
                 string accessTokenString = ss[1];
 

@@ -47,7 +47,7 @@ namespace CloudStorageService.MediaFire
                  var refreshToken = _authHandler.RefreshToken;
                  if (refreshToken != null)
                  {
-                     var refreshTokenArgs = SplitLogin(refreshToken, 3);
+                     var refreshTokenArgs = TokenFields.Split(refreshToken, 3);
                      MediaFireAPI.GetAccessToken(refreshTokenArgs[0], refreshTokenArgs[1], _config.applicationId, refreshTokenArgs[2])
                          .ContinueWithTCSTask(tcs, task =>
                          {
@@ -200,7 +200,7 @@ namespace CloudStorageService.MediaFire
                     return;
                 }
 
-                var loginData = SplitLogin(login, 3);
+                var loginData = TokenFields.Split(login, 3);
                 MediaFireAPI.GetAccessToken(loginData[0], loginData[1], _config.applicationId, loginData[2])
                     .ContinueWithTCS(tcs, accessToken =>
                     {
@@ -253,24 +253,12 @@ namespace CloudStorageService.MediaFire
 
         private void CompleteLogin(TaskCompletionSource<VoidTaskResult> tcs, string authToken)
         {
-            var login = SplitLogin(authToken, 4);
+            var login = TokenFields.Split(authToken, 4);
             _accessToken = login[3];
             _tokenValidStart = Environment.TickCount;
             _tokenValidEnd = _tokenValidStart + TOKEN_VALID_MILLISECONDS;
             _authHandler.RefreshToken = string.Join("|", new string[] { login[0], login[1], login[2] });
             tcs.TrySetResult();
-        }
-
-        /// <summary>
-        /// Splits "email|password|signature[|access token]" into its count fields. Only the
-        /// password may hold a '|', so it keeps all that lies between the first field and the
-        /// last ones.
-        /// </summary>
-        private static string[] SplitLogin(string login, int count)
-        {
-            var fields = login.Split('|');
-            var extra = fields.Length - count;
-            return fields.Take(1).Concat(new[] { string.Join("|", fields, 1, extra + 1) }).Concat(fields.Skip(extra + 2)).ToArray();
         }
 
         private string CalculateSignature(string email, string password)

@@ -25,7 +25,7 @@ namespace CloudStorageService.SharePoint {
                 var showAuthAction = new Action<TaskCompletionSource<VoidTaskResult>>(ShowAuth).CreateAction();
                 var refreshToken = _authHandler.RefreshToken;
                 if (refreshToken != null) {
-                    var token = SplitToken(refreshToken);
+                    var token = TokenFields.Split(refreshToken, 3);
                     var siteUrl = token[0];
                     var accessToken = token[1];
                     _isSharePointOnline = CheckSharePointOnlineUrl(siteUrl);
@@ -131,13 +131,6 @@ namespace CloudStorageService.SharePoint {
             return false;
         }
 
-        private static string[] SplitToken(string token) {
-            var first = token.IndexOf('|');
-            var last = token.LastIndexOf('|');
-            if (first == last) return token.Split('|');
-            return new[] { token.Substring(0, first), token.Substring(first + 1, last - first - 1), token.Substring(last + 1) };
-        }
-
         private static string ParseSiteUrl(string siteUrl) {
             const StringComparison comparison = StringComparison.OrdinalIgnoreCase;
             var layouts = siteUrl.IndexOf("_layouts/", comparison);
@@ -179,7 +172,7 @@ namespace CloudStorageService.SharePoint {
         }
 
         private void CompleteLogin(TaskCompletionSource<VoidTaskResult> tcs, string refreshToken) {
-            var token = SplitToken(refreshToken);
+            var token = TokenFields.Split(refreshToken, 3);
             _siteUrl = token[0];
             _accessToken = token[1];
             _webFullUrl = token[2];
@@ -191,7 +184,7 @@ namespace CloudStorageService.SharePoint {
             var refreshToken = _authHandler.RefreshToken;
             if (refreshToken == null) return Task.Factory.FaultedTask(new UnauthorizedAccessException());
             return Task.Factory.StartNewTCS(tcs => {
-                var token = SplitToken(refreshToken);
+                var token = TokenFields.Split(refreshToken, 3);
                 _isSharePointOnline = CheckSharePointOnlineUrl(token[0]);
 
                 if (_isSharePointOnline) {
