@@ -408,12 +408,12 @@ namespace Welrano.ManagedStorage
 
                     case DevProp_Type.DevProp_MakeName:
                         {
-                            return DeviceProduct;
+                            return DeviceVendor;
                         }
 
                     case DevProp_Type.DevProp_ModelName:
                         {
-                            return DeviceVendor;
+                            return DeviceProduct;
                         }
 
                     case DevProp_Type.DevProp_Version:

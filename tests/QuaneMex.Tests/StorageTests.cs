@@ -57,7 +57,8 @@ namespace QuaneMex.Tests
                 Assert.Equal(StorageError.None, volume.Open(null, (IntPtr)0));
                 ValueType[] speeds = (ValueType[])dev.GetMediaObjectProperty(Device.MediaProp_Type.SpeedsCD, 0, null);
                 Array.Sort(speeds);
-                seen.Add(string.Join(" ", dev.DeviceDrivePath, dev.DeviceVendor, dev.DeviceProduct, (int)volume.VolumeFormatType,
+                seen.Add(string.Join(" ", dev.DeviceDrivePath, dev.GetDeviceObjectProperty(Device.DevProp_Type.DevProp_MakeName, 0, null),
+                    dev.GetDeviceObjectProperty(Device.DevProp_Type.DevProp_ModelName, 0, null), (int)volume.VolumeFormatType,
                     (uint)dev.GetMediaObjectProperty(Device.MediaProp_Type.Status, 0), (ulong)dev.GetMediaObjectProperty(Device.MediaProp_Type.MediaType, 0),
                     (uint)dev.GetMediaObjectProperty(Device.MediaProp_Type.LayerCount, 0), dev.MediaBytesUsed, dev.MediaBytesFree,
                     (ulong)dev.GetDeviceObjectProperty(Device.DevProp_Type.SupportedType, 0, null), string.Join<ValueType>(",", speeds)));
