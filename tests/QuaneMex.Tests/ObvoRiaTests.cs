@@ -45,6 +45,10 @@ namespace QuaneMex.Tests
             var stale = new TestAuthHandler(Address, Password) { RefreshToken = "stale" };
             Assert.Null(Failure(ServiceFactory.Create(stale).Login()));
             Assert.NotEqual("stale", stale.RefreshToken);
+
+            // The password's '&', '=' and '+' reach the server as typed: a prefix of it is refused.
+            Assert.Null(Failure(ServiceFactory.Create(new TestAuthHandler("amp@example.com", "p&w=1+2")).Login()));
+            Assert.IsType<UnauthorizedAccessException>(Failure(ServiceFactory.Create(new TestAuthHandler("amp@example.com", "p")).Login()));
         }
 
         [Theory]
@@ -108,6 +112,11 @@ namespace QuaneMex.Tests
 
             Assert.Equal("new.txt", Await(file.Rename("new.txt")).Name);
             Assert.Equal("box", Await(sub.Rename("box")).Name);
+            var rock = Await(folder.CreateFolder("Rock & Roll=1+1", CancellationToken.None));
+            Assert.Equal("Rock & Roll=1+1", rock.Name);
+            Await(rock.Rename("Salt & Pepper"));
+            Assert.Contains("Salt & Pepper", Await(folder.List()).Select(entry => entry.Name));
+            Assert.Null(Failure(rock.Delete()));
             var moved = Await(file.Move(sub));
             Assert.Same(sub, moved.Parent);
             Assert.Equal("data", Read((ICloudFile)moved));

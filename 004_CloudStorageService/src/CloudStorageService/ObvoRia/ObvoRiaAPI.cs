@@ -64,9 +64,7 @@ namespace CloudStorageService.ObvoRia
             req.Headers["ObvoRia-Client"] = "long-session";
             req.Accept = "application/json";
 
-            // Values are inserted without URL encoding, so an address or password containing '&',
-            // '=' or '+' changes the form fields sent.
-            var body = string.Format("addr={0}&pass={1}",username,password);
+            var body = string.Format("addr={0}&pass={1}",Uri.EscapeDataString(username),Uri.EscapeDataString(password));
 
             return Task<UserInfo>.Factory.StartNewTCS(tcs =>
                 req.SetStringBody(body).ContinueWithExceptionHandlerTCS(tcs, () =>
@@ -122,11 +120,11 @@ namespace CloudStorageService.ObvoRia
             // An empty or null parent id leaves parentId out of the body entirely.
             if (parentId == null || parentId.Length == 0)
             {
-                body = string.Format("name={0}", name);
+                body = string.Format("name={0}", Uri.EscapeDataString(name));
             }
             else
             {
-                body = string.Format("name={0}&parentId={1}", name, parentId);
+                body = string.Format("name={0}&parentId={1}", Uri.EscapeDataString(name), parentId);
             }
 
             return obvoRiaService.HttpExecute<FolderIF>(FOLDER_COMMON_URL, (tcs, req) =>
@@ -143,9 +141,7 @@ namespace CloudStorageService.ObvoRia
 
         public static Task RenameEntry(string name, string folderId, string url, ObvoRiaService obvoRiaService)
         {
-            // The name is appended to the query string without encoding, so spaces or '&' in it
-            // alter the request.
-            return obvoRiaService.HttpExecute<VoidTaskResult>(url + "/" + folderId + "/rename?name=" + name, (tcs, req) =>
+            return obvoRiaService.HttpExecute<VoidTaskResult>(url + "/" + folderId + "/rename?name=" + Uri.EscapeDataString(name), (tcs, req) =>
             {
                 req.Accept = "application/json";
                 req.Method = "PUT";
