@@ -67,8 +67,7 @@ namespace CloudStorageService.ZipShare
         /// <returns></returns>
         public static Task<AuthorizationInfo> Login(string src,string srcid,string authkey,string email,string appVersion=null)
         {
-            // Only appVersion is named, so pwd stays null and no password parameter is sent on
-            // sign-in.
+            // Only appVersion is named; no password is sent on sign-in.
             var req = CreateAuthRequest(ZipShareAuthorizeURL, src, srcid, authkey, email,appVersion: appVersion);
 
             return Task<AuthorizationInfo>.Factory.StartNewTCS(tcs =>
@@ -91,13 +90,17 @@ namespace CloudStorageService.ZipShare
         /// <returns></returns>
         public static Task<AuthorizationInfo> SignUp(string src,string srcid,string authkey,string email,string pwd)
         {
-            var req = CreateAuthRequest(ZipShareSignupURL, src, srcid, authkey, email, pwd);
+            var req = CreateAuthRequest(ZipShareSignupURL, src, srcid, authkey, email);
 
             return Task<AuthorizationInfo>.Factory.StartNewTCS(tcs =>
             {
-                req.GetJsonResponse<AuthorizationInfo>(AuthInfoSerializer).ContinueWithExceptionHandlerTCS(tcs, authInfo =>
+                // The password goes in the form body, so it stays out of the URL.
+                req.SetStringBody("password=" + EncodeQueryValue(pwd)).ContinueWithExceptionHandlerTCS(tcs, () =>
                 {
-                    tcs.TrySetResult(authInfo);
+                    req.GetJsonResponse<AuthorizationInfo>(AuthInfoSerializer).ContinueWithExceptionHandlerTCS(tcs, authInfo =>
+                    {
+                        tcs.TrySetResult(authInfo);
+                    }, HandleException);
                 }, HandleException);
             });
         }
@@ -305,7 +308,7 @@ namespace CloudStorageService.ZipShare
         /// Parameters are added in a fixed order, and null values are left out entirely rather than
         /// sent empty. Values go in the query string even though the method is POST.
         /// </summary>
-        private static HttpWebRequest CreateAuthRequest(string url,string src,string srcid,string authkey=null,string email=null,string pwd=null,string appVersion=null)
+        private static HttpWebRequest CreateAuthRequest(string url,string src,string srcid,string authkey=null,string email=null,string appVersion=null)
         {
             var uriBuilder = new StringBuilder(url);
             uriBuilder.Append("?src=").Append(EncodeQueryValue(src));
@@ -322,15 +325,11 @@ namespace CloudStorageService.ZipShare
             {
                 uriBuilder.Append("&email=").Append(EncodeQueryValue(email));
             }
-            if (pwd != null)
-            {
-                uriBuilder.Append("&password=").Append(EncodeQueryValue(pwd));
-            }
 
             var req = (HttpWebRequest)WebRequest.Create(uriBuilder.ToString());
             req.Method = "POST";
-            // The body stays empty; the form content type is set only because the server expects
-            // it on POST.
+            // The body stays empty but for sign-up's password; the form content type is set
+            // because the server expects it on POST.
             req.ContentType = "application/x-www-form-urlencoded; charset=UTF-8";
 
             return req;
