@@ -1226,9 +1226,7 @@ namespace MelsaZa
                 
                 if(IsEnableCloseDisc() == 240) //it doesn't has pmf resource or "ForceDisClosed" isn't exited 
                 {
-                    // The assignment also clears the in-memory config value. IsSettingsChanged
-                    // then sees no difference, and the next Apply saves false.
-                    CloseDVDCheckBox.IsChecked =  (dlgConfig.IsForceDiscClosed = false);
+                    CloseDVDCheckBox.IsChecked = dlgConfig.IsForceDiscClosed;
                 }
                 else //it has pmf resource file with "ForceDiscClosed"
                 {                                      
