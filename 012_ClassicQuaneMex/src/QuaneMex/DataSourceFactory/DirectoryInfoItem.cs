@@ -151,9 +151,9 @@ namespace QuaneMex.DataSourceFactory
                 // file and a folder with the same name therefore count as a clash.
                 if (oldItem.DisplayFileName == newItem.DisplayFileName)
                 {
-                    // With ignore or _isAlways set, no prompt appears and the current _isCover
-                    // decides. On the first clash after construction it is false, so the old item
-                    // is kept.
+                    // With ignore (AddFiles' and AddFolders' AlwaysCover) set, no prompt appears and
+                    // the new item replaces the old one. With _isAlways set, no prompt appears and
+                    // the last _isCover decides.
                     if (!ignore && !_isAlways)
                     {
                         RBMessageBox replaceBox = new RBMessageBox(oldItem.DisplayFileName, oldItem is DirectoryInfoItem, oldItem.SmallIcon,_judgeCount);
@@ -169,7 +169,7 @@ namespace QuaneMex.DataSourceFactory
                         _isCover = _judgeOpp ^ ((replaceBox.Value & 1) == 0) ? false : true;
                     }
 
-                    if (_isCover)
+                    if (ignore || _isCover)
                     {
                         //update invalidNameFileCount
                         if (oldItem is DirectoryInfoItem)
