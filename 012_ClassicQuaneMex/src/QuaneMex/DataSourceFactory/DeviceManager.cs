@@ -98,15 +98,17 @@ namespace QuaneMex.DataSourceFactory
         public string GetVolumeName(uint deviceIndex)
         {
             String volumeName = string.Empty;
-            Volume volume = GetCurrentVolume(deviceIndex);
+            Device targetDevice;
+            Volume volume = GetCurrentVolume(deviceIndex, out targetDevice);
 
             volumeName = volume.VolumeName;
+            targetDevice.Close();
             return volumeName;
         }
 
-        private Volume GetCurrentVolume(uint deviceIndex)
+        private Volume GetCurrentVolume(uint deviceIndex, out Device targetDevice)
         {
-            Device targetDevice = new Device();
+            targetDevice = new Device();
             targetDevice.Open(deviceIndex + 1, "");
             Volume targetVolume = new Volume(targetDevice);
             return targetVolume;
