@@ -194,7 +194,8 @@ namespace QuaneMex.Tests
                 makecert.StandardOutput.ReadToEnd();
                 Assert.True(makecert.WaitForExit(30000));
             }
-            var certificate = new X509Certificate2(file + ".pfx", "pw");
+            var pfx = File.ReadAllBytes(file + ".pfx"); // each connection gets its own copy: Mono's TLS can lose a shared one's key
+            var certificate = new X509Certificate2(pfx, "pw");
             File.Delete(file + ".pfx");
             File.Delete(file + ".cer");
             ServicePointManager.ServerCertificateValidationCallback = (sender, cert, chain, errors) => errors == SslPolicyErrors.None || cert.GetCertHashString() == certificate.GetCertHashString();
@@ -203,7 +204,7 @@ namespace QuaneMex.Tests
             new Thread(() =>
             {
                 while (true)
-                    Relay(listener.AcceptTcpClient(), certificate, port).IgnoreExceptions();
+                    Relay(listener.AcceptTcpClient(), new X509Certificate2(pfx, "pw"), port).IgnoreExceptions();
             }) { IsBackground = true }.Start();
             httpsFront = ((IPEndPoint)listener.LocalEndpoint).Port;
             WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + httpsFront + "/", true);
